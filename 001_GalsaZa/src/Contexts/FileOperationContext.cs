@@ -1,0 +1,72 @@
+using System.Diagnostics;
+using GalsaZa.FileSystem;
+using GalsaZa.FileSystem.Windows;
+using App.Sync;
+using FileSystemAdapter;
+using static FileSystemAdapter.CloudFilterApi;
+
+namespace Contexts
+{
+    /// <summary>
+    /// Context built from one platform callback. Process, priority, file ID and size are copied out
+    /// at construction, so later reads never return to the callback structure.
+    /// </summary>
+    class FileOperationContext : WindowsOperationContextBase, IWindowsOperationContext
+    {
+
+        /// <summary>
+        /// Backing fields are hidden from the debugger so only the public properties show.
+        /// </summary>
+        [DebuggerBrowsable(DebuggerBrowsableState.Never)]
+        readonly IProcessInfo ProcessInfo_;
+        [DebuggerBrowsable(DebuggerBrowsableState.Never)]
+        readonly byte PriorityHint_;
+        [DebuggerBrowsable(DebuggerBrowsableState.Never)]
+        readonly ulong FileId_;
+        [DebuggerBrowsable(DebuggerBrowsableState.Never)]
+        readonly long FileSize_;
+        [DebuggerBrowsable(DebuggerBrowsableState.Never)]
+        readonly byte[] FileIdentityData_;
+
+        protected readonly CF_CALLBACK_INFO CallbackInfo;
+        protected readonly GalsaZa.FileSystem.Engine Engine;
+
+        /// <inheritdoc />
+        public override IProcessInfo ProcessInfo { get => ProcessInfo_; }
+
+        /// <inheritdoc />
+        public override byte PriorityHint { get => PriorityHint_; }
+
+        /// <inheritdoc />
+        public ulong FileId { get => FileId_; }
+             
+        /// <inheritdoc />
+        public long FileSize { get => FileSize_; }
+
+        /// <inheritdoc />
+        public byte[] FileIdentityData { get => FileIdentityData_; }
+
+
+        /// <summary>Creates a context from the callback information.</summary>
+        /// <param name="callbackInfo">callback info</param>
+        /// <param name="engine">engine</param>
+        /// <param name="record">item record</param>
+        /// <param name="fileIdentityData">file identity data</param>
+        internal FileOperationContext(CF_CALLBACK_INFO callbackInfo, EngineWindows engine, ItemRecord record, byte[] fileIdentityData = null) : base(
+            record.RemoteId,
+            engine.Placeholders.CreateStockPropertiesClass(PathExtensions.GetLocalPath(callbackInfo), record.ItemType).Properties)
+        {
+            CallbackInfo = callbackInfo;
+            Engine = engine;
+            // ProcessInfo and PriorityHint override the base getters, which would otherwise return
+            // fields this class never sets.
+            ProcessInfo_ = new App.Sync.ProcessInfo(callbackInfo.ProcessInfo);
+            PriorityHint_ = callbackInfo.PriorityHint;
+            FileId_ = callbackInfo.FileId;
+            FileSize_ = callbackInfo.FileSize;
+            // Null when the caller passes no identity data; FileIdentityData then returns null.
+            FileIdentityData_ = fileIdentityData;
+        }
+    }
+
+}
