@@ -1,0 +1,11 @@
+namespace GalsaZa.FileSystem.License
+{
+    /// <summary>
+    /// Licensed module.
+    /// </summary>
+    public enum LicenseModule
+    {
+        /// <summary>The file system engine.</summary>
+        FileSystem = 0,
+    }
+}
