@@ -3,7 +3,7 @@ namespace App.Sync
     /// <summary>
     /// Used internally.
     /// </summary>
-    internal class NativeMethods
+    internal partial class NativeMethods
     {
         /// <summary>
         /// https://docs.microsoft.com/en-us/windows/desktop/api/cfapi/nf-cfapi-cfconnectsyncroot
@@ -18,7 +18,7 @@ namespace App.Sync
             NativeMethods.CallbackRegistration[] callbackTable,
             [System.Runtime.InteropServices.In]
             [System.Runtime.InteropServices.Optional]
-            nint callbackContext, global::FileSystemAdapter.CloudFilterApi.H connectFlags, out global::FileSystemAdapter.CloudFilterApi.z connectionKey);
+            nint callbackContext, global::FileSystemAdapter.CloudFilterApi.ConnectFlags connectFlags, out global::FileSystemAdapter.CloudFilterApi.ConnectionHandle connectionKey);
 
         /// <summary>
         /// https://docs.microsoft.com/en-us/windows/desktop/api/cfapi/nf-cfapi-cfupdateplaceholder
@@ -27,7 +27,7 @@ namespace App.Sync
         [System.Runtime.InteropServices.DllImport("cldapi.dll", EntryPoint = "CfUpdatePlaceholder", ExactSpelling = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.Winapi)]
         internal static extern
           global::Handlers.ErrorInfo UpdatePlaceholder(
-            global::i.NativeHandle fileHandle,
+            global::Interop.NativeHandle fileHandle,
             [System.Runtime.InteropServices.In]
             nint fsMetadata,
             [System.Runtime.InteropServices.In] nint fileIdentity, uint fileIdentityLength,
@@ -46,7 +46,7 @@ namespace App.Sync
         /// </summary>
         [System.Runtime.InteropServices.DllImport("cldapi.dll", EntryPoint = "CfGetPlaceholderStateFromFileInfo", ExactSpelling = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.Winapi)]
         [global::Contexts.b("cfapi.h", MSDNShortId = "33DB8FAC-D2C9-4BBB-8505-1D9A680EA2BF")]
-        public static extern GalsaZa.FileSystem.Windows.PlaceholderState GetPlaceholderStateFromFileInfo(nint infoBuffer, global::FileSystemAdapter.w.DH infoClass);
+        public static extern GalsaZa.FileSystem.Windows.PlaceholderState GetPlaceholderStateFromFileInfo(nint infoBuffer, global::Interop.NativeApi.FileInfoByHandleClass infoClass);
 
         /// <summary>
         /// CreateFile2 takes its flags and attributes in the extended parameter struct rather than
@@ -56,10 +56,10 @@ namespace App.Sync
         [global::Contexts.b("fileapi.h", MSDNShortId = "cd7a81f3-60ee-443a-99f3-a4c8afd365e7")]
         private static extern Microsoft.Win32.SafeHandles.SafeFileHandle CreateFile2(
             [System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.LPWStr)] string fileName,
-            global::FileSystemAdapter.w.FileAccessRights desiredAccess,
+            global::Interop.NativeApi.FileAccessRights desiredAccess,
             System.IO.FileShare shareMode,
             System.IO.FileMode creationDisposition,
-            in global::FileSystemAdapter.w.akh pCreateExParams);
+            in global::Interop.NativeApi.akh pCreateExParams);
 
         /// <summary>
         /// CharSet.Auto binds to the wide-character entry point on Windows. SetLastError lets
@@ -68,13 +68,13 @@ namespace App.Sync
         [System.Runtime.InteropServices.DllImport("kernel32.dll", EntryPoint = "CreateFile", CharSet = System.Runtime.InteropServices.CharSet.Auto, SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.Winapi)]
         [global::Contexts.b("FileAPI.h", MSDNShortId = "aa363858")]
         private static extern Microsoft.Win32.SafeHandles.SafeFileHandle CreateFile(
-            string fileName, global::FileSystemAdapter.w.FileAccessRights desiredAccess,
+            string fileName, global::Interop.NativeApi.FileAccessRights desiredAccess,
             System.IO.FileShare shareMode,
             [System.Runtime.InteropServices.Optional]
             global::Contexts.c securityAttributes,
             System.IO.FileMode creationDisposition, global::FileSystemAdapter.PlaceholderAttributes flagsAndAttributes,
             [System.Runtime.InteropServices.Optional]
-            global::i.NativeHandle templateFile);
+            global::Interop.NativeHandle templateFile);
 
         /// <summary>
         /// Calls the CreateFile function.
@@ -87,9 +87,9 @@ namespace App.Sync
         /// <returns>A handle to the file.</returns>
         public static Microsoft.Win32.SafeHandles.SafeFileHandle OpenFileWithParams(
           global::FileSystemAdapter.LongPathString path,
-          global::FileSystemAdapter.w.FileAccessRights access,
+          global::Interop.NativeApi.FileAccessRights access,
           System.IO.FileShare share,
-          System.IO.FileMode mode, in global::FileSystemAdapter.w.akh pCreateExParams) => CreateFile2((string)path, access, share, mode, in pCreateExParams);
+          System.IO.FileMode mode, in global::Interop.NativeApi.akh pCreateExParams) => CreateFile2((string)path, access, share, mode, in pCreateExParams);
 
         /// <summary>
         /// Calls the CreateFile function.
@@ -105,13 +105,13 @@ namespace App.Sync
         public static Microsoft.Win32.SafeHandles.SafeFileHandle
           OpenFile(
             global::FileSystemAdapter.LongPathString path,
-            global::FileSystemAdapter.w.FileAccessRights access,
+            global::Interop.NativeApi.FileAccessRights access,
             System.IO.FileShare share,
             [System.Runtime.InteropServices.Optional]
         global::Contexts.c securityAttributes,
             System.IO.FileMode mode, global::FileSystemAdapter.PlaceholderAttributes attributes,
             [System.Runtime.InteropServices.Optional]
-        global::i.NativeHandle template) => CreateFile((string)path, access, share, securityAttributes, mode, attributes, template);
+        global::Interop.NativeHandle template) => CreateFile((string)path, access, share, securityAttributes, mode, attributes, template);
 
         /// <summary>
         /// Maps TInfo to its information-class enum value through EnumMappingAttribute, then calls
@@ -174,9 +174,9 @@ namespace App.Sync
         /// <param name="info">Receives the file information.</param>
         /// <param name="status">Indicates whether the call succeeded.</param>
         /// <returns><c>true</c> if the call succeeded, <c>false</c> otherwise.</returns>
-        public static bool TryGetInfo<TInfo>(global::i.NativeHandle handle, out TInfo info, out global::Handlers.ErrorInfo status) where TInfo : struct =>
+        public static bool TryGetInfo<TInfo>(global::Interop.NativeHandle handle, out TInfo info, out global::Handlers.ErrorInfo status) where TInfo : struct =>
 #pragma warning disable CA1416
-            TryQueryInfo<TInfo, global::FileSystemAdapter.CloudFilterApi.S, global::i.NativeHandle>(new global::FileSystemAdapter.CloudFilterApi.ak<global::i.NativeHandle, global::FileSystemAdapter.CloudFilterApi.S>(global::FileSystemAdapter.CloudFilterApi.A), handle, out info, out status);
+            TryQueryInfo<TInfo, global::FileSystemAdapter.CloudFilterApi.S, global::Interop.NativeHandle>(new global::FileSystemAdapter.CloudFilterApi.ak<global::Interop.NativeHandle, global::FileSystemAdapter.CloudFilterApi.S>(global::FileSystemAdapter.CloudFilterApi.A), handle, out info, out status);
 #pragma warning restore CA1416
 
         /// <summary>
@@ -188,27 +188,27 @@ namespace App.Sync
         /// <param name="info">Value that receives the file information.</param>
         /// <param name="status">Indicates whether the call succeeded.</param>
         /// <returns><c>true</c> if the call succeeded, <c>false</c> otherwise.</returns>
-        public static bool TryReadInfo<TInfo>(global::i.NativeHandle handle, global::FileSystemAdapter.w.DH infoClass, out TInfo info, out global::Handlers.ErrorInfo status) where TInfo : struct
+        public static bool TryReadInfo<TInfo>(global::Interop.NativeHandle handle, global::Interop.NativeApi.FileInfoByHandleClass infoClass, out TInfo info, out global::Handlers.ErrorInfo status) where TInfo : struct
         {
             // Rejects a TInfo that is not mapped to the given class, so the buffer layout matches
             // what the native call writes.
-            if (!global::FileSystemAdapter.EnumMappingAttribute.HasAttributeForEnumValue<global::FileSystemAdapter.w.DH>(infoClass, typeof(TInfo)))
+            if (!global::FileSystemAdapter.EnumMappingAttribute.HasAttributeForEnumValue<global::Interop.NativeApi.FileInfoByHandleClass>(infoClass, typeof(TInfo)))
                 throw new System.InvalidOperationException(global::aea.LocalizedStrings.c());
 
             global::FileSystemAdapter.N buffer;
             // These three types get room for 65 eight-byte entries after the fixed struct, so in
             // the common case one call is enough.
-            if (typeof(TInfo) == typeof(global::FileSystemAdapter.w.DS) ||
-                typeof(TInfo) == typeof(global::FileSystemAdapter.w.DR) ||
-                typeof(TInfo) == typeof(global::FileSystemAdapter.w.DT)
+            if (typeof(TInfo) == typeof(global::Interop.NativeApi.DS) ||
+                typeof(TInfo) == typeof(global::Interop.NativeApi.DR) ||
+                typeof(TInfo) == typeof(global::Interop.NativeApi.DT)
             )
             {
                 buffer = new global::FileSystemAdapter.N((global::Contexts.d)(System.Runtime.InteropServices.Marshal.SizeOf(typeof(TInfo)) + 8 * 65));
             }
-            else if (typeof(TInfo) == typeof(global::FileSystemAdapter.w.DW))
+            else if (typeof(TInfo) == typeof(global::Interop.NativeApi.DW))
             {
                 // DW starts from the fww instance rather than a default value.
-                buffer = global::FileSystemAdapter.N.A<global::FileSystemAdapter.w.DW>(ref global::FileSystemAdapter.w.DW.fww);
+                buffer = global::FileSystemAdapter.N.A<global::Interop.NativeApi.DW>(ref global::Interop.NativeApi.DW.fww);
             }
             else
             {
@@ -220,7 +220,7 @@ namespace App.Sync
             {
                 // The loop repeats until the native read succeeds. Only insufficient-buffer errors
                 // retry, so it cannot spin on other errors.
-                while (!global::FileSystemAdapter.w.a(handle, infoClass, (global::FileSystemAdapter.BufferHandle)buffer, (uint)((global::FileSystemAdapter.BufferHandle)buffer).A()))
+                while (!global::Interop.NativeApi.a(handle, infoClass, (global::FileSystemAdapter.BufferHandle)buffer, (uint)((global::FileSystemAdapter.BufferHandle)buffer).A()))
                 {
                     const uint insufficientBuffer = 234;
                     const uint noMoreFiles = 18;
@@ -258,10 +258,10 @@ namespace App.Sync
         internal struct CallbackRegistration
         {
             /// <summary>
-            /// Default holds only the G.g value with no callback, which is used as an entry in the
+            /// Default holds only the OperationKind.None value with no callback, which is used as an entry in the
             /// registration table.
             /// </summary>
-            public global::FileSystemAdapter.CloudFilterApi.G Callbacks;
+            public global::FileSystemAdapter.CloudFilterApi.OperationKind Callbacks;
             /// <summary>
             /// The delegate is marshaled as a native function pointer. Native code can still call
             /// it after ConnectSyncRoot returns, so the delegate must be kept alive for as long as
@@ -272,7 +272,7 @@ namespace App.Sync
 
             public static readonly NativeMethods.CallbackRegistration Default = new NativeMethods.CallbackRegistration()
             {
-                Callbacks = global::FileSystemAdapter.CloudFilterApi.G.g
+                Callbacks = global::FileSystemAdapter.CloudFilterApi.OperationKind.None
             };
         }
 
@@ -282,7 +282,7 @@ namespace App.Sync
         [System.Runtime.InteropServices.UnmanagedFunctionPointer(System.Runtime.InteropServices.CallingConvention.Winapi)]
         internal delegate void
         NotifyCallback(
-          global::FileSystemAdapter.CloudFilterApi.Y callbackInfo,
-          global::FileSystemAdapter.CloudFilterApi.y callbackParameters);
+          global::FileSystemAdapter.CloudFilterApi.CF_CALLBACK_INFO callbackInfo,
+          global::FileSystemAdapter.CloudFilterApi.CF_CALLBACK_PARAMETERS callbackParameters);
     }
 }

@@ -1,7 +1,7 @@
 using System.IO;
 
 using FileSystemAdapter;
-using Localization;
+using aea;
 
 namespace App.Sync
 {
@@ -15,7 +15,7 @@ namespace App.Sync
         /// </summary>
         /// <param name="requestInfo">Request data.</param>
         /// <returns>Full path.</returns>
-        public static string GetLocalPath(this CloudFilterApi.RequestInfo requestInfo)
+        public static string GetLocalPath(this CloudFilterApi.CF_CALLBACK_INFO requestInfo)
         {
             // The root is built from the volume name and the separator through the localized
             // format, and the normalized path is then joined under it.
