@@ -54,7 +54,7 @@ namespace Contexts
         /// <param name="fileIdentityData">file identity data</param>
         internal FileOperationContext(CF_CALLBACK_INFO callbackInfo, EngineWindows engine, ItemRecord record, byte[] fileIdentityData = null) : base(
             record.RemoteId,
-            engine.Placeholders.CreateStockPropertiesClass(PathExtensions.GetLocalPath(callbackInfo), record.ItemType).Properties)
+            engine.Placeholders.FsItem(PathExtensions.GetLocalPath(callbackInfo), record.ItemType).Properties)
         {
             CallbackInfo = callbackInfo;
             Engine = engine;

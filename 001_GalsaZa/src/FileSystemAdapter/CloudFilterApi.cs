@@ -96,6 +96,21 @@ namespace FileSystemAdapter
             DisableOnDemandPopulation = 0x10,
         }
 
+        /// <summary>CF_CONVERT_FLAGS.</summary>
+        [Flags]
+        public enum ConvertFlags : uint
+        {
+            None = 0,
+            MarkInSync = 0x1,
+        }
+
+        /// <summary>CF_IN_SYNC_STATE.</summary>
+        public enum InSyncState : uint
+        {
+            NotInSync = 0,
+            InSync = 1,
+        }
+
         /// <summary>CF_HYDRATE_FLAGS.</summary>
         public enum HydrationFlags : uint
         {
@@ -474,6 +489,12 @@ namespace FileSystemAdapter
         [DllImport("cldapi.dll", EntryPoint = "CfUpdatePlaceholder", ExactSpelling = true)]
         public static extern ErrorInfo UpdatePlaceholder(SafeFileHandle fileHandle, ref PlaceholderInfo fsMetadata, IntPtr fileIdentity, uint fileIdentityLength,
             [In, MarshalAs(UnmanagedType.LPArray)] FileRange[] dehydrateRangeArray, uint dehydrateRangeCount, OpenFileFlags updateFlags, ref long updateUsn, IntPtr overlapped);
+
+        [DllImport("cldapi.dll", EntryPoint = "CfSetInSyncState", ExactSpelling = true)]
+        public static extern ErrorInfo SetInSyncState(SafeFileHandle fileHandle, InSyncState inSyncState, uint inSyncFlags, ref long inSyncUsn);
+
+        [DllImport("cldapi.dll", EntryPoint = "CfConvertToPlaceholder", ExactSpelling = true)]
+        public static extern ErrorInfo ConvertToPlaceholder(SafeFileHandle fileHandle, IntPtr fileIdentity, uint fileIdentityLength, ConvertFlags convertFlags, ref long convertUsn, IntPtr overlapped);
 
         /// <summary>
         /// Reads placeholder information of the type that <typeparamref name="T"/> is mapped to; throws on failure.

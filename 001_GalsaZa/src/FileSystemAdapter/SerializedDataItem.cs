@@ -56,6 +56,11 @@ namespace FileSystemAdapter
             return (T)this.storedValue;
         }
 
+        public async Task<T> GetValueAsync<T>()
+        {
+            return GetValue<T>();
+        }
+
         /// <summary>
         /// 设置数据值
         /// </summary>

@@ -70,7 +70,7 @@ namespace Handlers
             {
                 // Placeholders are created first so the follow-up sync below can compare them
                 // against what is already on disk in this folder.
-                IMetadata[] createdItems = await PlaceholderItem.CreateAsync(m_engine, m_folderFullPath, aChildrenBlock, OperationType.Populate, cancellationToken);
+                IMetadata[] createdItems = await PlaceholderItem.PrepareChildrenAsync(m_engine, m_folderFullPath, aChildrenBlock, OperationType.Populate, cancellationToken);
                 // Children accumulate across calls, so a listing returned in several blocks ends
                 // with all created items in GetChildren.
                 m_aChildren.AddRange(createdItems);

@@ -204,6 +204,9 @@ namespace Interop
         [DllImport("kernel32.dll", ExactSpelling = true, SetLastError = true)]
         public static extern SafeFileHandle OpenFileById(NativeHandle volumeHint, ref FileIdDescriptor fileId, FileAccessRights desiredAccess, FileShare shareMode, Contexts.c securityAttributes, PlaceholderAttributes flagsAndAttributes);
 
+        [DllImport("kernel32.dll", EntryPoint = "GetFileAttributesW", ExactSpelling = true, SetLastError = true, CharSet = CharSet.Unicode)]
+        public static extern uint GetFileAttributes(string fileName);
+
         [DllImport("kernel32.dll", EntryPoint = "GetFinalPathNameByHandleW", ExactSpelling = true, SetLastError = true, CharSet = CharSet.Unicode)]
         public static extern uint GetFinalPathNameByHandle(SafeFileHandle file, StringBuilder filePath, uint filePathSize, FinalPathNameFlags flags);
     }

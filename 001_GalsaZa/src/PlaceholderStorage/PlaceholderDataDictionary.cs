@@ -59,7 +59,7 @@ namespace PlaceholderStorage
                 {
                     // This cast assumes every non-file placeholder is a PlaceholderFolder; any
                     // other subtype yields null here and a NullReferenceException on the call.
-                    ulong id = (Placeholder as PlaceholderFolder).GetFolderId();
+                    ulong id = (Placeholder as PlaceholderFolder).GetCachedFileId();
                     customDataPath = cacheFolderProvider.GetCustomDataPath(id);
                 }
             }

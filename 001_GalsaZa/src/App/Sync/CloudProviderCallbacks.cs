@@ -152,7 +152,7 @@ namespace App.Sync
         /// Lists a folder's contents on demand. Platform callbacks return void, so failures are
         /// reported through RiseError and never thrown back to the caller.
         /// </summary>
-        private async void ProcessInboundCallback(CloudFilterApi.RequestInfo requestInfo, CloudFilterApi.RequestArgs requestArgs)
+        private async void ProcessInboundCallback(CloudFilterApi.CF_CALLBACK_INFO requestInfo, CloudFilterApi.CF_CALLBACK_PARAMETERS requestArgs)
         {
             string fullPath = null;
             FolderListingContext resultContext = null;
@@ -195,7 +195,7 @@ namespace App.Sync
         /// A missing entry is only logged, because the request may already have finished and
         /// removed its own entry.
         /// </summary>
-        private async void NotifyClosedCallback(CloudFilterApi.RequestInfo requestInfo, CloudFilterApi.RequestArgs requestArgs)
+        private async void NotifyClosedCallback(CloudFilterApi.CF_CALLBACK_INFO requestInfo, CloudFilterApi.CF_CALLBACK_PARAMETERS requestArgs)
         {
             string fullPath = null;
 
@@ -219,7 +219,7 @@ namespace App.Sync
         /// after-change event, including on early return and failure, so handlers always see a
         /// matching after-event for each download attempt.
         /// </summary>
-        private async void SyncItemCallback(CloudFilterApi.RequestInfo requestInfo, CloudFilterApi.RequestArgs requestArgs)
+        private async void SyncItemCallback(CloudFilterApi.CF_CALLBACK_INFO requestInfo, CloudFilterApi.CF_CALLBACK_PARAMETERS requestArgs)
         {
             string fullPath = null;
             TransferDataResult resultContext = null;
@@ -358,7 +358,7 @@ namespace App.Sync
         /// download. A missing entry is only logged, since a cancel notice may have removed it
         /// first.
         /// </summary>
-        private async void FetchDataCallback(CloudFilterApi.RequestInfo requestInfo, CloudFilterApi.RequestArgs requestArgs)
+        private async void FetchDataCallback(CloudFilterApi.CF_CALLBACK_INFO requestInfo, CloudFilterApi.CF_CALLBACK_PARAMETERS requestArgs)
         {
             string fullPath = null;
 
@@ -383,7 +383,7 @@ namespace App.Sync
         /// Checks the integrity of a range of file data. Only items that implement the Windows file
         /// interface take part; for others nothing is sent back here.
         /// </summary>
-        private async void ValidateDataCallback(CloudFilterApi.RequestInfo requestInfo, CloudFilterApi.RequestArgs requestArgs)
+        private async void ValidateDataCallback(CloudFilterApi.CF_CALLBACK_INFO requestInfo, CloudFilterApi.CF_CALLBACK_PARAMETERS requestArgs)
         {
             string fullPath = null;
 
@@ -421,7 +421,7 @@ namespace App.Sync
         /// Confirms a delete. The confirmation is returned only after DeleteAsync finishes, so the
         /// platform does not finish the delete before the remote side has answered.
         /// </summary>
-        private async void ConfirmChangesCallback(CloudFilterApi.RequestInfo requestInfo, CloudFilterApi.RequestArgs requestArgs)
+        private async void ConfirmChangesCallback(CloudFilterApi.CF_CALLBACK_INFO requestInfo, CloudFilterApi.CF_CALLBACK_PARAMETERS requestArgs)
         {
             string fullPath = null;
             ConfirmationResultContext resultContext = null;
@@ -466,7 +466,7 @@ namespace App.Sync
         /// <summary>
         /// Reports the item's version and name so the in-sync state can be updated.
         /// </summary>
-        private async void InSyncStatusCallback(CloudFilterApi.RequestInfo requestInfo, CloudFilterApi.RequestArgs requestArgs)
+        private async void InSyncStatusCallback(CloudFilterApi.CF_CALLBACK_INFO requestInfo, CloudFilterApi.CF_CALLBACK_PARAMETERS requestArgs)
         {
             string fullPath = null;
 
@@ -492,7 +492,7 @@ namespace App.Sync
             }
         }
 
-        private async void LogRequestCallback(CloudFilterApi.RequestInfo requestInfo, CloudFilterApi.RequestArgs requestArgs)
+        private async void LogRequestCallback(CloudFilterApi.CF_CALLBACK_INFO requestInfo, CloudFilterApi.CF_CALLBACK_PARAMETERS requestArgs)
         {
             string fullPath = null;
 
@@ -514,7 +514,7 @@ namespace App.Sync
             }
         }
 
-        private async void LogNoticeCallback(CloudFilterApi.RequestInfo requestInfo, CloudFilterApi.RequestArgs requestArgs)
+        private async void LogNoticeCallback(CloudFilterApi.CF_CALLBACK_INFO requestInfo, CloudFilterApi.CF_CALLBACK_PARAMETERS requestArgs)
         {
             string fullPath = null;
 
@@ -540,7 +540,7 @@ namespace App.Sync
         /// On open the path goes into the open-files set first, so the check after locking can tell
         /// whether the file was closed while the lock was in flight.
         /// </summary>
-        private async void OpenPlaceholderCallback(CloudFilterApi.RequestInfo requestInfo, CloudFilterApi.RequestArgs requestArgs)
+        private async void OpenPlaceholderCallback(CloudFilterApi.CF_CALLBACK_INFO requestInfo, CloudFilterApi.CF_CALLBACK_PARAMETERS requestArgs)
         {
             string fullPath = null;
 
@@ -577,7 +577,7 @@ namespace App.Sync
 
                     // Only the caller that owns the path handle locks, so concurrent opens of the
                     // same file do not lock twice.
-                    using (PathLockHandle lockHandle = engine.connectionRegistry.Acquire(fullPath))
+                    using (PathLockHandle lockHandle = engine.connectionRegistry.TryLock(fullPath))
                     {
                         if (lockHandle.Owned)
                         {
@@ -604,7 +604,7 @@ namespace App.Sync
         /// On close the path leaves the open-files set first, which the open handler checks after
         /// its lock attempt.
         /// </summary>
-        private async void ClosePlaceholderCallback(CloudFilterApi.RequestInfo requestInfo, CloudFilterApi.RequestArgs requestArgs)
+        private async void ClosePlaceholderCallback(CloudFilterApi.CF_CALLBACK_INFO requestInfo, CloudFilterApi.CF_CALLBACK_PARAMETERS requestArgs)
         {
             string fullPath = null;
 
@@ -654,7 +654,7 @@ namespace App.Sync
                     {
                         // Only the owner of the path handle unlocks, so a second close racing the
                         // first does not unlock twice.
-                        using (PathLockHandle lockHandle = engine.connectionRegistry.Acquire(fullPath))
+                        using (PathLockHandle lockHandle = engine.connectionRegistry.TryLock(fullPath))
                         {
                             if (lockHandle.Owned)
                             {
@@ -675,7 +675,7 @@ namespace App.Sync
         /// Confirms a move or rename before it happens. The target path comes back without a drive,
         /// so the volume's drive name is prefixed.
         /// </summary>
-        private async void CreateItemCallback(CloudFilterApi.RequestInfo requestInfo, CloudFilterApi.RequestArgs requestArgs)
+        private async void CreateItemCallback(CloudFilterApi.CF_CALLBACK_INFO requestInfo, CloudFilterApi.CF_CALLBACK_PARAMETERS requestArgs)
         {
             string sourcePath = null;
             string targetPath = null;
@@ -729,7 +729,7 @@ namespace App.Sync
         /// Runs after a rename finished locally. Here the source comes without a drive and is
         /// prefixed, while the request path is already the new location.
         /// </summary>
-        private async void RenameItemCallback(CloudFilterApi.RequestInfo requestInfo, CloudFilterApi.RequestArgs requestArgs)
+        private async void RenameItemCallback(CloudFilterApi.CF_CALLBACK_INFO requestInfo, CloudFilterApi.CF_CALLBACK_PARAMETERS requestArgs)
         {
             string sourcePath = null;
             string targetPath = null;
@@ -793,7 +793,7 @@ namespace App.Sync
         /// Items with no identity blob get a folder record with empty fields. An item whose
         /// identity is empty is therefore treated as a folder, not a file.
         /// </summary>
-        private ItemRecord GetItemRecord(CloudFilterApi.RequestInfo requestInfo, out byte[] fileIdentity)
+        private ItemRecord GetItemRecord(CloudFilterApi.CF_CALLBACK_INFO requestInfo, out byte[] fileIdentity)
         {
             fileIdentity = GetFileIdentity(requestInfo);
             ItemRecord itemRecord;
@@ -813,7 +813,7 @@ namespace App.Sync
         /// array before the callback's data is released. Zero length gives null, never an empty
         /// array.
         /// </summary>
-        private byte[] GetFileIdentity(CloudFilterApi.RequestInfo requestInfo)
+        private byte[] GetFileIdentity(CloudFilterApi.CF_CALLBACK_INFO requestInfo)
         {
             byte[] fileIdentity = null;
             if (requestInfo.FileIdentityLength != 0)

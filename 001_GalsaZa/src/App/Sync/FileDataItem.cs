@@ -109,6 +109,17 @@ namespace App.Sync
             }
         }
         /// <inheritdoc/>
+        public async Task<T> GetValueAsync<T>()
+        {
+            using (WindowsFileSystemItem fileHandle = OpenHandle(FileMode.Open, FileAccess.Read, FileShare.Delete | FileShare.Read | FileShare.Write))
+            {
+                using (FileStream fileStream = new FileStream(fileHandle.SafeHandle, FileAccess.Read))
+                {
+                    return await JsonSerializer.DeserializeAsync<T>(fileStream);
+                }
+            }
+        }
+
         public bool TryGetValue<T>(out T value)
         {
             try
@@ -139,7 +150,7 @@ namespace App.Sync
         /// <inheritdoc/>
         public async Task SetValueAsync(object value)
         {
-            using (var disposable = FileSemaphore.Lock(dataItemPath))
+            using (var disposable = FileSemaphore.AddSelfDisposable(dataItemPath))
             {
                 // Create truncates any existing content before the new JSON is written.
                 using (WindowsFileSystemItem fileHandle = OpenHandle(FileMode.Create, FileAccess.Write, FileShare.Delete))
@@ -155,7 +166,7 @@ namespace App.Sync
         /// <inheritdoc/>
         public void SetValue(object value)
         {
-            using (var disposable = FileSemaphore.Lock(dataItemPath))
+            using (var disposable = FileSemaphore.AddSelfDisposable(dataItemPath))
             {
                 using (WindowsFileSystemItem fileHandle = OpenHandle(FileMode.Create, FileAccess.Write, FileShare.Delete))
                 {
@@ -187,7 +198,7 @@ namespace App.Sync
                 Directory.CreateDirectory(directory);
             }
 
-            return WindowsFileSystemItem.OpenFile(dataItemPath, (NativeMethods.FileAccessRights)access, mode, share);
+            return WindowsFileSystemItem.Open(dataItemPath, (Interop.NativeApi.FileAccessRights)access, mode, share);
         }
 
         /// <inheritdoc/>
@@ -220,7 +231,7 @@ namespace App.Sync
             {
                 // The open result decides existence; only ERROR_FILE_NOT_FOUND counts as missing,
                 // so other open failures and exceptions still report true.
-                if (!WindowsFileSystemItem.OpenFile(dataItemPath, NativeMethods.FileAccessRights.GenericRead, FileMode.Open, FileShare.Delete | FileShare.Read | FileShare.Write, out handle))
+                if (!WindowsFileSystemItem.TryGetFileOrFolder(dataItemPath, Interop.NativeApi.FileAccessRights.GenericRead, FileMode.Open, FileShare.Delete | FileShare.Read | FileShare.Write, out handle))
                 {
                     int code = Marshal.GetLastWin32Error();
                     // ERROR_FILE_NOT_FOUND

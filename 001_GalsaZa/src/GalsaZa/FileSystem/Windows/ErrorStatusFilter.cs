@@ -58,7 +58,7 @@ namespace GalsaZa.FileSystem.Windows
                         // the in-sync state. If that read succeeds, isInSync must hold a value, or
                         // .Value throws.
                         if (setInSyncProviderStatus && direction == SyncDirection.Upload
-                            && PlaceholderItem.a(path, out bool? isInSync, out _) && isInSync.Value)
+                            && PlaceholderItem.TryGetInSync(path, out bool? isInSync, out _) && isInSync.Value)
                         {
                             return false;
                         }

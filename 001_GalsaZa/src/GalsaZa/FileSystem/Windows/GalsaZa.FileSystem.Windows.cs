@@ -8,6 +8,7 @@ using System.Runtime.InteropServices;
 using System.Threading;
 using System.Threading.Tasks;
 using App.Sync;
+using aea;
 using Contexts;
 using FileSystemAdapter;
 using Handlers;
@@ -237,7 +238,7 @@ namespace App.Placeholders
 			CloudFilterApi.PlaceholderEntry[] createData = null;
 			try
 			{
-				(createData, gcHandles, customData) = await PlaceholderFolder.GetCreateInfoAsync(Engine.dataStore.GetConnection(), CallbackInfo.FileId, metadataEntries);
+				(createData, gcHandles, customData) = await PlaceholderFolder.CreatePlaceholderItemsAsync(Engine.dataStore.GetConnection(), CallbackInfo.FileId, metadataEntries);
 				try
 				{
 					try

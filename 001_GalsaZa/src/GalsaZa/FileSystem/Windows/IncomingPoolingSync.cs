@@ -25,6 +25,8 @@ public class IncomingPoolingSync
 
     ConcurrentDictionary<string, DateTimeOffset> invalidatedFolders = new();
 
+    ConcurrentDictionary<string, bool> pendingContent = new();
+
 
     internal IncomingPoolingSync(EngineWindows engine, int depth, ILogger logger)
     {
@@ -455,4 +457,28 @@ public class IncomingPoolingSync
     }
 
 
+
+    /// <summary>
+    /// Lists a folder that the platform asked to populate: the application's children reach
+    /// <paramref name="resultContext"/>, which creates the placeholders.
+    /// </summary>
+    internal async Task PopulateAsync(string userFileSystemPath, ItemRecord itemRecord, ILogger logger, string operationName,
+        FileOperationContext operationContext, App.Placeholders.FolderListingContext resultContext, CancellationToken cancellationToken)
+    {
+        OperationResult result = await ProcessItemAsync(userFileSystemPath, itemRecord, logger, Resources.Strings.StarSearchMask, operationContext, resultContext, cancellationToken);
+        if (!result.IsSuccess)
+            logger.LogError(operationName, userFileSystemPath, null, result.Exception);
+    }
+
+    /// <summary>Marks a file whose content is being downloaded.</summary>
+    internal void Add(string path)
+    {
+        pendingContent.TryAdd(path, true);
+    }
+
+    /// <summary>Marks a file whose content download is done.</summary>
+    internal void Complete(string path)
+    {
+        pendingContent.TryRemove(path, out _);
+    }
 }

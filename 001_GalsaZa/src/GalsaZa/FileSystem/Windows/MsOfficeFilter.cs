@@ -1,3 +1,4 @@
+using aea;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;

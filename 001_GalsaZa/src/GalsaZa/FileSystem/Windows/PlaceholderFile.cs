@@ -13,7 +13,7 @@ using aea;
 using GalsaZa.FileSystem;
 using Microsoft.Win32.SafeHandles;
 using PlaceholderStorage;
-using FileAccessRights = FileSystemAdapter.w.FileAccessRights;
+using FileAccessRights = Interop.NativeApi.FileAccessRights;
 
 namespace GalsaZa.FileSystem.Windows
 {
@@ -73,7 +73,7 @@ namespace GalsaZa.FileSystem.Windows
                     // An item that is not in sync counts as changed only when the store has no
                     // record for its parent id and name; a file the store already knows is
                     // reported as unchanged.
-                    bool isChanged = !DataStorage.ContainsItem(parentId.Value, placeholderName);
+                    bool isChanged = !DataStorage.Contains(parentId.Value, placeholderName);
                     return (true, isChanged, errorInfo);
                 }
             }
@@ -146,7 +146,7 @@ namespace GalsaZa.FileSystem.Windows
             SafeFileHandle safeHandle = null;
             try
             {
-                if (WindowsFileSystemItem.TryCreateSafeFileHandle(path, FileAccessRights.ReadWrite, FileMode.Open, fileShare, out safeHandle))
+                if (WindowsFileSystemItem.TryGetFileOrFolder(path, FileAccessRights.ReadWrite, FileMode.Open, fileShare, out safeHandle))
                 {
                     hResult = CloudFilterApi.HydratePlaceholder(safeHandle, offset, length, CloudFilterApi.HydrationFlags.None, IntPtr.Zero);
                     return hResult.IsSuccess();
@@ -206,7 +206,7 @@ namespace GalsaZa.FileSystem.Windows
         {
             // When the handle cannot be opened, hResult keeps the error from opening the file, and
             // that error decides the return value.
-            using (SafeFileHandle safeHandle = WindowsFileSystemItem.CreateSafeFileHandle(path, FileAccessRights.ReadWrite, FileMode.Open, fileShare, out hResult))
+            using (SafeFileHandle safeHandle = WindowsFileSystemItem.TryGetFileOrFolder(path, FileAccessRights.ReadWrite, FileMode.Open, fileShare, out hResult))
             {
                 if (!safeHandle.IsInvalid)
                 {
@@ -352,7 +352,7 @@ namespace GalsaZa.FileSystem.Windows
             FileAccessRights fileAccess = fileInfo.IsReadOnly
                 ? FileAccessRights.WriteAttributes
                 : FileAccessRights.GenericWrite;
-            using (SafeFileHandle safeHandle = WindowsFileSystemItem.CreateSafeFileHandle(Path, fileAccess, FileMode.Open, FileShare.Delete, out ErrorInfo hr))
+            using (SafeFileHandle safeHandle = WindowsFileSystemItem.TryGetFileOrFolder(Path, fileAccess, FileMode.Open, FileShare.Delete, out ErrorInfo hr))
             {
                 // When the file cannot be opened, the result stays PathError even if the shadow
                 // download below succeeds; the caller can tell that case apart by ShadowFilePath
@@ -398,7 +398,7 @@ namespace GalsaZa.FileSystem.Windows
             CloudFilterApi.PlaceholderInfo placeholderInfo = PlaceholderItem.CreatePlaceholderInfo(metadata);
             // Only the standard attribute bits are taken from the local file at this point; the
             // pin bits are added later, depending on the path taken.
-            placeholderInfo.FsMetadata.FileAttributes |= standard;
+            placeholderInfo.BasicInfo.FileAttributes |= standard;
 
             // The local name is written into the metadata, so the record keeps the name on disk
             // even when the remote name differs.
@@ -415,7 +415,7 @@ namespace GalsaZa.FileSystem.Windows
                 long usn = 0;
                 // The item record goes to the local store before the placeholder is updated, so
                 // the store already holds the new version if an update below fails.
-                await DataStorage.WriteItemInfoAsync(itemInfo, blob);
+                await DataStorage.SaveItemRecordAsync(itemInfo, blob);
 
                 // A pinned file is first updated without its pin state.
                 if (forceSync && (fileAttributes & PlaceholderAttributes.Pinned) != 0)
@@ -441,7 +441,7 @@ namespace GalsaZa.FileSystem.Windows
                 {
                     // The pin and unpin bits are restored here, after the first update for a
                     // pinned file left them out, so the placeholder keeps its original pin state.
-                    placeholderInfo.FsMetadata.FileAttributes |= pinned | unpinned;
+                    placeholderInfo.BasicInfo.FileAttributes |= pinned | unpinned;
                     hr = CloudFilterApi.UpdatePlaceholder(handle, ref placeholderInfo, (IntPtr)(BufferHandle)identityBuffer, (uint)((BufferHandle)identityBuffer).GetLength(), null, 0, updateFlags, ref usn, IntPtr.Zero);
                     if (hr.IsFailure())
                     {
@@ -623,7 +623,7 @@ namespace GalsaZa.FileSystem.Windows
             }
 
             var transferContext = new WindowsTransferDataContext(remoteStorageItemId, 0, fileLength, fileLength, this.Properties);
-            IFileMetadata metadata = (IFileMetadata)ClientNotificationsImpl.CreateMetadata(fileInfo, transferContext);
+            IFileMetadata metadata = (IFileMetadata)ClientNotificationsImpl.GetMetadata(fileInfo, transferContext);
             return result = await ProcessContentAsync(OperationSource.Client, remoteStorageItemId, fileLength, metadata, transferContext, logger, cancellationToken);
         }
 
@@ -783,7 +783,7 @@ namespace GalsaZa.FileSystem.Windows
         /// <param name="path">Path to file.</param>
         internal static bool TryGetDataSizeInfoByPath(string path, out FileDataSizeInfo fileDataInfo, out ErrorInfo hResult)
         {
-            using (SafeFileHandle safeHandle = WindowsFileSystemItem.CreateSafeFileHandle(path, FileAccessRights.Read, FileMode.Open, FileShare.Delete | FileShare.Read | FileShare.Write, out hResult))
+            using (SafeFileHandle safeHandle = WindowsFileSystemItem.TryGetFileOrFolder(path, FileAccessRights.Read, FileMode.Open, FileShare.Delete | FileShare.Read | FileShare.Write, out hResult))
             {
                 if (!safeHandle.IsInvalid && NativeMethods.TryGetInfo(safeHandle, out CloudFilterApi.CF_PLACEHOLDER_STANDARD_INFO fileInfo, out hResult))
                 {

@@ -10,7 +10,7 @@ using FileSystemAdapter;
 using Handlers;
 using PlaceholderStorage;
 using aea;
-using FileAccessRights = FileSystemAdapter.w.FileAccessRights;
+using FileAccessRights = Interop.NativeApi.FileAccessRights;
 
 namespace GalsaZa.FileSystem.Windows
 {
@@ -32,7 +32,7 @@ namespace GalsaZa.FileSystem.Windows
             {
                 if (properties == null)
                 {
-                    properties = Windows.GetProperties(this);
+                    properties = DataStorage.CreateCustomData(this);
                 }
                 return properties;
             }
@@ -101,7 +101,7 @@ namespace GalsaZa.FileSystem.Windows
                     return (true, false, error);
 
                 if (NativeFileHelper.TryGetFileIdWithInfo(Path, out ulong? fileId, out error))
-                    return (true, !Windows.IsRegularFolder(fileId.Value), error);
+                    return (true, !DataStorage.IsRegularFolder(fileId.Value), error);
             }
             return (false, default(bool?), error);
         }
@@ -128,7 +128,7 @@ namespace GalsaZa.FileSystem.Windows
 
             // Write-attributes access is enough for UpdatePlaceholder. Delete and read sharing let
             // other handles to the folder stay open during the conversion.
-            using (SafeFileHandle hPlaceholder = WindowsFileSystemItem.GetSyncHandle(Path, FileAccessRights.WriteAttributes, FileMode.Open, FileShare.Delete | FileShare.Read, out ErrorInfo error))
+            using (SafeFileHandle hPlaceholder = WindowsFileSystemItem.TryGetFileOrFolder(Path, FileAccessRights.WriteAttributes, FileMode.Open, FileShare.Delete | FileShare.Read, out ErrorInfo error))
             {
                 if (error.Failed())
                 {
@@ -140,7 +140,7 @@ namespace GalsaZa.FileSystem.Windows
                 PlaceholderAttributes keepPinState = attributes & PlaceholderAttributes.PinStateMask;
                 PlaceholderAttributes keepReadOnly = attributes & PlaceholderAttributes.ReadOnly;
 
-                CloudFilterApi.PlaceholderInfo cloudEntry = PlaceholderItem.ToCloudEntry(metadata);
+                CloudFilterApi.PlaceholderInfo cloudEntry = PlaceholderItem.CreatePlaceholderInfo(metadata);
                 // The read-only bit, recall attributes and pin state are taken from the existing
                 // folder and kept, so the conversion does not unpin the folder or change its
                 // recall behaviour.
@@ -151,11 +151,11 @@ namespace GalsaZa.FileSystem.Windows
                 // stored record matches the folder on disk rather than the name in the incoming
                 // metadata.
                 metadata.Name = System.IO.Path.GetFileName(Path);
-                byte[] record = ItemRecord.CreateFromMetadataDefault(metadata, Windows.IsDirectoryMode()).Serialize();
+                byte[] record = ItemRecord.CreateFromMetadataDefault(metadata, DataStorage.IsDirectoryMode()).Serialize();
                 ItemInfo itemInfo = GetItemInfo();
                 // The record is saved before the native update. If UpdatePlaceholder then fails,
                 // the stored record still exists while the folder is not marked in sync.
-                await Windows.SaveItemRecordAsync(itemInfo, record, cancellationToken);
+                await DataStorage.SaveItemRecordAsync(itemInfo, record, cancellationToken);
 
                 using (NativeBuffer buffer = new NativeBuffer(record))
                 {
@@ -238,7 +238,7 @@ namespace GalsaZa.FileSystem.Windows
         {
             // Generic read and write access is requested, and all sharing modes are allowed, so
             // other open handles on the folder do not block the change.
-            using (SafeFileHandle hFolder = WindowsFileSystemItem.GetSyncHandle(userFileSystemPath, FileAccessRights.GenericRead | FileAccessRights.GenericWrite, FileMode.Open, FileShare.Delete | FileShare.Read | FileShare.Write, out errorHr))
+            using (SafeFileHandle hFolder = WindowsFileSystemItem.TryGetFileOrFolder(userFileSystemPath, FileAccessRights.GenericRead | FileAccessRights.GenericWrite, FileMode.Open, FileShare.Delete | FileShare.Read | FileShare.Write, out errorHr))
             {
                 // With an invalid handle, errorHr comes from GetSyncHandle and the method returns
                 // false.
@@ -269,7 +269,7 @@ namespace GalsaZa.FileSystem.Windows
             try
             {
                 CloudFilterApi.PlaceholderEntry[] createInfoArray;
-                (createInfoArray, handles, identities) = await CreatePlaceholderItemsAsync(Windows.IsDirectoryMode(), fileId, children);
+                (createInfoArray, handles, identities) = await CreatePlaceholderItemsAsync(DataStorage.IsDirectoryMode(), fileId, children);
 
                 // With no children, no native call is made and the stored folder data is not
                 // updated.
@@ -300,7 +300,7 @@ namespace GalsaZa.FileSystem.Windows
 
             // This runs only after every child placeholder was created. The identities are the
             // ones returned by CreatePlaceholderItemsAsync, in the same order as children.
-            return await (Windows as CacheFolderProvider).UpdateFolderAsync(Path, fileId, fileData, children, identities!, default);
+            return await (DataStorage as CacheFolderProvider).UpdateFolderAsync(Path, fileId, fileData, children, identities!, default);
         }
 
         /// <summary>
@@ -347,7 +347,7 @@ namespace GalsaZa.FileSystem.Windows
                 return result.SetFailed(OperationStatus.InSyncStateAccessFailed);
             }
             // NOTE: Always remove the item data even if the folder is already deleted.
-            await Windows.DeleteItemRecordAsync(fileId.Value, cancellationToken);
+            await DataStorage.DeleteItemRecordAsync(fileId.Value, cancellationToken);
             return result;
         }
 

@@ -26,13 +26,31 @@ namespace GalsaZa.FileSystem.Windows
         /// </summary>
         public static WindowsFileSystemItem GetFileOrFolder(string path, FileMode mode, FileShare share)
         {
-            SafeFileHandle handle = TryGetFileOrFolder(path, FileAccessRights.None, mode, share, out ErrorInfo error);
+            return Open(path, FileAccessRights.None, mode, share);
+        }
+
+        /// <summary>
+        /// Opens a file or folder; throws when it cannot be opened.
+        /// </summary>
+        public static WindowsFileSystemItem Open(string path, FileAccessRights access, FileMode mode, FileShare share)
+        {
+            SafeFileHandle handle = TryGetFileOrFolder(path, access, mode, share, out ErrorInfo error);
             if (handle.IsInvalid)
             {
                 handle.Dispose();
                 error.ThrowIfFailed(path);
             }
             return new WindowsFileSystemItem(handle);
+        }
+
+        /// <summary>
+        /// Reads the Windows attributes of an item; false when it cannot be read, for example when it does not exist.
+        /// </summary>
+        public static bool TryGetAttributes(string path, out FileAttributes? attributes)
+        {
+            uint value = Interop.NativeApi.GetFileAttributes(new LongPathString(path));
+            attributes = value == uint.MaxValue ? null : (FileAttributes)value;
+            return attributes.HasValue;
         }
 
         /// <summary>
