@@ -356,6 +356,37 @@ static int is_placeholder(const char *path)
     return xa_has(path, XA_PLACEHOLDER) || xa_has(path, XA_SYNCROOT);
 }
 
+#define XA_SYNCED "user.cf.synced"
+
+/* The size and write time a file had when it was marked in sync. */
+static void file_stamp(const char *path, char *stamp, size_t size)
+{
+    struct stat st;
+    stamp[0] = 0;
+    if (stat(path, &st) == 0 && !S_ISDIR(st.st_mode))
+        snprintf(stamp, size, "%lld.%09ld:%lld", (long long)st.st_mtim.tv_sec, st.st_mtim.tv_nsec, (long long)st.st_size);
+}
+
+/* Sets the in-sync state; a file marked in sync remembers its stamp. */
+static int mark_in_sync(const char *path, int on)
+{
+    char stamp[96];
+    file_stamp(path, stamp, sizeof stamp);
+    if (on) setxattr(path, XA_SYNCED, stamp, strlen(stamp), 0);
+    return xa_set_flag(path, XA_INSYNC, on);
+}
+
+/* A file written since it was marked in sync is no longer in sync, as on Windows. */
+static int is_in_sync(const char *path)
+{
+    if (!xa_get_flag(path, XA_INSYNC)) return 0;
+    char stamp[96], kept[96] = {0};
+    file_stamp(path, stamp, sizeof stamp);
+    if (!stamp[0]) return 1;
+    ssize_t n = getxattr(path, XA_SYNCED, kept, sizeof kept - 1);
+    return n >= 0 && !strcmp(stamp, kept);
+}
+
 static struct timespec timespec_from_filetime(int64_t ft)
 {
     struct timespec ts;
@@ -899,9 +930,9 @@ static HRESULT create_placeholder(const char *base, CF_PLACEHOLDER_CREATE_INFO *
     }
     xa_set_flag(path, XA_PLACEHOLDER, 1);
     set_identity(path, entry->FileIdentity, entry->FileIdentityLength);
-    xa_set_flag(path, XA_INSYNC, (entry->Flags & CF_PLACEHOLDER_CREATE_FLAG_MARK_IN_SYNC) != 0);
     apply_attributes(path, m->BasicInfo.FileAttributes);
     apply_times(path, &m->BasicInfo);
+    mark_in_sync(path, (entry->Flags & CF_PLACEHOLDER_CREATE_FLAG_MARK_IN_SYNC) != 0);
     struct stat st;
     stat(path, &st);
     entry->CreateUsn = (int64_t)st.st_ino;
@@ -964,10 +995,11 @@ EXPORT HRESULT CfGetPlaceholderInfo(HANDLE h, int infoClass, void *buffer, uint3
         CF_PLACEHOLDER_STANDARD_INFO *info = (CF_PLACEHOLDER_STANDARD_INFO *)full;
         int hydrated = S_ISDIR(st.st_mode) || !xa_has(path, XA_HYDRATED) || xa_get_flag(path, XA_HYDRATED);
         info->OnDiskDataSize = hydrated && !S_ISDIR(st.st_mode) ? (int64_t)st.st_size : 0;
-        info->ValidatedDataSize = xa_get_flag(path, XA_INSYNC) ? info->OnDiskDataSize : 0;
-        info->ModifiedDataSize = xa_get_flag(path, XA_INSYNC) ? 0 : info->OnDiskDataSize;
+        int inSync = is_in_sync(path);
+        info->ValidatedDataSize = inSync ? info->OnDiskDataSize : 0;
+        info->ModifiedDataSize = inSync ? 0 : info->OnDiskDataSize;
         info->PinState = pin_state(path);
-        info->InSyncState = xa_get_flag(path, XA_INSYNC);
+        info->InSyncState = inSync;
         info->FileId = (int64_t)st.st_ino;
         info->SyncRootFileId = rootId;
         info->FileIdentityLength = identityLength;
@@ -975,7 +1007,7 @@ EXPORT HRESULT CfGetPlaceholderInfo(HANDLE h, int infoClass, void *buffer, uint3
     } else if (infoClass == 0) {
         CF_PLACEHOLDER_BASIC_INFO *info = (CF_PLACEHOLDER_BASIC_INFO *)full;
         info->PinState = pin_state(path);
-        info->InSyncState = xa_get_flag(path, XA_INSYNC);
+        info->InSyncState = is_in_sync(path);
         info->FileId = (int64_t)st.st_ino;
         info->SyncRootFileId = rootId;
         info->FileIdentityLength = identityLength;
@@ -1046,7 +1078,8 @@ EXPORT HRESULT CfUpdatePlaceholder(HANDLE h, const CF_FS_METADATA *metadata, con
     stat(path, &st);
     if (!is_placeholder(path)) { free(path); return HRESULT_FROM_WIN32(ERROR_NOT_A_CLOUD_FILE); }
     int dir = S_ISDIR(st.st_mode);
-    if ((flags & CF_UPDATE_FLAG_DEHYDRATE) && !dir && !xa_get_flag(path, XA_INSYNC) && !(flags & CF_UPDATE_FLAG_MARK_IN_SYNC)) {
+    int wasInSync = is_in_sync(path);
+    if ((flags & CF_UPDATE_FLAG_DEHYDRATE) && !dir && !wasInSync && !(flags & CF_UPDATE_FLAG_MARK_IN_SYNC)) {
         free(path);
         return HRESULT_FROM_WIN32(ERROR_CLOUD_FILE_NOT_IN_SYNC);
     }
@@ -1079,8 +1112,9 @@ EXPORT HRESULT CfUpdatePlaceholder(HANDLE h, const CF_FS_METADATA *metadata, con
         }
         xa_set_flag(path, XA_HYDRATED, 0);
     }
-    if (flags & CF_UPDATE_FLAG_MARK_IN_SYNC) xa_set_flag(path, XA_INSYNC, 1);
-    if (flags & CF_UPDATE_FLAG_CLEAR_IN_SYNC) xa_set_flag(path, XA_INSYNC, 0);
+    if (flags & CF_UPDATE_FLAG_MARK_IN_SYNC) mark_in_sync(path, 1);
+    else if (flags & CF_UPDATE_FLAG_CLEAR_IN_SYNC) mark_in_sync(path, 0);
+    else if (wasInSync) mark_in_sync(path, 1);
     if (dir && (flags & CF_UPDATE_FLAG_ENABLE_ON_DEMAND_POPULATION)) xa_set_flag(path, XA_POPULATED, 0);
     if (dir && (flags & CF_UPDATE_FLAG_DISABLE_ON_DEMAND_POPULATION)) xa_set_flag(path, XA_POPULATED, 1);
     if (usn) *usn = (int64_t)st.st_ino;
@@ -1129,10 +1163,13 @@ EXPORT HRESULT CfExecute(const CF_OPERATION_INFO *info, CF_OPERATION_PARAMETERS 
         stat(path, &st);
         int64_t off = params->TransferData.Offset, len = params->TransferData.Length;
         if (off < 0 || len < 0 || off + len > st.st_size || !params->TransferData.Buffer) { hr = E_INVALIDARG; break; }
+        int inSync = is_in_sync(path);
         int fd = open(path, O_WRONLY | O_CLOEXEC);
         ssize_t written = fd >= 0 ? pwrite(fd, params->TransferData.Buffer, (size_t)len, off) : -1;
         if (fd >= 0) close(fd);
         if (written != len) { hr = HRESULT_FROM_WIN32(win32_from_errno(errno)); break; }
+        /* Data from the provider is the remote content: it leaves the file in sync. */
+        if (inSync) mark_in_sync(path, 1);
         pthread_mutex_lock(&lock);
         r = request_for(info->TransferKey);
         if (r) {
@@ -1198,6 +1235,25 @@ EXPORT HRESULT CfExecute(const CF_OPERATION_INFO *info, CF_OPERATION_PARAMETERS 
     return hr;
 }
 
+EXPORT HRESULT CfConvertToPlaceholder(HANDLE h, const void *identity, uint32_t identityLength, uint32_t flags, int64_t *usn, void *overlapped)
+{
+    (void)overlapped;
+    char *path;
+    HRESULT hr = path_of_handle(h, &path);
+    if (hr != S_OK) return hr;
+    struct stat st;
+    stat(path, &st);
+    if (is_placeholder(path)) { free(path); return HRESULT_FROM_WIN32(ERROR_CLOUD_FILE_INVALID_REQUEST); }
+    xa_set_flag(path, XA_PLACEHOLDER, 1);
+    set_identity(path, identity, identityLength);
+    if (S_ISDIR(st.st_mode)) xa_set_flag(path, XA_POPULATED, !(flags & 0x4));   /* ENABLE_ON_DEMAND_POPULATION */
+    else xa_set_flag(path, XA_HYDRATED, 1);
+    mark_in_sync(path, (flags & 0x1) != 0);                                       /* MARK_IN_SYNC */
+    if (usn) *usn = (int64_t)st.st_ino;
+    free(path);
+    return S_OK;
+}
+
 EXPORT HRESULT CfSetInSyncState(HANDLE h, uint32_t inSyncState, uint32_t flags, int64_t *usn)
 {
     (void)flags;
@@ -1205,10 +1261,32 @@ EXPORT HRESULT CfSetInSyncState(HANDLE h, uint32_t inSyncState, uint32_t flags, 
     HRESULT hr = path_of_handle(h, &path);
     if (hr != S_OK) return hr;
     if (!is_placeholder(path)) hr = HRESULT_FROM_WIN32(ERROR_NOT_A_CLOUD_FILE);
-    else if (xa_set_flag(path, XA_INSYNC, inSyncState != 0) != 0) hr = HRESULT_FROM_WIN32(win32_from_errno(errno));
+    else if (mark_in_sync(path, inSyncState != 0) != 0) hr = HRESULT_FROM_WIN32(win32_from_errno(errno));
     if (usn) *usn = 0;
     free(path);
     return hr;
+}
+
+/* ---------------------------------------------------------------- shell32 */
+
+/* No file browser runs here, so there is no window to tell. */
+EXPORT void SHChangeNotify(int eventId, uint32_t flags, const void *item1, const void *item2)
+{
+    (void)eventId; (void)flags; (void)item1; (void)item2;
+}
+
+/* No application is started here; the verb succeeds (a value above 32) for an item that exists. */
+EXPORT intptr_t ShellExecuteW(void *hwnd, const WCHAR *operation, const WCHAR *file, const WCHAR *parameters, const WCHAR *directory, int show)
+{
+    (void)hwnd; (void)parameters; (void)directory; (void)show;
+    char *path = host_path(file), *verb = w2u(operation);
+    struct stat st;
+    intptr_t result = !path || stat(path, &st) != 0 ? ERROR_FILE_NOT_FOUND
+                    : verb && strcmp(verb, "open") && strcmp(verb, "explore") ? 31   /* SE_ERR_NOASSOC */
+                    : 42;
+    free(path);
+    free(verb);
+    return result;
 }
 
 /* ---------------------------------------------------------------- the user's side */

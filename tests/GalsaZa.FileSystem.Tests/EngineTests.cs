@@ -1,0 +1,62 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Threading.Tasks;
+using GalsaZa.FileSystem.Windows;
+using Xunit;
+
+namespace GalsaZa.FileSystem.Tests
+{
+    /// <summary>
+    /// The engine on the stand-in host, with a local folder as its remote storage.
+    /// </summary>
+    public class EngineTests : IDisposable
+    {
+        private readonly string folder = Directory.CreateTempSubdirectory("galsaza-engine-").FullName;
+        protected readonly string root;
+        protected readonly string remote;
+
+        public EngineTests()
+        {
+            root = Path.Combine(folder, "root");
+            remote = Path.Combine(folder, "remote");
+            Directory.CreateDirectory(root);
+            Directory.CreateDirectory(remote);
+            LocalEngine.Register(root);
+        }
+
+        public void Dispose() => Directory.Delete(folder, true);
+
+        [Fact]
+        public async Task EngineStartsAndStops()
+        {
+            List<EngineState> states = new List<EngineState>();
+            using (LocalEngine engine = new LocalEngine("made-up-licence", root, remote))
+            {
+                engine.StateChanged += (sender, e) => states.Add(e.NewState);
+
+                await engine.StartAsync();
+                Assert.Equal(EngineState.Running, engine.State);
+                Assert.True(PlaceholderItem.TryGetInSync(root, out bool? inSync, out _) && inSync.Value);
+
+                await engine.StopAsync();
+                Assert.Equal(EngineState.Stopped, engine.State);
+                Assert.Empty(engine.Errors);
+            }
+            Assert.Equal(new[] { EngineState.Starting, EngineState.Running, EngineState.Stopping, EngineState.Stopped }, states);
+        }
+
+        [Fact]
+        public async Task FailedStartIsReportedThroughError()
+        {
+            using (LocalEngine engine = new LocalEngine("made-up-licence", Path.Combine(folder, "missing"), remote))
+            {
+                await engine.StartAsync();
+
+                Assert.NotEqual(EngineState.Running, engine.State);
+                Assert.Single(engine.Errors);
+                Assert.NotNull(engine.Errors[0].Exception);
+            }
+        }
+    }
+}
