@@ -357,6 +357,34 @@ static int is_placeholder(const char *path)
 }
 
 #define XA_SYNCED "user.cf.synced"
+#define XA_IDENTITY_LENGTH "user.cf.identitylength"
+#define MAX_IDENTITY 4096
+
+/* Stores an identity blob. An extended attribute holds less than a block, so the blob's trailing
+   zeros are dropped and its length is kept beside it. */
+static int put_identity(const char *path, const void *identity, uint32_t length)
+{
+    const uint8_t *bytes = identity;
+    uint32_t kept = length;
+    char text[16];
+    if (length > MAX_IDENTITY) { errno = EINVAL; return -1; }
+    while (kept && !bytes[kept - 1]) kept--;
+    snprintf(text, sizeof text, "%u", length);
+    if (setxattr(path, XA_IDENTITY, kept ? identity : "", kept, 0) != 0) return -1;
+    return setxattr(path, XA_IDENTITY_LENGTH, text, strlen(text), 0);
+}
+
+/* Reads an identity blob into buffer (MAX_IDENTITY bytes); returns its length, 0 for none. */
+static uint32_t get_identity(const char *path, uint8_t *buffer)
+{
+    char text[16] = {0};
+    ssize_t n = getxattr(path, XA_IDENTITY, buffer, MAX_IDENTITY);
+    if (n < 0) return 0;
+    uint32_t length = getxattr(path, XA_IDENTITY_LENGTH, text, sizeof text - 1) > 0 ? (uint32_t)atoi(text) : (uint32_t)n;
+    if (length > MAX_IDENTITY) length = MAX_IDENTITY;
+    if ((uint32_t)n < length) memset(buffer + n, 0, length - n);
+    return length;
+}
 
 /* The size and write time a file had when it was marked in sync. */
 static void file_stamp(const char *path, char *stamp, size_t size)
@@ -502,10 +530,10 @@ static uint32_t raise_callback(int type, const char *path, CF_CALLBACK_PARAMETER
     info.SyncRootFileId = (int64_t)rootst.st_ino;
     info.FileId = (int64_t)st.st_ino;
     info.FileSize = S_ISDIR(st.st_mode) ? 0 : (int64_t)st.st_size;
-    uint8_t identity[4096];
-    ssize_t identityLength = getxattr(path, XA_IDENTITY, identity, sizeof identity);
-    info.FileIdentity = identityLength > 0 ? identity : NULL;
-    info.FileIdentityLength = identityLength > 0 ? (uint32_t)identityLength : 0;
+    uint8_t identity[MAX_IDENTITY];
+    uint32_t identityLength = get_identity(path, identity);
+    info.FileIdentity = identityLength ? identity : NULL;
+    info.FileIdentityLength = identityLength;
     info.NormalizedPath = (c->flags & CF_CONNECT_FLAG_REQUIRE_FULL_FILE_PATH) ? normalized : NULL;
     info.TransferKey = r->transferKey;
     info.RequestKey = r->requestKey;
@@ -884,10 +912,10 @@ EXPORT HRESULT CfDisconnectSyncRoot(CF_CONNECTION_KEY key)
     return E_INVALIDARG;
 }
 
-static void set_identity(const char *path, const void *identity, uint32_t length)
+static int set_identity(const char *path, const void *identity, uint32_t length)
 {
-    if (identity && length) setxattr(path, XA_IDENTITY, identity, length, 0);
-    else if (!xa_has(path, XA_IDENTITY)) setxattr(path, XA_IDENTITY, "", 0, 0);
+    if (identity && length) return put_identity(path, identity, length);
+    return xa_has(path, XA_IDENTITY) ? 0 : put_identity(path, "", 0);
 }
 
 static void apply_times(const char *path, const FILE_BASIC_INFO *info)
@@ -929,7 +957,7 @@ static HRESULT create_placeholder(const char *base, CF_PLACEHOLDER_CREATE_INFO *
         xa_set_flag(path, XA_HYDRATED, m->FileSize == 0);
     }
     xa_set_flag(path, XA_PLACEHOLDER, 1);
-    set_identity(path, entry->FileIdentity, entry->FileIdentityLength);
+    if (set_identity(path, entry->FileIdentity, entry->FileIdentityLength) != 0) return HRESULT_FROM_WIN32(win32_from_errno(errno));
     apply_attributes(path, m->BasicInfo.FileAttributes);
     apply_times(path, &m->BasicInfo);
     mark_in_sync(path, (entry->Flags & CF_PLACEHOLDER_CREATE_FLAG_MARK_IN_SYNC) != 0);
@@ -978,9 +1006,8 @@ EXPORT HRESULT CfGetPlaceholderInfo(HANDLE h, int infoClass, void *buffer, uint3
     if (!is_placeholder(path)) { free(path); return HRESULT_FROM_WIN32(ERROR_NOT_A_CLOUD_FILE); }
     struct stat st;
     stat(path, &st);
-    uint8_t identity[4096];
-    ssize_t n = getxattr(path, XA_IDENTITY, identity, sizeof identity);
-    uint32_t identityLength = n > 0 ? (uint32_t)n : 0;
+    uint8_t identity[MAX_IDENTITY];
+    uint32_t identityLength = get_identity(path, identity);
     int64_t rootId = 0;
     pthread_mutex_lock(&lock);
     connection *c = connection_for(path);
@@ -988,7 +1015,7 @@ EXPORT HRESULT CfGetPlaceholderInfo(HANDLE h, int infoClass, void *buffer, uint3
     if (c && stat(c->root, &rst) == 0) rootId = (int64_t)rst.st_ino;
     pthread_mutex_unlock(&lock);
 
-    uint8_t full[sizeof(CF_PLACEHOLDER_STANDARD_INFO) + sizeof identity];
+    uint8_t full[sizeof(CF_PLACEHOLDER_STANDARD_INFO) + MAX_IDENTITY];
     size_t fixed, size;
     memset(full, 0, sizeof full);
     if (infoClass == 1) {
@@ -1092,8 +1119,11 @@ EXPORT HRESULT CfUpdatePlaceholder(HANDLE h, const CF_FS_METADATA *metadata, con
         apply_attributes(path, metadata->BasicInfo.FileAttributes);
         apply_times(path, &metadata->BasicInfo);
     }
-    if (flags & CF_UPDATE_FLAG_REMOVE_FILE_IDENTITY) setxattr(path, XA_IDENTITY, "", 0, 0);
-    else if (identity && identityLength) setxattr(path, XA_IDENTITY, identity, identityLength, 0);
+    if ((flags & CF_UPDATE_FLAG_REMOVE_FILE_IDENTITY ? put_identity(path, "", 0) : identity && identityLength ? put_identity(path, identity, identityLength) : 0) != 0) {
+        hr = HRESULT_FROM_WIN32(win32_from_errno(errno));
+        free(path);
+        return hr;
+    }
     if (!dir && ((flags & CF_UPDATE_FLAG_DEHYDRATE) || rangeCount)) {
         /* Dropped data reads back as zeros until it is fetched again. */
         stat(path, &st);
@@ -1244,8 +1274,8 @@ EXPORT HRESULT CfConvertToPlaceholder(HANDLE h, const void *identity, uint32_t i
     struct stat st;
     stat(path, &st);
     if (is_placeholder(path)) { free(path); return HRESULT_FROM_WIN32(ERROR_CLOUD_FILE_INVALID_REQUEST); }
+    if (set_identity(path, identity, identityLength) != 0) { hr = HRESULT_FROM_WIN32(win32_from_errno(errno)); free(path); return hr; }
     xa_set_flag(path, XA_PLACEHOLDER, 1);
-    set_identity(path, identity, identityLength);
     if (S_ISDIR(st.st_mode)) xa_set_flag(path, XA_POPULATED, !(flags & 0x4));   /* ENABLE_ON_DEMAND_POPULATION */
     else xa_set_flag(path, XA_HYDRATED, 1);
     mark_in_sync(path, (flags & 0x1) != 0);                                       /* MARK_IN_SYNC */

@@ -8,15 +8,15 @@ using Xunit;
 namespace GalsaZa.FileSystem.Tests
 {
     /// <summary>
-    /// The engine on the stand-in host, with a local folder as its remote storage.
+    /// A sync root on the stand-in host and a local folder as its remote storage.
     /// </summary>
-    public class EngineTests : IDisposable
+    public abstract class EngineFixture : IDisposable
     {
         private readonly string folder = Directory.CreateTempSubdirectory("galsaza-engine-").FullName;
         protected readonly string root;
         protected readonly string remote;
 
-        public EngineTests()
+        protected EngineFixture()
         {
             root = Path.Combine(folder, "root");
             remote = Path.Combine(folder, "remote");
@@ -26,7 +26,10 @@ namespace GalsaZa.FileSystem.Tests
         }
 
         public void Dispose() => Directory.Delete(folder, true);
+    }
 
+    public class EngineTests : EngineFixture
+    {
         [Fact]
         public async Task EngineStartsAndStops()
         {
@@ -49,7 +52,7 @@ namespace GalsaZa.FileSystem.Tests
         [Fact]
         public async Task FailedStartIsReportedThroughError()
         {
-            using (LocalEngine engine = new LocalEngine("made-up-licence", Path.Combine(folder, "missing"), remote))
+            using (LocalEngine engine = new LocalEngine("made-up-licence", Path.Combine(root, "missing"), remote))
             {
                 await engine.StartAsync();
 

@@ -48,6 +48,33 @@ namespace GalsaZa.FileSystem.Tests
         internal static void Register(string path) => Marshal.ThrowExceptionForHR(CfRegisterSyncRoot(path, IntPtr.Zero, IntPtr.Zero, 0));
     }
 
+    /// <summary>
+    /// The user's side, played by the stand-in host: what a person does in the file browser.
+    /// </summary>
+    internal static class User
+    {
+        [DllImport("cldapi.dll", CharSet = CharSet.Unicode)]
+        internal static extern int StubListFolder(string folderPath);
+
+        [DllImport("cldapi.dll", CharSet = CharSet.Unicode)]
+        internal static extern int StubReadFile(string filePath, long offset, byte[] buffer, uint length, out uint read);
+
+        [DllImport("cldapi.dll", CharSet = CharSet.Unicode)]
+        internal static extern int StubOpenFile(string filePath);
+
+        [DllImport("cldapi.dll", CharSet = CharSet.Unicode)]
+        internal static extern int StubCloseFile(string filePath, bool deleted);
+
+        [DllImport("cldapi.dll", CharSet = CharSet.Unicode)]
+        internal static extern int StubValidateData(string filePath, long offset, long length);
+
+        [DllImport("cldapi.dll", CharSet = CharSet.Unicode)]
+        internal static extern int StubDeleteItem(string itemPath);
+
+        [DllImport("cldapi.dll", CharSet = CharSet.Unicode)]
+        internal static extern int StubRenameItem(string sourcePath, string targetPath);
+    }
+
     internal abstract class LocalItem : IFileSystemItem
     {
         protected readonly LocalEngine engine;

@@ -57,10 +57,10 @@ namespace I
             metadata.ChangeTime = info.LastWriteTimeUtc;
         }
 
-        /// <summary>The application's item, or null when the item has no remote storage ID.</summary>
+        /// <summary>The application's item, or null when the item is not a placeholder.</summary>
         internal async Task<IFileSystemItem> GetItemAsync()
         {
-            if (itemRecord?.RemoteId == null)
+            if (itemRecord == null)
                 return null;
             return await engine.GetFileSystemItemAsync(itemRecord.RemoteId, itemRecord.ItemType, new ContextWindows(userFileSystemPath), logger);
         }
@@ -71,7 +71,7 @@ namespace I
             IFileSystemItem item = await GetItemAsync();
             if (item == null)
                 return null;
-            return await item.GetMetadataAsync(new WindowsOperationContextBase(itemRecord.RemoteId, null), resultContext, cancellationToken);
+            return await item.GetMetadataAsync(new WindowsOperationContextBase(itemRecord.RemoteId, engine.Placeholders.FsItem(userFileSystemPath, ItemType).Properties), resultContext, cancellationToken);
         }
 
         /// <summary>Runs <paramref name="operation"/> unless a filter skips it or a before-event handler refuses it.</summary>

@@ -1,0 +1,41 @@
+using System.IO;
+using System.Threading.Tasks;
+using GalsaZa.FileSystem.Windows;
+using GalsaZa.FileSystem.Windows.Synchronization;
+using Xunit;
+
+namespace GalsaZa.FileSystem.Tests
+{
+    public class IncomingTests : EngineFixture
+    {
+        [Fact]
+        public async Task RemoteChangesReachThePlaceholders()
+        {
+            File.WriteAllText(Path.Combine(remote, "a.txt"), "hello");
+            Directory.CreateDirectory(Path.Combine(remote, "sub"));
+            File.WriteAllText(Path.Combine(remote, "sub", "b.txt"), "b");
+            using (LocalEngine engine = new LocalEngine("made-up-licence", root, remote))
+            {
+                await engine.StartAsync(false);
+
+                OperationResult created = await engine.SyncService.IncomingPooling.ProcessAsync(root);
+                Assert.True(created.IsSuccess, created.Status + " " + created.Message + " " + created.Exception + string.Join("\n", engine.Errors.ConvertAll(e => e.Message + " " + e.Exception)));
+                string a = Path.Combine(root, "a.txt");
+                Assert.Equal(5, new FileInfo(a).Length);
+                Assert.True(WindowsFileSystemItem.TryGetAttributes(a, out FileAttributes? attributes) && (attributes & FileAttributes.Offline) != 0);
+                Assert.True(File.Exists(Path.Combine(root, "sub", "b.txt")));
+
+                // New remote content updates the placeholder; fetching it is refused by the licence.
+                File.WriteAllText(Path.Combine(remote, "a.txt"), "hello world");
+                await engine.SyncService.IncomingPooling.ProcessAsync(root);
+                Assert.Equal(11, new FileInfo(a).Length);
+                Assert.IsType<License.InvalidLicenseException>(Assert.Single(engine.Errors).Exception);
+
+                Directory.Delete(Path.Combine(remote, "sub"), true);
+                Assert.True((await engine.SyncService.IncomingPooling.ProcessAsync(Path.Combine(root, "sub"), ProcessingDepth.One)).IsSuccess);
+                Assert.False(Directory.Exists(Path.Combine(root, "sub")));
+                await engine.StopAsync();
+            }
+        }
+    }
+}
