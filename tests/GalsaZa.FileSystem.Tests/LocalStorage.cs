@@ -129,7 +129,7 @@ namespace GalsaZa.FileSystem.Tests
         }
     }
 
-    internal class LocalFile : LocalItem, IFile
+    internal class LocalFile : LocalItem, IFileWindows
     {
         internal LocalFile(LocalEngine engine, string remotePath) : base(engine, remotePath)
         {
@@ -147,6 +147,16 @@ namespace GalsaZa.FileSystem.Tests
             }
             return metadata;
         }
+
+        public async Task ValidateDataAsync(long offset, long length, IValidateDataOperationContext operationContext, IValidateDataResultContext resultContext)
+        {
+            engine.Log("Validate " + Path.GetFileName(RemotePath));
+            resultContext.ReturnValidationResult(offset, length, offset + length <= new FileInfo(RemotePath).Length);
+        }
+
+        public async Task OpenCompletionAsync(IOperationContext operationContext, IResultContext resultContext, CancellationToken cancellationToken) => engine.Log("Open " + Path.GetFileName(RemotePath));
+
+        public async Task CloseCompletionAsync(IOperationContext operationContext, IResultContext resultContext, CancellationToken cancellationToken) => engine.Log("Close " + Path.GetFileName(RemotePath));
 
         public async Task<IFileMetadata> WriteAsync(IFileMetadata metadata, Stream content = null, IOperationContext operationContext = null, IInSyncResultContext inSyncResultContext = null, CancellationToken cancellationToken = default)
         {
