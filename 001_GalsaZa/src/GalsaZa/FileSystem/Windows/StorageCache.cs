@@ -113,8 +113,8 @@ namespace GalsaZa.FileSystem.Windows
                 return;
             }
 
-            (bool _, bool? isChanged, ErrorInfo _) = await placeholder.GetSyncStateAsync();
-            if (isChanged == true)
+            // Writing to a placeholder takes it out of sync; its content then goes out.
+            if (PlaceholderItem.TryGetInSync(itemPath, out bool? inSync, out _) && inSync == false)
             {
                 await new I.ClientNotificationsImpl(itemPath, engine, logger).UpdateAsync(placeholder, new WindowsOperationContextBase(null, placeholder.Properties), token);
             }
