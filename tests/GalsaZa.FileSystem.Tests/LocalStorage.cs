@@ -28,7 +28,27 @@ namespace GalsaZa.FileSystem.Tests
             Error += (sender, e) => { lock (Errors) Errors.Add(e); };
         }
 
+        /// <summary>Whether the user is signed in to the remote storage.</summary>
+        internal bool Authenticated = true;
+
+        /// <summary>Filters the engine asks before it syncs an item.</summary>
+        internal readonly List<IFileSystemFilter> Filters = new List<IFileSystemFilter>();
+
         internal static byte[] Id(string remotePath) => Encoding.UTF8.GetBytes(remotePath);
+
+        public override async Task<bool> IsAuthenticatedAsync(IItemsChange itemsChange, CancellationToken cancellationToken) => Authenticated;
+
+        public override async Task<bool> AuthenticateAsync(IItemsChange itemsChange, CancellationToken cancellationToken) => Authenticated;
+
+        public override async Task<bool> FilterAsync(SyncDirection direction, OperationType operationType, string path, FileSystemItemType itemType, string newPath, IOperationContext operationContext)
+        {
+            foreach (IFileSystemFilter filter in Filters)
+            {
+                if (await filter.FilterAsync(direction, operationType, path, itemType, newPath, operationContext))
+                    return true;
+            }
+            return false;
+        }
 
         public override async Task<IFileSystemItem> GetFileSystemItemAsync(byte[] remoteStorageItemId, FileSystemItemType itemType, IContext context, ILogger logger = null)
         {
