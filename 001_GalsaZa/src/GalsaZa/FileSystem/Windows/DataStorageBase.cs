@@ -37,7 +37,7 @@ namespace GalsaZa.FileSystem.Windows
 
         private string ItemPath(ulong parentId, string name) => Path.Combine(ItemsPath, parentId.ToString(), name);
 
-        private string FolderPath(ulong fileId) => Path.Combine(FoldersPath, fileId.ToString());
+        private string FolderPath(ulong fileId) => Path.Combine(Directory.CreateDirectory(FoldersPath).FullName, fileId.ToString());
 
         /// <summary>Creates the store's folders and its version mark if they are missing.</summary>
         public async Task GetOrCreateOfflineSchemaAsync(CancellationToken cancellationToken)
