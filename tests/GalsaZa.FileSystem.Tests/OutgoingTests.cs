@@ -31,6 +31,7 @@ namespace GalsaZa.FileSystem.Tests
 
                 File.WriteAllText(file, "changed");
                 await Eventually(() => engine.Calls.Contains("Write new.txt"));
+                await Eventually(() => PlaceholderItem.TryGetInSync(file, out bool? inSync, out _) && inSync.Value);
                 Assert.Equal("changed", File.ReadAllText(Path.Combine(remote, "new.txt")));
                 Assert.Empty(engine.Errors);
                 await engine.StopAsync();

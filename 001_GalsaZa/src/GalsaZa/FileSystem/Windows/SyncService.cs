@@ -75,9 +75,13 @@ namespace GalsaZa.FileSystem.Windows
                     catch (OperationCanceledException) when (token.IsCancellationRequested)
                     {
                     }
-                    catch (Exception ex)
+                    catch (Exception ex) when (engine.State == EngineState.Running)
                     {
                         logger.LogError(ex.Message, path, null, ex);
+                    }
+                    catch (Exception)
+                    {
+                        // The engine is stopping: the round ends without an error.
                     }
                     SetState(SynchronizationState.Idle);
                     await Task.Delay(pollingInterval, token).ContinueWith(_ => { });
