@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using System.Threading.Tasks;
 using GalsaZa.FileSystem.Windows;
@@ -35,6 +36,31 @@ namespace GalsaZa.FileSystem.Tests
                 Assert.True((await engine.SyncService.IncomingPooling.ProcessAsync(Path.Combine(root, "sub"), ProcessingDepth.One)).IsSuccess);
                 Assert.False(Directory.Exists(Path.Combine(root, "sub")));
                 await engine.StopAsync();
+            }
+        }
+    
+        [Fact]
+        public async Task SyncIdModeAndServerNotificationsBringRemoteItems()
+        {
+            using (LocalEngine engine = new LocalEngine("made-up-licence", root, remote))
+            {
+                engine.SyncService.IncomingSyncMode = IncomingSyncMode.SyncId;
+                engine.SetRemoteStorageRootItemId(LocalEngine.Id(remote));
+                File.WriteAllText(Path.Combine(remote, "c.txt"), "c");
+                OperationResult created = await ((IServerNotifications)engine.ServerNotifications(LocalEngine.Id(remote))).CreateAsync(new[] { LocalItem.Metadata(Path.Combine(remote, "c.txt")) });
+                Assert.True(created.IsSuccess);
+                Assert.True(File.Exists(Path.Combine(root, "c.txt")));
+
+                await engine.StartAsync();
+                Assert.True(engine.SyncService.IsSyncIdSupported);
+
+                // A new sync token from the remote root makes the sync service compare the placeholders.
+                File.WriteAllText(Path.Combine(remote, "d.txt"), "d");
+                for (int i = 0; i < 100 && !File.Exists(Path.Combine(root, "d.txt")); i++)
+                    await Task.Delay(50);
+                Assert.True(File.Exists(Path.Combine(root, "d.txt")));
+                await engine.StopAsync();
+                Assert.Empty(engine.Errors);
             }
         }
     }

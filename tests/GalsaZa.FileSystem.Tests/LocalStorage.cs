@@ -6,6 +6,7 @@ using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
+using GalsaZa.FileSystem.Synchronization;
 using GalsaZa.FileSystem.Windows;
 
 namespace GalsaZa.FileSystem.Tests
@@ -190,7 +191,7 @@ namespace GalsaZa.FileSystem.Tests
         }
     }
 
-    internal class LocalFolder : LocalItem, IFolder
+    internal class LocalFolder : LocalItem, IFolder, ISynchronizationCollection
     {
         internal LocalFolder(LocalEngine engine, string remotePath) : base(engine, remotePath)
         {
@@ -220,6 +221,20 @@ namespace GalsaZa.FileSystem.Tests
         {
             engine.Log("WriteFolder " + Path.GetFileName(RemotePath));
             return (IFolderMetadata)Metadata(RemotePath);
+        }
+
+        /// <summary>The token names the state of the remote tree: its items and their write times.</summary>
+        public async Task<IChanges> GetChangesAsync(string syncToken, bool deep, long? limit, CancellationToken cancellationToken)
+        {
+            IEnumerable<FileSystemInfo> items = new DirectoryInfo(RemotePath).EnumerateFileSystemInfos("*", deep ? SearchOption.AllDirectories : SearchOption.TopDirectoryOnly);
+            return new Changes(string.Join("|", items.Select(item => item.FullName + "@" + item.LastWriteTimeUtc.Ticks).OrderBy(x => x)).GetHashCode().ToString());
+        }
+
+        private class Changes : IChanges
+        {
+            public string NewSyncToken { get; }
+
+            public Changes(string newSyncToken) => NewSyncToken = newSyncToken;
         }
 
         public async Task GetChildrenAsync(string pattern, IOperationContext operationContext, IFolderListingResultContext resultContext, CancellationToken cancellationToken)
