@@ -35,6 +35,10 @@ namespace GalsaZa.FileSystem.Tests
                 Directory.Delete(Path.Combine(remote, "sub"), true);
                 Assert.True((await engine.SyncService.IncomingPooling.ProcessAsync(Path.Combine(root, "sub"), ProcessingDepth.One)).IsSuccess);
                 Assert.False(Directory.Exists(Path.Combine(root, "sub")));
+
+                File.Delete(Path.Combine(remote, "a.txt"));
+                await engine.SyncService.IncomingPooling.ProcessAsync(root);
+                Assert.False(File.Exists(a));
                 await engine.StopAsync();
             }
         }

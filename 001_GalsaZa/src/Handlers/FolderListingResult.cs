@@ -20,6 +20,7 @@ namespace Handlers
         internal ILogger Logger;
 
         private List<IMetadata> m_aChildren = new List<IMetadata>();
+        private List<IMetadata> m_aListed = new List<IMetadata>();
         private bool m_childrenReported = false;
 
         /// <summary>
@@ -89,6 +90,11 @@ namespace Handlers
                 // Merging keeps the outcome of both sync steps in one result, so a failure in
                 // either is not lost.
                 result.Merge(operationResultOut);
+
+                // Once the whole listing is in, placeholders that the remote storage no longer lists are deleted.
+                m_aListed.AddRange(aChildrenBlock);
+                if (m_aListed.Count >= childrenTotalCount)
+                    result.Merge(await IncomingPoolingSync.DeleteStaleAsync(m_folderFullPath, m_aListed, m_engine, Logger, cancellationToken));
             }
             catch (Exception ex)
             {
