@@ -25,17 +25,8 @@ namespace Handlers
         /// <summary>True for a success code (severity bit clear).</summary>
         public bool IsSuccess() => value >= 0;
 
-        /// <summary>Same as <see cref="IsSuccess"/>.</summary>
-        public bool Succeeded() => IsSuccess();
-
-        /// <summary>Same as <see cref="IsSuccess"/>.</summary>
-        public bool a() => IsSuccess();
-
         /// <summary>True for a failure code (severity bit set).</summary>
         public bool IsFailure() => !IsSuccess();
-
-        /// <summary>Same as <see cref="IsFailure"/>.</summary>
-        public bool Failed() => IsFailure();
 
         /// <summary>The whole HRESULT.</summary>
         public int GetCode() => value;
@@ -51,21 +42,12 @@ namespace Handlers
             return message == null ? Marshal.GetExceptionForHR(value) : new COMException(message, value);
         }
 
-        /// <summary>Same as <see cref="ToException"/>.</summary>
-        public Exception GetExceptionForHR(string message) => ToException(message);
-
         /// <summary>Throws <see cref="ToException"/> for a failure code.</summary>
         public void ThrowIfFailed(string message)
         {
             if (IsFailure())
                 throw ToException(message);
         }
-
-        /// <summary>Same as <see cref="ThrowIfFailed"/>.</summary>
-        public void ThrowOnError(string message) => ThrowIfFailed(message);
-
-        /// <summary>Same as <see cref="ThrowIfFailed"/>.</summary>
-        public void ThrowOnFailure(string message) => ThrowIfFailed(message);
 
         /// <summary>Text of a status code, or null for a success code.</summary>
         public static string GetMessage(uint code) => ((ErrorInfo)code).ToException(null)?.Message;
@@ -108,9 +90,6 @@ namespace Handlers
 
         /// <summary>The error the last native call with SetLastError left.</summary>
         public static Win32ErrorFactory GetLastError() => new Win32ErrorFactory(unchecked((uint)Marshal.GetLastPInvokeError()));
-
-        /// <summary>Same as <see cref="GetLastError"/>.</summary>
-        public static Win32ErrorFactory b() => GetLastError();
 
         /// <summary>Exception for this error.</summary>
         public Exception ToException(string message) => message == null ? new Win32Exception(unchecked((int)value)) : new Win32Exception(unchecked((int)value), message);

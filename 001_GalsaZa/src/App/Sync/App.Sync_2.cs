@@ -151,7 +151,7 @@ namespace App.Sync
                     status = query.Invoke(handle, infoClass, (nint)(global::FileSystemAdapter.BufferHandle)buffer, (uint)((global::FileSystemAdapter.BufferHandle)buffer).A(), out requiredSize);
                 }
 
-                if (status.a())
+                if (status.IsSuccess())
                 {
                     // Only the fixed TInfo part is read from the start of the buffer. Trailing
                     // variable-length data stays in the buffer and is freed with it.
@@ -225,7 +225,7 @@ namespace App.Sync
                     const uint insufficientBuffer = 234;
                     const uint noMoreFiles = 18;
 
-                    global::Handlers.Win32ErrorFactory lastError = global::Handlers.Win32ErrorFactory.b();
+                    global::Handlers.Win32ErrorFactory lastError = global::Handlers.Win32ErrorFactory.GetLastError();
                     if (lastError == insufficientBuffer)
                     {
                         ((global::FileSystemAdapter.BufferHandle)buffer).A((global::Contexts.d)((int)((global::FileSystemAdapter.BufferHandle)buffer).A() * 2));

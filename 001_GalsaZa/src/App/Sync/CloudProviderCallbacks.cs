@@ -123,7 +123,7 @@ namespace App.Sync
                 (IntPtr)0,
                 CloudFilterApi.ConnectFlags.RequireProcessInfo | CloudFilterApi.ConnectFlags.RequireFullFilePath,
                 out connectionKey)
-            .ThrowOnError(null);
+            .ThrowIfFailed(null);
         }
 
         /// <summary>
@@ -133,7 +133,7 @@ namespace App.Sync
         /// </summary>
         internal void Stop()
         {
-            CloudFilterApi.DisconnectSyncRoot(connectionKey).ThrowOnError(null);
+            CloudFilterApi.DisconnectSyncRoot(connectionKey).ThrowIfFailed(null);
 
             foreach (KeyValuePair<long, CancellationEntry> caller in activeCallers)
             {

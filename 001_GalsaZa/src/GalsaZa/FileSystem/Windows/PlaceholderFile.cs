@@ -106,7 +106,7 @@ namespace GalsaZa.FileSystem.Windows
         {
             try
             {
-                CloudFilterApi.HydratePlaceholder(safeHandle, offset, length, CloudFilterApi.HydrationFlags.None, IntPtr.Zero).ThrowOnFailure(null);
+                CloudFilterApi.HydratePlaceholder(safeHandle, offset, length, CloudFilterApi.HydrationFlags.None, IntPtr.Zero).ThrowIfFailed(null);
             }
             catch (Win32Exception e)
             {
@@ -124,7 +124,7 @@ namespace GalsaZa.FileSystem.Windows
             {
                 using (WindowsFileSystemItem item = WindowsFileSystemItem.Open(path, FileAccessRights.ReadWrite, FileMode.Open, fileShare))
                 {
-                    CloudFilterApi.HydratePlaceholder(item.SafeHandle, offset, length, CloudFilterApi.HydrationFlags.None, IntPtr.Zero).ThrowOnFailure(null);
+                    CloudFilterApi.HydratePlaceholder(item.SafeHandle, offset, length, CloudFilterApi.HydrationFlags.None, IntPtr.Zero).ThrowIfFailed(null);
                 }
             }
             catch (Win32Exception e)
@@ -265,7 +265,7 @@ namespace GalsaZa.FileSystem.Windows
             {
                 // Win32 failures are routed through the shared placeholder handler, and any other
                 // failure is rethrown as is.
-                Exception e = hResult.GetExceptionForHR(null);
+                Exception e = hResult.ToException(null);
                 if (e is Win32Exception we)
                 {
                     PlaceholderItem.ProcessWin32Exception(we);
@@ -360,7 +360,7 @@ namespace GalsaZa.FileSystem.Windows
                 if (hr.IsFailure())
                 {
                     result.SetFailed(OperationStatus.PathError);
-                    result.Exception = hr.GetExceptionForHR(null);
+                    result.Exception = hr.ToException(null);
 
                     if (forceSync)
                     {
@@ -423,7 +423,7 @@ namespace GalsaZa.FileSystem.Windows
                     hr = CloudFilterApi.UpdatePlaceholder(handle, ref placeholderInfo, (IntPtr)(BufferHandle)identityBuffer, (uint)((BufferHandle)identityBuffer).GetLength(), null, 0, CloudFilterApi.OpenFileFlags.MarkInSync, ref usn, IntPtr.Zero);
                     if (hr.IsFailure())
                     {
-                        return operationResult.SetException(hr.GetExceptionForHR(null));
+                        return operationResult.SetException(hr.ToException(null));
                     }
                 }
 
@@ -445,7 +445,7 @@ namespace GalsaZa.FileSystem.Windows
                     hr = CloudFilterApi.UpdatePlaceholder(handle, ref placeholderInfo, (IntPtr)(BufferHandle)identityBuffer, (uint)((BufferHandle)identityBuffer).GetLength(), null, 0, updateFlags, ref usn, IntPtr.Zero);
                     if (hr.IsFailure())
                     {
-                        return operationResult.SetException(hr.GetExceptionForHR(null));
+                        return operationResult.SetException(hr.ToException(null));
                     }
                     operationResult.SetSucess(1);
                 }
@@ -490,7 +490,7 @@ namespace GalsaZa.FileSystem.Windows
                     hr = CloudFilterApi.HydratePlaceholder(handle, 0, (metadata as IFileMetadata).Length.Value, CloudFilterApi.HydrationFlags.None, IntPtr.Zero);
                     if (hr.IsFailure())
                     {
-                        return operationResult.SetException(hr.GetExceptionForHR(null));
+                        return operationResult.SetException(hr.ToException(null));
                     }
                 }
             }
@@ -611,7 +611,7 @@ namespace GalsaZa.FileSystem.Windows
 
             if (!TryGetRemoteStorageItemId(out remoteStorageItemId, out ErrorInfo hr))
             {
-                return result.SetException(hr.GetExceptionForHR(null));
+                return result.SetException(hr.ToException(null));
             }
 
             var fileInfo = new FileInfo(Path);

@@ -130,7 +130,7 @@ namespace GalsaZa.FileSystem.Windows
             // other handles to the folder stay open during the conversion.
             using (SafeFileHandle hPlaceholder = WindowsFileSystemItem.TryGetFileOrFolder(Path, FileAccessRights.WriteAttributes, FileMode.Open, FileShare.Delete | FileShare.Read, out ErrorInfo error))
             {
-                if (error.Failed())
+                if (error.IsFailure())
                 {
                     return HResultOperationResult.FromHResult(error, 0, null, OperationStatus.FileSystemError);
                 }
@@ -163,7 +163,7 @@ namespace GalsaZa.FileSystem.Windows
                     // MarkInSync marks the folder as matching the remote state. The record buffer
                     // becomes the placeholder's identity blob.
                     error = CloudFilterApi.UpdatePlaceholder(hPlaceholder, ref cloudEntry, (IntPtr)buffer, (uint)buffer.GetLength(), null, 0, CloudFilterApi.OpenFileFlags.MarkInSync, ref usn, IntPtr.Zero);
-                    if (error.Failed())
+                    if (error.IsFailure())
                     {
                         return HResultOperationResult.FromHResult(error, 0, null, OperationStatus.FileSystemError);
                     }
@@ -182,7 +182,7 @@ namespace GalsaZa.FileSystem.Windows
             // Null placeholder info and no identity are passed, so only the population flag
             // changes and the folder's stored identity is left alone.
             errorHr = NativeMethods.UpdatePlaceholder(hFolder, IntPtr.Zero, IntPtr.Zero, 0, null, 0, flags, ref usn, IntPtr.Zero);
-            return errorHr.Succeeded();
+            return errorHr.IsSuccess();
         }
 
         /// <summary>
