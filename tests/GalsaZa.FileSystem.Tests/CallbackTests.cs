@@ -12,22 +12,6 @@ namespace GalsaZa.FileSystem.Tests
     /// </summary>
     public class CallbackTests : EngineFixture
     {
-        private async Task<LocalEngine> StartWithFileAsync()
-        {
-            File.WriteAllText(Path.Combine(remote, "a.txt"), "hello");
-            LocalEngine engine = new LocalEngine("made-up-licence", root, remote);
-            await engine.StartAsync(false);
-            Assert.True((await engine.SyncService.IncomingPooling.ProcessAsync(root)).IsSuccess);
-            return engine;
-        }
-
-        private static async Task Eventually(Func<bool> condition)
-        {
-            for (int i = 0; i < 100 && !condition(); i++)
-                await Task.Delay(50);
-            Assert.True(condition());
-        }
-
         [Fact]
         public async Task ValidationAnswersThroughValidateDataResult()
         {

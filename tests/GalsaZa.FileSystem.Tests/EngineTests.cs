@@ -26,6 +26,24 @@ namespace GalsaZa.FileSystem.Tests
         }
 
         public void Dispose() => Directory.Delete(folder, true);
+
+        /// <summary>A started engine with the placeholder of one remote file, "a.txt".</summary>
+        private protected async Task<LocalEngine> StartWithFileAsync()
+        {
+            File.WriteAllText(Path.Combine(remote, "a.txt"), "hello");
+            LocalEngine engine = new LocalEngine("made-up-licence", root, remote);
+            await engine.StartAsync(false);
+            Assert.True((await engine.SyncService.IncomingPooling.ProcessAsync(root)).IsSuccess);
+            return engine;
+        }
+
+        /// <summary>Waits up to ten seconds for what the engine does in the background.</summary>
+        protected static async Task Eventually(Func<bool> condition)
+        {
+            for (int i = 0; i < 200 && !condition(); i++)
+                await Task.Delay(50);
+            Assert.True(condition());
+        }
     }
 
     public class EngineTests : EngineFixture

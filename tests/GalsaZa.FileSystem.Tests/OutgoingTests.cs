@@ -8,13 +8,6 @@ namespace GalsaZa.FileSystem.Tests
 {
     public class OutgoingTests : EngineFixture
     {
-        private static async Task Eventually(Func<bool> condition)
-        {
-            for (int i = 0; i < 200 && !condition(); i++)
-                await Task.Delay(50);
-            Assert.True(condition());
-        }
-
         [Fact]
         public async Task LocalChangesReachTheRemoteStorage()
         {

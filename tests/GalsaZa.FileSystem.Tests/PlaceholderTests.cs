@@ -8,15 +8,6 @@ namespace GalsaZa.FileSystem.Tests
 {
     public class PlaceholderTests : EngineFixture
     {
-        private async Task<LocalEngine> StartWithFileAsync()
-        {
-            File.WriteAllText(Path.Combine(remote, "a.txt"), "hello");
-            LocalEngine engine = new LocalEngine("made-up-licence", root, remote);
-            await engine.StartAsync(false);
-            Assert.True((await engine.SyncService.IncomingPooling.ProcessAsync(root)).IsSuccess);
-            return engine;
-        }
-
         [Fact]
         public async Task PlaceholdersReportTheirState()
         {
