@@ -51,5 +51,21 @@ namespace GalsaZa.FileSystem.Tests
             Assert.Null(ErrorInfo.Success.ToException(null));
             Assert.ThrowsAny<Exception>(() => notFound.ThrowIfFailed("x"));
         }
+    
+        [Fact]
+        public void HResultsMapToOperationStatuses()
+        {
+            Assert.Equal(OperationStatus.Success, HResultOperationResult.FromHResult(ErrorInfo.Success, 3).Status);
+            Assert.Equal(3, HResultOperationResult.FromHResult(ErrorInfo.Success, 3).Count);
+            Assert.Null(HResultOperationResult.FromHResult(ErrorInfo.Success).Exception);
+
+            HResultOperationResult notFound = HResultOperationResult.FromHResult((ErrorInfo)(Win32ErrorFactory)2u, 0, null, OperationStatus.FileSystemError);
+            Assert.Equal(OperationStatus.NotFound, notFound.Status);
+            Assert.IsType<System.IO.FileNotFoundException>(notFound.Exception);
+
+            Assert.Equal(OperationStatus.Error, HResultOperationResult.FromHResult(ErrorInfo.Failure).Status);
+            Assert.Equal(OperationStatus.FileSystemError, HResultOperationResult.FromHResult(ErrorInfo.Failure, 0, null, OperationStatus.FileSystemError).Status);
+            Assert.False(HResultOperationResult.FromHResult(ErrorInfo.Failure).IsSuccess);
+        }
     }
 }
