@@ -97,8 +97,10 @@ namespace GalsaZa.FileSystem.Windows
         /// <summary>Sends one local item out, if it needs it.</summary>
         internal async Task ProcessAsync(string itemPath, CancellationToken token)
         {
+            // A name with ':' is an item's alternate data stream where the host keeps streams as
+            // sibling files; Windows file names cannot hold ':'.
             bool isFile = File.Exists(itemPath);
-            if (!isFile && !Directory.Exists(itemPath) || engine.IsRootPath(itemPath) || engine.SyncService.OpenFiles.Contains(itemPath))
+            if (!isFile && !Directory.Exists(itemPath) || Path.GetFileName(itemPath).Contains(':') || engine.IsRootPath(itemPath) || engine.SyncService.OpenFiles.Contains(itemPath))
                 return;
 
             FileSystemItemType itemType = isFile ? FileSystemItemType.File : FileSystemItemType.Folder;
