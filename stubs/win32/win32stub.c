@@ -1070,9 +1070,7 @@ static HRESULT hydrate(const char *path, int64_t offset, int64_t length)
     if (!is_placeholder(path)) return HRESULT_FROM_WIN32(ERROR_NOT_A_CLOUD_FILE);
     if (S_ISDIR(st.st_mode) || !xa_has(path, XA_HYDRATED) || xa_get_flag(path, XA_HYDRATED)) return S_OK;
     if (length < 0 || offset + length > st.st_size) length = st.st_size - offset;
-    CF_CALLBACK_PARAMETERS params;
-    memset(&params, 0, sizeof params);
-    params.ParamSize = sizeof params;
+    CF_CALLBACK_PARAMETERS params = { .ParamSize = sizeof params };
     params.FetchData.RequiredFileOffset = offset;
     params.FetchData.RequiredLength = length;
     params.FetchData.OptionalFileOffset = 0;
@@ -1331,9 +1329,7 @@ EXPORT HRESULT StubListFolder(const WCHAR *folderPath)
     if (stat(path, &st) != 0) hr = HRESULT_FROM_WIN32(win32_from_errno(errno));
     else if (!S_ISDIR(st.st_mode)) hr = HRESULT_FROM_WIN32(ERROR_PATH_NOT_FOUND);
     else if (is_placeholder(path) && !xa_get_flag(path, XA_POPULATED)) {
-        CF_CALLBACK_PARAMETERS params;
-        memset(&params, 0, sizeof params);
-        params.ParamSize = sizeof params;
+        CF_CALLBACK_PARAMETERS params = { .ParamSize = sizeof params };
         static const WCHAR all[] = { '*', 0 };
         params.FetchPlaceholders.Pattern = all;
         uint32_t status = raise_callback(CB_FETCH_PLACEHOLDERS, path, &params, 1, 0, 0, 0);
@@ -1373,9 +1369,7 @@ static uint32_t item_flags(const char *path)
 EXPORT HRESULT StubOpenFile(const WCHAR *filePath)
 {
     char *path = host_path(filePath);
-    CF_CALLBACK_PARAMETERS params;
-    memset(&params, 0, sizeof params);
-    params.ParamSize = sizeof params;
+    CF_CALLBACK_PARAMETERS params = { .ParamSize = sizeof params };
     uint32_t status = raise_callback(CB_OPEN_COMPLETION, path, &params, 0, 0, 0, 0);
     free(path);
     return status ? HRESULT_FROM_NT(status) : S_OK;
@@ -1385,9 +1379,7 @@ EXPORT HRESULT StubOpenFile(const WCHAR *filePath)
 EXPORT HRESULT StubCloseFile(const WCHAR *filePath, BOOL deleted)
 {
     char *path = host_path(filePath);
-    CF_CALLBACK_PARAMETERS params;
-    memset(&params, 0, sizeof params);
-    params.ParamSize = sizeof params;
+    CF_CALLBACK_PARAMETERS params = { .ParamSize = sizeof params };
     params.CloseCompletion.Flags = deleted ? 0x1 : 0;
     uint32_t status = raise_callback(CB_CLOSE_COMPLETION, path, &params, 0, 0, 0, 0);
     free(path);
@@ -1398,9 +1390,7 @@ EXPORT HRESULT StubCloseFile(const WCHAR *filePath, BOOL deleted)
 EXPORT HRESULT StubValidateData(const WCHAR *filePath, int64_t offset, int64_t length)
 {
     char *path = host_path(filePath);
-    CF_CALLBACK_PARAMETERS params;
-    memset(&params, 0, sizeof params);
-    params.ParamSize = sizeof params;
+    CF_CALLBACK_PARAMETERS params = { .ParamSize = sizeof params };
     params.ValidateData.Flags = 0x2;   /* EXPLICIT_HYDRATION */
     params.ValidateData.RequiredFileOffset = offset;
     params.ValidateData.RequiredLength = length;
@@ -1434,9 +1424,7 @@ EXPORT HRESULT StubDeleteItem(const WCHAR *itemPath)
     char *path = host_path(itemPath);
     struct stat st;
     if (stat(path, &st) != 0) { HRESULT hr = HRESULT_FROM_WIN32(win32_from_errno(errno)); free(path); return hr; }
-    CF_CALLBACK_PARAMETERS params;
-    memset(&params, 0, sizeof params);
-    params.ParamSize = sizeof params;
+    CF_CALLBACK_PARAMETERS params = { .ParamSize = sizeof params };
     params.Delete.Flags = item_flags(path);
     HRESULT hr = S_OK;
     uint32_t status = is_placeholder(path) ? raise_callback(CB_DELETE, path, &params, 1, 0, 0, 0) : 0;
@@ -1461,9 +1449,7 @@ EXPORT HRESULT StubRenameItem(const WCHAR *sourcePath, const WCHAR *targetPath)
     if (stat(source, &st) != 0) hr = HRESULT_FROM_WIN32(win32_from_errno(errno));
     uint32_t status = 0;
     if (hr == S_OK && is_placeholder(source)) {
-        CF_CALLBACK_PARAMETERS params;
-        memset(&params, 0, sizeof params);
-        params.ParamSize = sizeof params;
+        CF_CALLBACK_PARAMETERS params = { .ParamSize = sizeof params };
         WCHAR *wtarget = u2w(target);
         params.Rename.Flags = item_flags(source) | 0x2 | 0x4;   /* SOURCE_IN_SCOPE, TARGET_IN_SCOPE */
         params.Rename.TargetPath = wtarget;
@@ -1473,9 +1459,7 @@ EXPORT HRESULT StubRenameItem(const WCHAR *sourcePath, const WCHAR *targetPath)
     }
     if (hr == S_OK && rename(source, target) != 0) hr = HRESULT_FROM_WIN32(win32_from_errno(errno));
     if (hr == S_OK && is_placeholder(target)) {
-        CF_CALLBACK_PARAMETERS params;
-        memset(&params, 0, sizeof params);
-        params.ParamSize = sizeof params;
+        CF_CALLBACK_PARAMETERS params = { .ParamSize = sizeof params };
         WCHAR *wsource = u2w(source);
         params.RenameCompletion.Flags = item_flags(target);
         params.RenameCompletion.SourcePath = wsource;

@@ -37,7 +37,7 @@ namespace GalsaZa.FileSystem.Windows
 
         private string ItemPath(ulong parentId, string name) => Path.Combine(ItemsPath, parentId.ToString(), name);
 
-        private string FolderPath(ulong fileId) => Path.Combine(Directory.CreateDirectory(FoldersPath).FullName, fileId.ToString());
+        private string FolderPath(ulong fileId) => Path.Combine(FoldersPath, fileId.ToString());
 
         /// <summary>Creates the store's folders and its version mark if they are missing.</summary>
         public async Task GetOrCreateOfflineSchemaAsync(CancellationToken cancellationToken)
@@ -87,7 +87,7 @@ namespace GalsaZa.FileSystem.Windows
                 }
             }
             if (itemInfo.ItemType == FileSystemItemType.Folder)
-                await File.WriteAllBytesAsync(FolderPath(itemInfo.Timestamp), fileIdentity ?? Array.Empty<byte>(), cancellationToken);
+                await SaveFolderRecordAsync(itemInfo.Timestamp, fileIdentity, cancellationToken);
         }
 
         public Task SaveItemRecordAsync(ItemInfo itemInfo, byte[] itemRecord, CancellationToken cancellationToken = default) => SaveAsync(itemInfo, itemRecord, FileMode.Create, cancellationToken);
@@ -123,7 +123,11 @@ namespace GalsaZa.FileSystem.Windows
         public bool IsRegularFolder(ulong fileId) => !File.Exists(FolderPath(fileId));
 
         /// <summary>Writes a folder's own record.</summary>
-        protected Task SaveFolderRecordAsync(ulong fileId, byte[] record, CancellationToken cancellationToken) => File.WriteAllBytesAsync(FolderPath(fileId), record ?? Array.Empty<byte>(), cancellationToken);
+        protected Task SaveFolderRecordAsync(ulong fileId, byte[] record, CancellationToken cancellationToken)
+        {
+            Directory.CreateDirectory(FoldersPath);
+            return File.WriteAllBytesAsync(FolderPath(fileId), record ?? Array.Empty<byte>(), cancellationToken);
+        }
 
         public virtual void Dispose()
         {
@@ -135,11 +139,8 @@ namespace GalsaZa.FileSystem.Windows
     /// </summary>
     internal class CacheFolderProvider : DataStorageBase
     {
-        private readonly int pollingInterval;
-
         public CacheFolderProvider(string path, bool isOnClient, int pollingInterval, ILogger logger) : base(path, isOnClient, logger)
         {
-            this.pollingInterval = pollingInterval;
         }
 
         /// <summary>Folder for content downloaded outside the placeholders.</summary>

@@ -94,9 +94,9 @@ namespace GalsaZa.FileSystem.Windows
                     return null;
                 case RpcMethod.GetThumbnail:
                     string itemPath = request.Paths.Single();
-                    IFileSystemItem item = await new I.ClientNotificationsImpl(itemPath, engine, logger).GetItemAsync() ?? throw new FileNotFoundException(null, itemPath);
-                    byte[] id = PlaceholderItem.TryGetItemRecord(itemPath, false, out App.Sync.ItemRecord itemRecord, out _) ? itemRecord.RemoteId : null;
-                    return await item.GetThumbnailAsync(request.ThumbnailSize, new WindowsOperationContextBase(id, null));
+                    PlaceholderItem.TryGetItemRecord(itemPath, engine.dataStore.GetOptions(), out App.Sync.ItemRecord itemRecord, out _);
+                    IFileSystemItem item = await new I.ClientNotificationsImpl(itemPath, itemRecord, engine, logger).GetItemAsync() ?? throw new FileNotFoundException(null, itemPath);
+                    return await item.GetThumbnailAsync(request.ThumbnailSize, new WindowsOperationContextBase(itemRecord.RemoteId, null));
                 default:
                     throw new NotSupportedException(request.Method.ToString());
             }

@@ -33,10 +33,7 @@ namespace GalsaZa.FileSystem.Windows
         /// <summary>Paths of the files open in the user file system.</summary>
         public ICollection<string> OpenFiles { get; } = new PathSet();
 
-        /// <summary>Synchronization state.</summary>
-        public SynchronizationState SyncState => state;
-
-        /// <summary>Occurs when <see cref="SyncState"/> changes.</summary>
+        /// <summary>Occurs when the synchronization state changes.</summary>
         public event EventHandler<SynchEventArgs> StateChanged;
 
         internal SyncService(string path, EngineWindows engine, int pollingInterval, ILogger logger)
