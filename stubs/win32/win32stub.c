@@ -616,17 +616,6 @@ static HANDLE open_file(const char *path, uint32_t access, uint32_t share, uint3
     return (HANDLE)fd;
 }
 
-EXPORT HANDLE CreateFileW(const WCHAR *fileName, uint32_t access, uint32_t share, void *security, uint32_t disposition, uint32_t flags, HANDLE templateFile)
-{
-    (void)security; (void)templateFile;
-    char *path = host_path(fileName);
-    HANDLE h = open_file(path, access, share, disposition, flags);
-    int e = errno;
-    free(path);
-    errno = e;
-    return h;
-}
-
 /* CreateFile as a CharSet.Auto declaration reaches it here: under its plain name, since the runtime
    adds no A or W suffix off Windows, with the string in UTF-8, this host's character set. */
 EXPORT HANDLE CreateFile(const char *fileName, uint32_t access, uint32_t share, void *security, uint32_t disposition, uint32_t flags, HANDLE templateFile)
@@ -634,18 +623,6 @@ EXPORT HANDLE CreateFile(const char *fileName, uint32_t access, uint32_t share, 
     (void)security; (void)templateFile;
     char *path = host_path_u(fileName);
     HANDLE h = open_file(path, access, share, disposition, flags);
-    int e = errno;
-    free(path);
-    errno = e;
-    return h;
-}
-
-typedef struct { uint32_t dwSize, dwFileAttributes, dwFileFlags, dwSecurityQosFlags; void *lpSecurityAttributes; HANDLE hTemplateFile; } CREATEFILE2_EXTENDED_PARAMETERS;
-
-EXPORT HANDLE CreateFile2(const WCHAR *fileName, uint32_t access, uint32_t share, uint32_t disposition, const CREATEFILE2_EXTENDED_PARAMETERS *params)
-{
-    char *path = host_path(fileName);
-    HANDLE h = open_file(path, access, share, disposition, params ? params->dwFileFlags : 0);
     int e = errno;
     free(path);
     errno = e;
@@ -1050,17 +1027,6 @@ EXPORT HRESULT CfGetPlaceholderInfo(HANDLE h, int infoClass, void *buffer, uint3
     if (buffer) memcpy(buffer, full, copied);
     if (returned) *returned = copied;
     return size <= length ? S_OK : HRESULT_FROM_WIN32(ERROR_MORE_DATA);
-}
-
-EXPORT uint32_t CfGetPlaceholderStateFromFileInfo(const void *info, int infoClass)
-{
-    /* FILE_ATTRIBUTE_TAG_INFO { FileAttributes; ReparseTag } */
-    if (infoClass != 9 || !info) return 0xFFFFFFFFu;
-    const uint32_t *tag = info;
-    uint32_t state = 0;
-    if (tag[0] & FILE_ATTRIBUTE_REPARSE_POINT) state |= 0x1 | 0x4;
-    if (tag[0] & FILE_ATTRIBUTE_OFFLINE) state |= 0x10;
-    return state;
 }
 
 static HRESULT hydrate(const char *path, int64_t offset, int64_t length)

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
+using GalsaZa.FileSystem.Windows;
 using Xunit;
 
 namespace GalsaZa.FileSystem.Tests
@@ -43,11 +44,14 @@ namespace GalsaZa.FileSystem.Tests
         {
             using (LocalEngine engine = await StartWithFileAsync())
             {
+                string eTag = engine.Placeholders.GetFile(Path.Combine(root, "a.txt")).Properties.GetContentETag();
                 Assert.Equal(0, await Task.Run(() => User.StubRenameItem(Path.Combine(root, "a.txt"), Path.Combine(root, "b.txt"))));
 
                 Assert.Contains("MoveTo b.txt", engine.Calls);
                 Assert.True(File.Exists(Path.Combine(remote, "b.txt")));
                 Assert.True(File.Exists(Path.Combine(root, "b.txt")));
+                // The item's custom data stays with it.
+                Assert.Equal(eTag, engine.Placeholders.GetFile(Path.Combine(root, "b.txt")).Properties.GetContentETag());
             }
         }
 

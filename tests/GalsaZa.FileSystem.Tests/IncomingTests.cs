@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Threading.Tasks;
 using GalsaZa.FileSystem.Windows;
 using GalsaZa.FileSystem.Windows.Synchronization;
@@ -27,9 +29,12 @@ namespace GalsaZa.FileSystem.Tests
                 Assert.True(File.Exists(Path.Combine(root, "sub", "b.txt")));
 
                 // New remote content updates the placeholder; fetching it is refused by the licence.
+                List<string> updated = new List<string>();
+                engine.ItemsChanged += (sender, e) => updated.AddRange(e.OperationType == OperationType.Update ? e.Items.Select(i => i.Path) : new string[0]);
                 File.WriteAllText(Path.Combine(remote, "a.txt"), "hello world");
                 await engine.SyncService.IncomingPooling.ProcessAsync(root);
                 Assert.Equal(11, new FileInfo(a).Length);
+                Assert.Contains(a, updated);
                 Assert.IsType<License.InvalidLicenseException>(Assert.Single(engine.Errors).Exception);
 
                 Directory.Delete(Path.Combine(remote, "sub"), true);

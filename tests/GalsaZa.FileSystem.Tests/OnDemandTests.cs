@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.IO;
 using System.Text;
 using System.Threading.Tasks;
@@ -20,7 +21,8 @@ namespace GalsaZa.FileSystem.Tests
             using (new BehindTheLicence(engine))
             {
                 int populated = 0;
-                engine.ItemsChanged += (sender, e) => populated += e.OperationType == OperationType.Populate ? 1 : 0;
+                long listed = 0;
+                engine.ItemsChanged += (sender, e) => { populated += e.OperationType == OperationType.Populate ? 1 : 0; listed += e.Result.Count; };
 
                 Assert.Equal(0, await Task.Run(() => User.StubListFolder(root)));
 
@@ -28,6 +30,7 @@ namespace GalsaZa.FileSystem.Tests
                 Assert.True(Directory.Exists(Path.Combine(root, "sub")));
                 Assert.True(engine.dataStore.Contains(NativeFileHelperId(root), "a.txt"));
                 Assert.Equal(1, populated);
+                Assert.Equal(2, listed);
                 Assert.Contains("GetChildren remote", engine.Calls);
             }
         }
@@ -41,6 +44,8 @@ namespace GalsaZa.FileSystem.Tests
             string a = Path.Combine(root, "a.txt");
             using (LocalEngine engine = new LocalEngine("made-up-licence", root, remote))
             {
+                List<SyncDirection> progress = new List<SyncDirection>();
+                engine.ItemsProgress += (sender, e) => progress.Add(e.Direction);
                 using (new BehindTheLicence(engine))
                 {
                     Assert.Equal(0, await Task.Run(() => User.StubListFolder(root)));
@@ -48,6 +53,7 @@ namespace GalsaZa.FileSystem.Tests
                     Assert.Equal(0, await Task.Run(() => User.StubReadFile(a, 0, buffer, 16, out uint read)));
                     Assert.Equal("hello", Encoding.UTF8.GetString(buffer, 0, 5));
                     Assert.Equal(5, engine.Placeholders.GetFile(a).GetDataSizeInfo().OnDiskDataSize);
+                    Assert.All(progress, direction => Assert.Equal(SyncDirection.Incoming, direction));
                 }
 
                 await engine.StartAsync(false);

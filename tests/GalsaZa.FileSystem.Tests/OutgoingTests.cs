@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Threading.Tasks;
 using GalsaZa.FileSystem.Windows;
@@ -13,6 +14,8 @@ namespace GalsaZa.FileSystem.Tests
         {
             using (LocalEngine engine = new LocalEngine("made-up-licence", root, remote))
             {
+                List<string> progress = new List<string>();
+                engine.ItemsProgress += (sender, e) => { lock (progress) progress.Add(e.Direction + " " + e.OperationType + " " + Path.GetFileName(e.Items[0].Path) + " " + e.Position + "/" + e.Length); };
                 await engine.StartAsync(false);
 
                 string file = Path.Combine(root, "new.txt");
@@ -26,6 +29,14 @@ namespace GalsaZa.FileSystem.Tests
                 await Eventually(() => engine.Calls.Contains("Write new.txt"));
                 await Eventually(() => PlaceholderItem.TryGetInSync(file, out bool? inSync, out _) && inSync.Value);
                 Assert.Equal("changed", File.ReadAllText(Path.Combine(remote, "new.txt")));
+                Assert.Contains("Outgoing Create new.txt 5/5", progress);
+                Assert.Contains("Outgoing Write new.txt 7/7", progress);
+
+                // The new content's ETag is kept, so the next polling round leaves the file as it is.
+                string eTag = ((IFileMetadata)LocalItem.Metadata(Path.Combine(remote, "new.txt"))).ContentETag;
+                await Eventually(() => engine.Placeholders.GetFile(file).Properties.GetContentETag() == eTag);
+                await engine.SyncService.IncomingPooling.ProcessAsync(root);
+                Assert.Equal("changed", File.ReadAllText(file));
                 Assert.Empty(engine.Errors);
                 await engine.StopAsync();
             }

@@ -69,11 +69,11 @@ namespace Handlers
 
             try
             {
-                // Placeholders are created first so the follow-up sync below can compare them
-                // against what is already on disk in this folder.
+                // The children that no filter skips are prepared first so the follow-up sync below
+                // can compare them against what is already on disk in this folder.
                 IMetadata[] createdItems = await PlaceholderItem.PrepareChildrenAsync(m_engine, m_folderFullPath, aChildrenBlock, OperationType.Populate, cancellationToken);
                 // Children accumulate across calls, so a listing returned in several blocks ends
-                // with all created items in GetChildren.
+                // with all prepared items in GetChildren.
                 m_aChildren.AddRange(createdItems);
 
                 // The enumeration is lazy: Any here and UpdateExistingAsync below each walk the

@@ -41,7 +41,7 @@ namespace Handlers
             // Any failure from the progress report is thrown to the caller.
             CloudFilterApi.CfReportProviderProgress(CallbackInfo.ConnectionKey, CallbackInfo.TransferKey, total, completed).ThrowIfFailed(null);
         }
-        internal void ExecuteOperation(CF_OPERATION_PARAMETERS parameters, CF_OPERATION_TYPE operationType)
+        internal void ExecuteOperation(ref CF_OPERATION_PARAMETERS parameters, CF_OPERATION_TYPE operationType)
         {
             // Once cancellation is requested, nothing is sent to the platform and no error is
             // raised.

@@ -101,9 +101,9 @@ namespace I
             return result;
         }
 
-        private Task RaiseAfterAsync(OperationResult result, OperationType operationType, string newPath, IOperationContext operationContext, IResultContextBase resultContext)
+        private Task RaiseAfterAsync(OperationResult result, OperationType operationType, string newPath, IOperationContext operationContext, IResultContextBase resultContext, IMetadata metadata = null)
         {
-            return engine.OnItemsChangedAsync(new ItemsChangeAfterEventArgs(result, SyncDirection.Outgoing, operationType, userFileSystemPath, ItemType, new IMetadata[0], logger.ComponentName, itemRecord?.RemoteId, engine, newPath, operationContext, resultContext, OperationSource.Client));
+            return engine.OnItemsChangedAsync(new ItemsChangeAfterEventArgs(result, SyncDirection.Outgoing, operationType, userFileSystemPath, ItemType, metadata != null ? new IMetadata[] { metadata } : new IMetadata[0], logger.ComponentName, itemRecord?.RemoteId, engine, newPath, operationContext, resultContext, OperationSource.Client));
         }
 
         /// <summary>Deletes the item in the remote storage and its record.</summary>
@@ -185,14 +185,16 @@ namespace I
         {
             InSyncResultContext inSync = new InSyncResultContext();
             OperationType operationType = placeholder is PlaceholderFile ? OperationType.Write : OperationType.Update;
+            IMetadata written = null;
             OperationResult result = await RunAsync(operationType, null, operationContext, inSync, async item =>
             {
                 if (item is IFile file)
                 {
                     IFileMetadata metadata = (IFileMetadata)GetMetadata(new FileInfo(placeholder.Path), operationContext);
-                    using (FileStream content = new FileStream(placeholder.Path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
+                    ItemsChangeProgressEventArgs progress = new ItemsChangeProgressEventArgs(SyncDirection.Outgoing, operationType, placeholder.Path, FileSystemItemType.File, new IMetadata[] { metadata }, logger.ComponentName, itemRecord?.RemoteId, engine, null, operationContext, inSync, OperationSource.Client);
+                    using (Stream content = new FileSystemAdapter.ProgressStream(new FileStream(placeholder.Path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete), metadata.Length.Value, progress, engine))
                     {
-                        await file.WriteAsync(metadata, content, operationContext, inSync, cancellationToken);
+                        written = await file.WriteAsync(metadata, content, operationContext, inSync, cancellationToken);
                     }
                 }
                 else
@@ -203,7 +205,7 @@ namespace I
                     placeholder.SetInSync(true);
             });
             result.Merge(inSync.Result);
-            await RaiseAfterAsync(result, operationType, null, operationContext, inSync);
+            await RaiseAfterAsync(result, operationType, null, operationContext, inSync, written);
             return result;
         }
 

@@ -47,8 +47,8 @@ namespace PlaceholderStorage
             // move or rename of the placeholder does not change where its data is read or written.
             if (customDataPath == null)
             {
-                // Files and folders use different overloads: a file's storage path also includes
-                // its current file name, a folder's uses only its id.
+                // Files and folders use different overloads; both paths are keyed by the item's
+                // own id, so a move or rename keeps its data.
                 if (Placeholder is PlaceholderFile placeholderFile)
                 {
                     ulong id = Placeholder.GetFileId();

@@ -37,7 +37,7 @@ namespace App.Placeholders
                     Flags = CloudFilterApi.CF_OPERATION_ACK_RENAME_FLAGS.NONE
                 };
                 CloudFilterApi.CF_OPERATION_PARAMETERS opPararams = CloudFilterApi.CF_OPERATION_PARAMETERS.Create(param);
-                base.ExecuteOperation(opPararams, CloudFilterApi.CF_OPERATION_TYPE.ACK_RENAME);
+                base.ExecuteOperation(ref opPararams, CloudFilterApi.CF_OPERATION_TYPE.ACK_RENAME);
             }
         }
 

@@ -52,7 +52,7 @@ namespace App.Placeholders
                     Length = length,
                 };
                 CloudFilterApi.CF_OPERATION_PARAMETERS opParams = CloudFilterApi.CF_OPERATION_PARAMETERS.Create(param);
-                base.ExecuteOperation(opParams, CloudFilterApi.CF_OPERATION_TYPE.TRANSFER_DATA);
+                base.ExecuteOperation(ref opParams, CloudFilterApi.CF_OPERATION_TYPE.TRANSFER_DATA);
 
                 // Counts one successful transfer; a failed progress callback below can still
                 // replace this result.
@@ -60,7 +60,7 @@ namespace App.Placeholders
 
                 // Report event.
                 ItemsChangeProgressEventArgs args = new ItemsChangeProgressEventArgs(
-                      SyncDirection.Outgoing, OperationType.Download, progressArgs.Items[0].Path,
+                      SyncDirection.Incoming, OperationType.Download, progressArgs.Items[0].Path,
                       FileSystemItemType.File, new IMetadata[] { progressArgs.Items[0].Metadata }, this.progressArgs.ComponentName, 
                       progressArgs.RemoteStorageItemID, Engine, null, 
                       progressArgs.OperationContext, this, OperationSource.Unknown, null);

@@ -154,8 +154,8 @@ namespace GalsaZa.FileSystem.Windows
         /// <summary>Where a folder's custom data is kept.</summary>
         public string GetCustomDataPath(ulong id) => Path.Combine(dataPath, "data", id.ToString());
 
-        /// <summary>Where a file's custom data is kept.</summary>
-        public string GetCustomDataPath(ulong id, string name) => Path.Combine(dataPath, "data", id.ToString(), name);
+        /// <summary>Where a file's custom data is kept: under its own file ID alone, so a rename keeps it.</summary>
+        public string GetCustomDataPath(ulong id, string name) => GetCustomDataPath(id);
 
         /// <summary>Writes a folder's record and the records of the children just created in it.</summary>
         public async Task<OperationResult> UpdateFolderAsync(string path, ulong fileId, byte[] fileData, IMetadata[] children, byte[][] identities, CancellationToken cancellationToken)

@@ -81,7 +81,7 @@ namespace App.Placeholders
 			};
 			CloudFilterApi.CF_OPERATION_PARAMETERS parameters = CloudFilterApi.CF_OPERATION_PARAMETERS.Create(confirmation);
 			// A success is acknowledged as a delete operation with no flags.
-			ExecuteOperation(parameters, CloudFilterApi.CF_OPERATION_TYPE.AckDelete);
+			ExecuteOperation(ref parameters, CloudFilterApi.CF_OPERATION_TYPE.AckDelete);
 		}
 		#endregion
 
@@ -297,7 +297,7 @@ namespace App.Placeholders
 			}
 			finally
 			{
-				// The handles from GetCreateInfoAsync are released only after the after-event, so
+				// The handles from CreatePlaceholderItemsAsync are released only after the after-event, so
 				// they stay valid while the OS reads the placeholder data. The release also runs
 				// when the before-event refuses.
 				PlaceholderFolder.FreeHandles(gcHandles, Engine.Logger);
@@ -359,7 +359,7 @@ namespace App.Placeholders
 					Flags = flags
 				};
 				CloudFilterApi.CF_OPERATION_PARAMETERS parameters = CloudFilterApi.CF_OPERATION_PARAMETERS.Create(transfer);
-				ExecuteOperation(parameters, CloudFilterApi.CF_OPERATION_TYPE.TransferPlaceholders);
+				ExecuteOperation(ref parameters, CloudFilterApi.CF_OPERATION_TYPE.TransferPlaceholders);
 				// The count of entries the OS processed is read back from the parameters after the
 				// call.
 				entriesProcessed = parameters.TransferPlaceholders.EntriesProcessed;

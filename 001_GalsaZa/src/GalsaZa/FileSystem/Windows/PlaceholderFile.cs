@@ -454,7 +454,7 @@ namespace GalsaZa.FileSystem.Windows
             if (notifyChanged)
             {
                 WindowsOperationContextBase context2 = new WindowsOperationContextBase(metadata.RemoteStorageItemId, this.Properties);
-                await Engine.OnItemsChangedAsync(new ItemsChangeAfterEventArgs(operationResult, SyncDirection.Incoming, OperationType.Update, this.Path, this.GetFileSystemItemType(), new IMetadata[]
+                await Engine.OnItemsChangedAsync(new ItemsChangeAfterEventArgs(operationResult, SyncDirection.Incoming, OperationType.Update, System.IO.Path.GetDirectoryName(this.Path), this.GetFileSystemItemType(), new IMetadata[]
                 {
                     metadata
                 }, logger.ComponentName, metadata.RemoteStorageItemId, Engine, null, context2, null, source));

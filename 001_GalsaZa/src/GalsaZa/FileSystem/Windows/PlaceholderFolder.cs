@@ -240,7 +240,7 @@ namespace GalsaZa.FileSystem.Windows
             // other open handles on the folder do not block the change.
             using (SafeFileHandle hFolder = WindowsFileSystemItem.TryGetFileOrFolder(userFileSystemPath, FileAccessRights.GenericRead | FileAccessRights.GenericWrite, FileMode.Open, FileShare.Delete | FileShare.Read | FileShare.Write, out errorHr))
             {
-                // With an invalid handle, errorHr comes from GetSyncHandle and the method returns
+                // With an invalid handle, errorHr comes from TryGetFileOrFolder and the method returns
                 // false.
                 if (!hFolder.IsInvalid)
                 {

@@ -150,7 +150,8 @@ namespace GalsaZa.FileSystem.Windows
                 InSyncResultContext inSync = new InSyncResultContext();
                 if (itemType == FileSystemItemType.File)
                 {
-                    using (FileStream content = new FileStream(itemPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
+                    ItemsChangeProgressEventArgs progress = new ItemsChangeProgressEventArgs(SyncDirection.Outgoing, OperationType.Create, parentPath, itemType, new IMetadata[] { metadata }, logger.ComponentName, parentId, engine, null, context, inSync, OperationSource.Filesystem);
+                    using (Stream content = new FileSystemAdapter.ProgressStream(new FileStream(itemPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete), ((IFileMetadata)metadata).Length.Value, progress, engine))
                     {
                         created = await folder.CreateFileAsync((IFileMetadata)metadata, content, context, inSync, token);
                     }
