@@ -36,17 +36,19 @@ namespace GalsaZa.FileSystem.Tests
             {
                 engine.Filters.Add(new TemporaryFileFilter());
                 List<string> events = new List<string>();
-                engine.ItemsChanging += (sender, e) => events.Add("Changing " + e.OperationType + " " + string.Join(",", e.Items.Select(i => Path.GetFileName(i.Path))));
-                engine.ItemsChanged += (sender, e) => events.Add("Changed " + e.OperationType + " " + string.Join(",", e.Items.Select(i => Path.GetFileName(i.Path))));
+                engine.ItemsChanging += (sender, e) => { lock (events) events.Add("Changing " + e.OperationType + " " + string.Join(",", e.Items.Select(i => Path.GetFileName(i.Path)))); };
+                engine.ItemsChanged += (sender, e) => { lock (events) events.Add("Changed " + e.OperationType + " " + string.Join(",", e.Items.Select(i => Path.GetFileName(i.Path)))); };
                 await engine.StartAsync(false);
 
                 await engine.SyncService.IncomingPooling.ProcessAsync(root);
 
                 Assert.True(File.Exists(Path.Combine(root, "a.txt")));
                 Assert.False(File.Exists(Path.Combine(root, "b.tmp")));
-                Assert.Contains("Changing Create a.txt", events);
-                Assert.Contains("Changed Create a.txt", events);
-                Assert.DoesNotContain(events, e => e.Contains("b.tmp"));
+                string[] raised;
+                lock (events) raised = events.ToArray();
+                Assert.Contains("Changing Create a.txt", raised);
+                Assert.Contains("Changed Create a.txt", raised);
+                Assert.DoesNotContain(raised, e => e.Contains("b.tmp"));
             }
         }
 

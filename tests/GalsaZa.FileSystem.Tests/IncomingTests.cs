@@ -30,11 +30,11 @@ namespace GalsaZa.FileSystem.Tests
 
                 // New remote content updates the placeholder; fetching it is refused by the licence.
                 List<string> updated = new List<string>();
-                engine.ItemsChanged += (sender, e) => updated.AddRange(e.OperationType == OperationType.Update ? e.Items.Select(i => i.Path) : new string[0]);
+                engine.ItemsChanged += (sender, e) => { lock (updated) updated.AddRange(e.OperationType == OperationType.Update ? e.Items.Select(i => i.Path) : new string[0]); };
                 File.WriteAllText(Path.Combine(remote, "a.txt"), "hello world");
                 await engine.SyncService.IncomingPooling.ProcessAsync(root);
                 Assert.Equal(11, new FileInfo(a).Length);
-                Assert.Contains(a, updated);
+                lock (updated) Assert.Contains(a, updated.ToArray());
                 Assert.IsType<License.InvalidLicenseException>(Assert.Single(engine.Errors).Exception);
 
                 Directory.Delete(Path.Combine(remote, "sub"), true);

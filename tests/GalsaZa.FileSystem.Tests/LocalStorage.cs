@@ -19,14 +19,20 @@ namespace GalsaZa.FileSystem.Tests
     {
         internal readonly string RemoteRoot;
 
-        internal readonly List<string> Calls = new List<string>();
+        private readonly List<string> calls = new List<string>();
 
-        internal readonly List<EngineErrorEventArgs> Errors = new List<EngineErrorEventArgs>();
+        private readonly List<EngineErrorEventArgs> errors = new List<EngineErrorEventArgs>();
+
+        /// <summary>A copy of the remote storage calls so far; the engine's threads add under its lock.</summary>
+        internal List<string> Calls { get { lock (calls) return new List<string>(calls); } }
+
+        /// <summary>A copy of the errors so far; the engine's threads add under its lock.</summary>
+        internal List<EngineErrorEventArgs> Errors { get { lock (errors) return new List<EngineErrorEventArgs>(errors); } }
 
         internal LocalEngine(string license, string path, string remoteRoot) : base(license, path)
         {
             RemoteRoot = remoteRoot;
-            Error += (sender, e) => { lock (Errors) Errors.Add(e); };
+            Error += (sender, e) => { lock (errors) errors.Add(e); };
         }
 
         /// <summary>Whether the user is signed in to the remote storage.</summary>
@@ -59,7 +65,7 @@ namespace GalsaZa.FileSystem.Tests
 
         internal void Log(string call)
         {
-            lock (Calls) Calls.Add(call);
+            lock (calls) calls.Add(call);
         }
 
         [DllImport("cldapi.dll", CharSet = CharSet.Unicode)]

@@ -45,7 +45,7 @@ namespace GalsaZa.FileSystem.Tests
             using (LocalEngine engine = new LocalEngine("made-up-licence", root, remote))
             {
                 List<SyncDirection> progress = new List<SyncDirection>();
-                engine.ItemsProgress += (sender, e) => progress.Add(e.Direction);
+                engine.ItemsProgress += (sender, e) => { lock (progress) progress.Add(e.Direction); };
                 using (new BehindTheLicence(engine))
                 {
                     Assert.Equal(0, await Task.Run(() => User.StubListFolder(root)));
@@ -53,7 +53,10 @@ namespace GalsaZa.FileSystem.Tests
                     Assert.Equal(0, await Task.Run(() => User.StubReadFile(a, 0, buffer, 16, out uint read)));
                     Assert.Equal("hello", Encoding.UTF8.GetString(buffer, 0, 5));
                     Assert.Equal(5, engine.Placeholders.GetFile(a).GetDataSizeInfo().OnDiskDataSize);
-                    Assert.All(progress, direction => Assert.Equal(SyncDirection.Incoming, direction));
+                    // The callback's thread may still raise progress after the read returns.
+                    SyncDirection[] directions;
+                    lock (progress) directions = progress.ToArray();
+                    Assert.All(directions, direction => Assert.Equal(SyncDirection.Incoming, direction));
                 }
 
                 await engine.StartAsync(false);

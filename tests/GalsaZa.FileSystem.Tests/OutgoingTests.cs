@@ -29,8 +29,10 @@ namespace GalsaZa.FileSystem.Tests
                 await Eventually(() => engine.Calls.Contains("Write new.txt"));
                 await Eventually(() => PlaceholderItem.TryGetInSync(file, out bool? inSync, out _) && inSync.Value);
                 Assert.Equal("changed", File.ReadAllText(Path.Combine(remote, "new.txt")));
-                Assert.Contains("Outgoing Create new.txt 5/5", progress);
-                Assert.Contains("Outgoing Write new.txt 7/7", progress);
+                string[] reported;
+                lock (progress) reported = progress.ToArray();
+                Assert.Contains("Outgoing Create new.txt 5/5", reported);
+                Assert.Contains("Outgoing Write new.txt 7/7", reported);
 
                 // The new content's ETag is kept, so the next polling round leaves the file as it is.
                 string eTag = ((IFileMetadata)LocalItem.Metadata(Path.Combine(remote, "new.txt"))).ContentETag;
