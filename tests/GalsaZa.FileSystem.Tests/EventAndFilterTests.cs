@@ -93,6 +93,13 @@ namespace GalsaZa.FileSystem.Tests
             WindowsOperationContextBase context = new WindowsOperationContextBase(null, null);
             Assert.False(await autoLock.FilterAsync(SyncDirection.Outgoing, OperationType.Write, file, FileSystemItemType.File, null, context));
             Assert.Same(autoLock, context.Filter);
+
+            // While LibreOffice keeps a document open with its lock file, saves are held back.
+            string document = Path.Combine(root, "doc.odt");
+            File.WriteAllText(Path.Combine(root, aea.LocalizedStrings.cB() + "doc.odt" + aea.LocalizedStrings.cb()), "lock");
+            LibreOfficeFilter libreOffice = new LibreOfficeFilter { SendContentOnUnlock = true };
+            Assert.True(await libreOffice.FilterAsync(SyncDirection.Outgoing, OperationType.Update, document, FileSystemItemType.File, null, null));
+            Assert.False(await libreOffice.FilterAsync(SyncDirection.Outgoing, OperationType.Open, document, FileSystemItemType.File, null, null));
         }
     }
 }

@@ -28,11 +28,12 @@ namespace GalsaZa.FileSystem.Tests
                 Assert.True(WindowsFileSystemItem.TryGetAttributes(a, out FileAttributes? attributes) && (attributes & FileAttributes.Offline) != 0);
                 Assert.True(File.Exists(Path.Combine(root, "sub", "b.txt")));
 
-                // New remote content updates the placeholder; fetching it is refused by the licence.
+                // New remote content updates the placeholder; fetching it is refused by the licence, which fails the round.
                 List<string> updated = new List<string>();
                 engine.ItemsChanged += (sender, e) => { lock (updated) updated.AddRange(e.OperationType == OperationType.Update ? e.Items.Select(i => i.Path) : new string[0]); };
                 File.WriteAllText(Path.Combine(remote, "a.txt"), "hello world");
-                await engine.SyncService.IncomingPooling.ProcessAsync(root);
+                OperationResult update = await engine.SyncService.IncomingPooling.ProcessAsync(root);
+                Assert.False(update.IsSuccess);
                 Assert.Equal(11, new FileInfo(a).Length);
                 lock (updated) Assert.Contains(a, updated.ToArray());
                 Assert.IsType<License.InvalidLicenseException>(Assert.Single(engine.Errors).Exception);

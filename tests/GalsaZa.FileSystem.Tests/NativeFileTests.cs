@@ -43,6 +43,12 @@ namespace GalsaZa.FileSystem.Tests
         }
 
         [Fact]
+        public void NetworkPathsTakeTheLongUncForm()
+        {
+            Assert.Equal(@"\\?\UNC\server\share\a.txt", LongPathString.EnsureLongPathPrefix(@"\\server\share\a.txt"));
+        }
+
+        [Fact]
         public void PlaceholderInfoBufferGrowsToHoldTheIdentity()
         {
             byte[] identity = new byte[600];

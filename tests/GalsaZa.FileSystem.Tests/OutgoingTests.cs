@@ -15,7 +15,7 @@ namespace GalsaZa.FileSystem.Tests
             using (LocalEngine engine = new LocalEngine("made-up-licence", root, remote))
             {
                 List<string> progress = new List<string>();
-                engine.ItemsProgress += (sender, e) => { lock (progress) progress.Add(e.Direction + " " + e.OperationType + " " + Path.GetFileName(e.Items[0].Path) + " " + e.Position + "/" + e.Length); };
+                engine.ItemsProgress += (sender, e) => { lock (progress) progress.Add(e.Direction + " " + e.NotificationTime + " " + e.OperationType + " " + Path.GetFileName(e.Items[0].Path) + " " + e.Position + "/" + e.Length); };
                 await engine.StartAsync(false);
 
                 string file = Path.Combine(root, "new.txt");
@@ -31,8 +31,8 @@ namespace GalsaZa.FileSystem.Tests
                 Assert.Equal("changed", File.ReadAllText(Path.Combine(remote, "new.txt")));
                 string[] reported;
                 lock (progress) reported = progress.ToArray();
-                Assert.Contains("Outgoing Create new.txt 5/5", reported);
-                Assert.Contains("Outgoing Write new.txt 7/7", reported);
+                Assert.Contains("Outgoing Progress Create new.txt 5/5", reported);
+                Assert.Contains("Outgoing Progress Write new.txt 7/7", reported);
 
                 // The new content's ETag is kept, so the next polling round leaves the file as it is.
                 string eTag = ((IFileMetadata)LocalItem.Metadata(Path.Combine(remote, "new.txt"))).ContentETag;

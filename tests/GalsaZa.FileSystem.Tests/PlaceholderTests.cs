@@ -31,6 +31,7 @@ namespace GalsaZa.FileSystem.Tests
                 File.AppendAllText(a, "!");
                 Assert.True(file.TryGetInSync(out inSync) && !inSync.Value);
                 Assert.False(PlaceholderItem.TryGetInSync(Path.Combine(root, "missing.txt"), out _, out _));
+                Assert.False(PlaceholderFile.TryHydrate(Path.Combine(root, "missing.txt"), 0, -1));
             }
         }
 
@@ -58,6 +59,7 @@ namespace GalsaZa.FileSystem.Tests
                 using (StreamReader reader = new StreamReader(properties["count"].GetStream(FileMode.Open, FileAccess.Read, FileShare.Read)))
                     Assert.Equal("42", reader.ReadToEnd());
                 Assert.False(properties.TryGetValue("missing", out _));
+                Assert.False(new App.Sync.FileDataItem(Path.Combine(root, "no-storage", "1"), "count", null).Exists());
             }
         }
     }

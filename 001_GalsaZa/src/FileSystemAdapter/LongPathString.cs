@@ -42,6 +42,9 @@ namespace FileSystemAdapter
             // example "C:\a" becomes @"\\?\C:\a", while @"\\?\C:\a" is returned as is.
             if (path.Trim().StartsWith(LongPathPrefix)) return path;
 
+            // A network path takes the UNC form: @"\\server\share" becomes @"\\?\UNC\server\share".
+            if (path.StartsWith(@"\\")) return LongPathPrefix + "UNC" + path.Substring(1);
+
             return LongPathPrefix + path;
         }
         /// <summary>

@@ -388,10 +388,10 @@ namespace FileSystemAdapter
                 {
                     dictionary.Add(type, AttributeHelper.GetAttributes<ProviderAttribute>(type, true, null).FirstOrDefault());
                 }
+                // Read under the same lock, so a concurrent Add on another type cannot be resizing
+                // the dictionary at the same time.
+                return dictionary[type];
             }
-            // Read outside the lock; a concurrent Add on another type could be resizing the
-            // dictionary at the same time.
-            return dictionary[type];
         }
         public static bool TryCreateProvider(Type marshalingType, out INativeProvider helper)
         {

@@ -595,9 +595,9 @@ namespace PlaceholderStorage
                     // taking element 1 assumes the prefix itself contains exactly one colon before
                     // the key.
                     string fileName = customDataEnumerator.Current.FileName.Split(':')[1];
-                    // Removing the prefix length leaves just the key, since the name after the
-                    // split starts with the remainder of KeyPrefix.
-                    string key = fileName.Substring(KeyPrefix.Length);
+                    // Removing the remainder of KeyPrefix after its colon leaves just the key,
+                    // since the name after the split starts with that remainder.
+                    string key = fileName.Substring(KeyPrefix.Split(':')[1].Length);
                     var customData = new FileDataItem(customDataPath, key, logger);
                     return new KeyValuePair<string, IDataItem>(key, customData);
                 }

@@ -272,12 +272,12 @@ namespace App.Sync
                             }
 
                             // By default only the range the platform asked for is sent. For files
-                            // larger than 4294967296 bytes the whole file size is used as the
-                            // length instead.
+                            // larger than 4294967296 bytes the rest of the file from the requested
+                            // offset is used as the length instead.
                             long length = requestArgs.GetFetchData().RequiredLength;
                             if (context.FileSize > 4294967296L)
                             {
-                                length = context.FileSize;
+                                length = context.FileSize - requestArgs.GetFetchData().RequiredFileOffset;
                             }
 
                             // The concurrency limiter bounds how many downloads write at once. It

@@ -192,10 +192,7 @@ namespace App.Sync
             //If storage does not exist, it will be created.
             if (mode == FileMode.Create || mode == FileMode.OpenOrCreate || mode == FileMode.CreateNew)
             {
-                // Only the parent of the storage path is created here; the storage path itself
-                // must already exist or be created by the native open.
-                string directory = System.IO.Path.GetDirectoryName(customDataPath);
-                Directory.CreateDirectory(directory);
+                Directory.CreateDirectory(customDataPath);
             }
 
             return WindowsFileSystemItem.Open(dataItemPath, (Interop.NativeApi.FileAccessRights)access, mode, share);
@@ -209,8 +206,7 @@ namespace App.Sync
             //If storage does not exist, it will be created.
             if (mode == FileMode.Create || mode == FileMode.OpenOrCreate || mode == FileMode.CreateNew)
             {
-                string directory = System.IO.Path.GetDirectoryName(customDataPath);
-                Directory.CreateDirectory(directory);
+                Directory.CreateDirectory(customDataPath);
             }
 
             return new FileStream(dataItemPath, mode, access, share);
@@ -229,13 +225,14 @@ namespace App.Sync
             SafeFileHandle handle = null;
             try
             {
-                // The open result decides existence; only ERROR_FILE_NOT_FOUND counts as missing,
-                // so other open failures and exceptions still report true.
+                // The open result decides existence; only ERROR_FILE_NOT_FOUND and
+                // ERROR_PATH_NOT_FOUND count as missing, so other open failures and exceptions
+                // still report true.
                 if (!WindowsFileSystemItem.TryGetFileOrFolder(dataItemPath, Interop.NativeApi.FileAccessRights.GenericRead, FileMode.Open, FileShare.Delete | FileShare.Read | FileShare.Write, out handle))
                 {
                     int code = Marshal.GetLastWin32Error();
-                    // ERROR_FILE_NOT_FOUND
-                    if (code == 2)
+                    // ERROR_FILE_NOT_FOUND, ERROR_PATH_NOT_FOUND
+                    if (code == 2 || code == 3)
                     {
                         exists = false;
                     }

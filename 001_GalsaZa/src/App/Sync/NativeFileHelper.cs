@@ -178,10 +178,12 @@ namespace App.Sync
         {
             try
             {
-                SafeFileHandle metadataSafeHandle = GetMetadatSafeHandle(placeholderSafeHandle, fileId, NativeApi.FileAccessRights.None, FileShare.Delete | FileShare.Read | FileShare.Write);
-                if (metadataSafeHandle == null || metadataSafeHandle.IsInvalid)
+                using (SafeFileHandle metadataSafeHandle = GetMetadatSafeHandle(placeholderSafeHandle, fileId, NativeApi.FileAccessRights.None, FileShare.Delete | FileShare.Read | FileShare.Write))
                 {
-                    return false;
+                    if (metadataSafeHandle == null || metadataSafeHandle.IsInvalid)
+                    {
+                        return false;
+                    }
                 }
             }
             catch
@@ -231,9 +233,13 @@ namespace App.Sync
                         if (NativeApi.GetFinalPathNameByHandle(metadataSafeHandle, sb, bufferSize, NativeApi.FinalPathNameFlags.Default) != 0)
                         {
                             fullPath = sb.ToString();
-                            // Strips the four-character long-path prefix so callers get an
-                            // ordinary path, for example "\\?\C:\a.txt" becomes "C:\a.txt".
-                            if (fullPath.StartsWith(@"\\?\"))
+                            // Strips the long-path prefix so callers get an ordinary path, for
+                            // example "\\?\C:\a.txt" becomes "C:\a.txt" and "\\?\UNC\s\a.txt" becomes "\\s\a.txt".
+                            if (fullPath.StartsWith(@"\\?\UNC\"))
+                            {
+                                fullPath = @"\" + fullPath.Remove(0, 7);
+                            }
+                            else if (fullPath.StartsWith(@"\\?\"))
                             {
                                 fullPath = fullPath.Remove(0, 4);
                             }

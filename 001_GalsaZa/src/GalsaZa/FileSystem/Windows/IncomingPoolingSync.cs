@@ -389,6 +389,8 @@ public class IncomingPoolingSync
                     var updateResult = await ((IServerNotifications)engine.CreateServerNotifications(OperationSource.Server, itemFullPath, logger)).UpdateAsync(item);
                     result.Count += updateResult.Count;
                     result.History.Add(updateResult);
+                    // A failed update marks the result as failed, as a failed create or delete does.
+                    if (!updateResult.IsSuccess) result.SetFailed(updateResult.Status, updateResult.Message);
                 }
             }
             catch (Exception ex)

@@ -38,7 +38,7 @@ namespace GalsaZa.FileSystem.Windows
         /// <param name="result">Operation result or null if operation has not yet been executed.</param>
         internal ItemsChangeProgressEventArgs(
             SyncDirection direction, OperationType operationType, string path, FileSystemItemType? fsItemType, IMetadata[] metadata, string targetPath, byte[] remoteStorageItemId, EngineWindows engine, string processInfo, IOperationContext operationContext, IResultContextBase resultContext, OperationSource source = OperationSource.User, OperationResult result = null)
-            : base(NotificationTime.After, result, direction, operationType, path, fsItemType, metadata, targetPath, remoteStorageItemId, engine, processInfo, operationContext, resultContext, source)
+            : base(NotificationTime.Progress, result, direction, operationType, path, fsItemType, metadata, targetPath, remoteStorageItemId, engine, processInfo, operationContext, resultContext, source)
         { }
 
     }

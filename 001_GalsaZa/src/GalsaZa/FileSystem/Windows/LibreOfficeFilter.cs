@@ -98,11 +98,10 @@ namespace GalsaZa.FileSystem.Windows
 
             switch (operationType)
             {
-                case OperationType.Open:
-                case OperationType.Read:
-                case OperationType.Delete:
-                    // Open, read and delete are skipped only when SendContentOnUnlock is set and
-                    // the document's lock file exists on disk. Otherwise they hydrate.
+                case OperationType.Update:
+                case OperationType.Unlock:
+                    // Update and unlock are held back only when SendContentOnUnlock is set and
+                    // the document's lock file exists on disk, until LibreOffice closes it.
                     if (this.SendContentOnUnlock)
                     {
                         if (HasLockFile(path))

@@ -152,9 +152,8 @@ namespace GalsaZa.FileSystem.Windows
                     return hResult.IsSuccess();
                 }
                 // A handle that exists but is not usable yields the last Win32 error, and a null
-                // handle falls back to E_FAIL. If the helper returns false with a null handle,
-                // though, reading IsInvalid throws.
-                hResult = safeHandle.IsInvalid ? (ErrorInfo)Win32ErrorFactory.GetLastError() : (ErrorInfo)E_FAIL;
+                // handle falls back to E_FAIL.
+                hResult = safeHandle != null && safeHandle.IsInvalid ? (ErrorInfo)Win32ErrorFactory.GetLastError() : (ErrorInfo)E_FAIL;
                 return false;
             }
             finally
@@ -250,9 +249,9 @@ namespace GalsaZa.FileSystem.Windows
         /// <param name="fileShare">Sharing permission for the file.</param>
         public static void Dehydrate(string path, long offset, long length, FileShare fileShare = FileShare.Delete)
         {
-            // This overload opens the file with Delete access only, while the path-based Try
-            // variant asks for ReadWrite.
-            using (WindowsFileSystemItem item = WindowsFileSystemItem.Open(path, FileAccessRights.Delete, FileMode.Open, fileShare))
+            // Dehydration needs write access, so this overload asks for ReadWrite like the
+            // path-based Try variant.
+            using (WindowsFileSystemItem item = WindowsFileSystemItem.Open(path, FileAccessRights.ReadWrite, FileMode.Open, fileShare))
             {
                  Dehydrate(item.SafeHandle, offset, length);
             }
@@ -338,6 +337,7 @@ namespace GalsaZa.FileSystem.Windows
         internal override async Task<OperationResult> ProcessOperationAsync(OperationSource source, IMetadata metadata, bool forceSync, bool allowOverwrite, ILogger? logger = default, CancellationToken cancellationToken = default)
         {
             OperationResult result = new OperationResult(OperationStatus.Success);
+            logger = logger ?? Engine.Logger;
             // A cancelled token is checked only once, before any work starts; the awaits below do
             // not receive the token.
             if (cancellationToken.IsCancellationRequested)
@@ -589,8 +589,8 @@ namespace GalsaZa.FileSystem.Windows
                 // The after-event always carries an array, which is empty when no metadata came
                 // back from the read.
                 IMetadata[] items = resultMetadata != null ? new IMetadata[] { resultMetadata } : new IMetadata[0];
-                // logger.ComponentName is read without a null check; TryShadowDownloadAsync
-                // supplies the engine logger, but ProcessOperationAsync may pass null.
+                // TryShadowDownloadAsync and ProcessOperationAsync both supply the engine logger
+                // when none is given.
                 await Engine.OnItemsChangedAsync(new ItemsChangeAfterEventArgs(result, SyncDirection.Incoming, OperationType.ShadowDownload, Path, FileSystemItemType.File, items, logger.ComponentName, remoteStorageItemId, Engine, null, transferContext, null, source));
             }
         }
