@@ -43,7 +43,7 @@ namespace FileSystemAdapter
 
         public override bool CanRead => this.innerStream.CanRead;
         public override bool CanSeek => this.innerStream.CanSeek;
-        public override bool CanWrite => this.innerStream.CanWrite;
+        public override bool CanWrite => false;
 
         /// <summary>
         /// Length comes from the inner stream, while progress reports the bytesTotal given to the

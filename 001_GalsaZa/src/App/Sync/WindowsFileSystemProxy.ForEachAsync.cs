@@ -35,9 +35,9 @@ namespace App.Sync
 
                 if (cancellationToken.IsCancellationRequested)
                 {
-                    // Returns without awaiting items already started; they keep running and
-                    // release the semaphore themselves.
-                    return;
+                    // Starts no more items; those already started are awaited below, so they
+                    // release the semaphore before it is disposed.
+                    break;
                 }
 
                 async Task TaskWrapper()

@@ -147,10 +147,11 @@ namespace GalsaZa.FileSystem.Windows
             {
                 if (!initialized)
                 {
-                    initialized = true;
                     // Settings are validated before any component is built, since every component
-                    // below takes the engine Path.
+                    // below takes the engine Path; a failed validation leaves the flag unset, so a
+                    // later start tries again.
                     base.ValidateSettings();
+                    initialized = true;
                     string channelName = RpcChannel.GetChannelName(Path);
                     shellExtensionsServer = new ShellExtensionsServer(channelName, this, Logger);
                     cloudProviderCallbacks = new CloudProviderCallbacks(this, Path);
