@@ -463,6 +463,8 @@ namespace GalsaZa.FileSystem.Windows.WinUI
                     PinUnpinClicked(null, null);
                 }
                 HideWindow();
+                stoppedIcon.Dispose();
+                syncIcon.Dispose();
                 notifyIcon.Icon = startedIcon;
                 notifyIcon.Text = NotifyIconText;
                 notifyIcon.ContextMenuStrip = contextMenu;
@@ -690,14 +692,14 @@ namespace GalsaZa.FileSystem.Windows.WinUI
                     // throws OperationCanceledException, which ends the loop quietly.
                     while (!cancelationToken.IsCancellationRequested)
                     {
-                        ProcessEngineEventAsync(eventsQueue.Take(cancelationToken));
+                        ProcessEngineEventAsync(eventsQueue.Take(cancelationToken), cancelationToken);
                     }
                 }
                 catch (OperationCanceledException) { }
             }, cancelationToken);
         }
 
-        private void ProcessEngineEventAsync((ItemsChangeEventArgs e, EngineEventKind kind) eventData)
+        private void ProcessEngineEventAsync((ItemsChangeEventArgs e, EngineEventKind kind) eventData, CancellationToken cancelationToken)
         {
             var tcs = new TaskCompletionSource<bool>();
             // Every change to LineItems and the scroll viewer happens inside this delegate on the
@@ -705,6 +707,14 @@ namespace GalsaZa.FileSystem.Windows.WinUI
             // itself.
             dispatcherQueue.TryEnqueue(async () =>
             {
+                // An event still queued when the worker was cancelled (unmount or close) is not
+                // rendered.
+                if (cancelationToken.IsCancellationRequested)
+                {
+                    tcs.SetResult(false);
+                    return;
+                }
+
                 ResourceLoader resourceLoader = new ResourceLoader("GalsaZa.FileSystem.Windows.WinUI/Resources");
 
                 // Progress.
@@ -800,9 +810,9 @@ namespace GalsaZa.FileSystem.Windows.WinUI
                 tcs.SetResult(true);
             });
             // Blocks the background worker until the UI thread has rendered this event, so rows
-            // are applied one at a time, in queue order. If TryEnqueue fails, the delegate never
-            // runs and this wait never returns.
-            tcs.Task.Wait();
+            // are applied one at a time, in queue order. Cancelling ends the wait, so the UI thread
+            // can wait for the worker while this delegate is still queued behind it.
+            tcs.Task.Wait(cancelationToken);
         }
 
 
@@ -1162,7 +1172,10 @@ namespace GalsaZa.FileSystem.Windows.WinUI
                 }
 
                 var bitmapImage = new BitmapImage();
-                bitmapImage.SetSource(thumbnailImage);
+                using (thumbnailImage)
+                {
+                    await bitmapImage.SetSourceAsync(thumbnailImage);
+                }
                 return bitmapImage;
             }
             catch (Exception)
