@@ -11,8 +11,9 @@ using GalsaZa.FileSystem.Windows;
 
 // Mirrors a local folder (the "remote storage") into a sync root folder.
 // Usage: dotnet run --project example [syncRoot] [remoteFolder] [--wait]
-string root = args.Length > 0 && !args[0].StartsWith("--") ? args[0] : Path.Combine(Path.GetTempPath(), "galsaza-example", "root");
-string remote = args.Length > 1 && !args[1].StartsWith("--") ? args[1] : Path.Combine(Path.GetTempPath(), "galsaza-example", "remote");
+// The engine takes full paths, so folders given as relative paths are resolved first.
+string root = Path.GetFullPath(args.Length > 0 && !args[0].StartsWith("--") ? args[0] : Path.Combine(Path.GetTempPath(), "galsaza-example", "root"));
+string remote = Path.GetFullPath(args.Length > 1 && !args[1].StartsWith("--") ? args[1] : Path.Combine(Path.GetTempPath(), "galsaza-example", "remote"));
 Directory.CreateDirectory(root);
 Directory.CreateDirectory(remote);
 if (!Directory.EnumerateFileSystemEntries(remote).Any())
