@@ -8,7 +8,6 @@ using Contexts;
 using FileSystemAdapter;
 using GalsaZa.FileSystem.Windows;
 using Handlers;
-using I;
 
 namespace GalsaZa.FileSystem.Tests
 {

@@ -27,8 +27,8 @@ namespace GalsaZa.FileSystem.Tests
         {
             Assert.True(EnumMappingAttribute.TryFindEnumValue(typeof(NativeApi.FileIdInfo), out NativeApi.FileInfoByHandleClass idClass));
             Assert.Equal(NativeApi.FileInfoByHandleClass.FileIdInfo, idClass);
-            Assert.True(EnumMappingAttribute.TryFindEnumValue(typeof(CloudFilterApi.CF_PLACEHOLDER_STANDARD_INFO), out CloudFilterApi.S standard));
-            Assert.Equal(CloudFilterApi.S.Standard, standard);
+            Assert.True(EnumMappingAttribute.TryFindEnumValue(typeof(CloudFilterApi.CF_PLACEHOLDER_STANDARD_INFO), out CloudFilterApi.PlaceholderInfoClass standard));
+            Assert.Equal(CloudFilterApi.PlaceholderInfoClass.Standard, standard);
 
             Assert.False(EnumMappingAttribute.TryFindEnumValue(typeof(Guid), out NativeApi.FileInfoByHandleClass _));
             Assert.False(EnumMappingAttribute.HasAttributeForEnumValue(NativeApi.FileInfoByHandleClass.FileNameInfo, typeof(NativeApi.FileIdInfo)));

@@ -7,9 +7,9 @@ namespace Contexts
     /// Names the SDK header and documentation id of a native declaration.
     /// </summary>
     [AttributeUsage(AttributeTargets.All, AllowMultiple = false, Inherited = false)]
-    internal class b : Attribute
+    internal class NativeDeclarationAttribute : Attribute
     {
-        public b(string header)
+        public NativeDeclarationAttribute(string header)
         {
             Header = header;
         }
@@ -25,9 +25,9 @@ namespace Contexts
     /// SECURITY_ATTRIBUTES.
     /// </summary>
     [StructLayout(LayoutKind.Sequential)]
-    public class c
+    public class SecurityAttributes
     {
-        public int nLength = Marshal.SizeOf(typeof(c));
+        public int nLength = Marshal.SizeOf(typeof(SecurityAttributes));
         public IntPtr lpSecurityDescriptor;
         [MarshalAs(UnmanagedType.Bool)]
         public bool bInheritHandle;
@@ -37,26 +37,26 @@ namespace Contexts
     /// SIZE_T.
     /// </summary>
     [StructLayout(LayoutKind.Sequential)]
-    public struct d
+    public struct SizeT
     {
         private readonly UIntPtr value;
 
-        private d(ulong value)
+        private SizeT(ulong value)
         {
             this.value = (UIntPtr)value;
         }
 
-        public static explicit operator d(int value) => new d(checked((ulong)value));
+        public static explicit operator SizeT(int value) => new SizeT(checked((ulong)value));
 
-        public static explicit operator d(uint value) => new d(value);
+        public static explicit operator SizeT(uint value) => new SizeT(value);
 
-        public static explicit operator int(d size) => checked((int)(ulong)size.value);
+        public static explicit operator int(SizeT size) => checked((int)(ulong)size.value);
 
-        public static explicit operator uint(d size) => checked((uint)(ulong)size.value);
+        public static explicit operator uint(SizeT size) => checked((uint)(ulong)size.value);
 
-        public static bool operator <(d left, d right) => (ulong)left.value < (ulong)right.value;
+        public static bool operator <(SizeT left, SizeT right) => (ulong)left.value < (ulong)right.value;
 
-        public static bool operator >(d left, d right) => (ulong)left.value > (ulong)right.value;
+        public static bool operator >(SizeT left, SizeT right) => (ulong)left.value > (ulong)right.value;
     }
 
     /// <summary>

@@ -10,13 +10,13 @@ namespace FileSystemAdapter
     {
         protected IntPtr handle;
 
-        protected Contexts.d size;
+        protected Contexts.SizeT size;
 
         /// <summary>Size of the block in bytes.</summary>
-        public Contexts.d A() => size;
+        public Contexts.SizeT GetSize() => size;
 
         /// <summary>Resizes the block; the content up to the smaller size is kept.</summary>
-        public void A(Contexts.d newSize)
+        public void SetSize(Contexts.SizeT newSize)
         {
             handle = Resize(handle, (int)newSize);
             size = newSize;
@@ -35,7 +35,7 @@ namespace FileSystemAdapter
             {
                 Free(handle);
                 handle = IntPtr.Zero;
-                size = (Contexts.d)0;
+                size = (Contexts.SizeT)0;
             }
             GC.SuppressFinalize(this);
         }
@@ -46,16 +46,16 @@ namespace FileSystemAdapter
     /// <summary>
     /// Buffer in memory from the process heap.
     /// </summary>
-    public class N : global::c.o<global::I.P>
+    public class HeapBuffer : AllocatedBuffer<HeapAllocator>
     {
-        public N(Contexts.d size) : base(size)
+        public HeapBuffer(Contexts.SizeT size) : base(size)
         {
         }
 
         /// <summary>Buffer that holds a copy of <paramref name="value"/>.</summary>
-        public static N A<T>(ref T value) where T : struct
+        public static HeapBuffer FromStructure<T>(ref T value) where T : struct
         {
-            N buffer = new N((Contexts.d)Marshal.SizeOf<T>());
+            HeapBuffer buffer = new HeapBuffer((Contexts.SizeT)Marshal.SizeOf<T>());
             Marshal.StructureToPtr(value, (IntPtr)buffer, false);
             return buffer;
         }
@@ -64,9 +64,9 @@ namespace FileSystemAdapter
     /// <summary>
     /// Buffer that holds a copy of a byte array.
     /// </summary>
-    public class NativeBuffer : N
+    public class NativeBuffer : HeapBuffer
     {
-        public NativeBuffer(byte[] data) : base((Contexts.d)data.Length)
+        public NativeBuffer(byte[] data) : base((Contexts.SizeT)data.Length)
         {
             Marshal.Copy(data, 0, (IntPtr)this, data.Length);
         }
@@ -103,44 +103,38 @@ namespace FileSystemAdapter
             return block;
         }
     }
-}
 
-namespace c
-{
     /// <summary>
     /// Buffer whose memory comes from the <typeparamref name="TMem"/> allocator.
     /// </summary>
-    public abstract class o<TMem> : FileSystemAdapter.BufferHandle where TMem : global::I.P, new()
+    public abstract class AllocatedBuffer<TMem> : BufferHandle where TMem : HeapAllocator, new()
     {
         private static readonly TMem memory = new TMem();
 
-        protected o(Contexts.d size)
+        protected AllocatedBuffer(Contexts.SizeT size)
         {
             this.size = size;
             handle = memory.Allocate((int)size);
         }
 
         /// <summary>Reads a <typeparamref name="T"/> at <paramref name="offset"/>.</summary>
-        public T A<T>(int offset) where T : struct => Marshal.PtrToStructure<T>(handle + offset);
+        public T Read<T>(int offset) where T : struct => Marshal.PtrToStructure<T>(handle + offset);
 
         protected override IntPtr Resize(IntPtr block, int newSize) => memory.Reallocate(block, newSize);
 
         protected override void Free(IntPtr block) => memory.Free(block);
 
-        ~o()
+        ~AllocatedBuffer()
         {
             if (handle != IntPtr.Zero)
                 memory.Free(handle);
         }
     }
-}
 
-namespace I
-{
     /// <summary>
     /// Allocator of process heap memory.
     /// </summary>
-    public class P
+    public class HeapAllocator
     {
         public virtual IntPtr Allocate(int size) => Marshal.AllocHGlobal(Math.Max(size, 1));
 

@@ -77,7 +77,7 @@ namespace FileSystemAdapter
         }
 
         /// <summary>CF_PLACEHOLDER_INFO_CLASS.</summary>
-        public enum S : uint
+        public enum PlaceholderInfoClass : uint
         {
             Basic = 0,
 
@@ -465,11 +465,11 @@ namespace FileSystemAdapter
         /// <summary>
         /// Query that fills a buffer with information of class <typeparamref name="TInfoClass"/>.
         /// </summary>
-        public delegate ErrorInfo ak<THandle, TInfoClass>(THandle handle, TInfoClass infoClass, IntPtr infoBuffer, uint infoBufferLength, out uint returnedLength);
+        public delegate ErrorInfo InfoQuery<THandle, TInfoClass>(THandle handle, TInfoClass infoClass, IntPtr infoBuffer, uint infoBufferLength, out uint returnedLength);
 
         /// <summary>CfGetPlaceholderInfo.</summary>
         [DllImport("cldapi.dll", EntryPoint = "CfGetPlaceholderInfo", ExactSpelling = true)]
-        public static extern ErrorInfo A(NativeHandle fileHandle, S infoClass, IntPtr infoBuffer, uint infoBufferLength, out uint returnedLength);
+        public static extern ErrorInfo GetPlaceholderInfo(NativeHandle fileHandle, PlaceholderInfoClass infoClass, IntPtr infoBuffer, uint infoBufferLength, out uint returnedLength);
 
         [DllImport("cldapi.dll", EntryPoint = "CfDisconnectSyncRoot", ExactSpelling = true)]
         public static extern ErrorInfo DisconnectSyncRoot(ConnectionHandle connectionKey);

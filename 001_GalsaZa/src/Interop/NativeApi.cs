@@ -45,16 +45,16 @@ namespace Interop
         /// <summary>FILE_INFO_BY_HANDLE_CLASS.</summary>
         public enum FileInfoByHandleClass
         {
-            [EnumMapping(typeof(DS))]
+            [EnumMapping(typeof(FileNameInfo))]
             FileNameInfo = 2,
 
-            [EnumMapping(typeof(DR))]
+            [EnumMapping(typeof(FileStreamInfo))]
             FileStreamInfo = 7,
 
-            [EnumMapping(typeof(DT))]
+            [EnumMapping(typeof(FileIdBothDirInfo))]
             FileIdBothDirectoryInfo = 10,
 
-            [EnumMapping(typeof(DW))]
+            [EnumMapping(typeof(FileRemoteProtocolInfo))]
             FileRemoteProtocolInfo = 13,
 
             [EnumMapping(typeof(FileIdInfo))]
@@ -114,7 +114,7 @@ namespace Interop
 
         /// <summary>FILE_NAME_INFO (fixed part).</summary>
         [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
-        public struct DS
+        public struct FileNameInfo
         {
             public uint FileNameLength;
             public char FileName;
@@ -122,7 +122,7 @@ namespace Interop
 
         /// <summary>FILE_STREAM_INFO (fixed part).</summary>
         [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
-        public struct DR
+        public struct FileStreamInfo
         {
             public uint NextEntryOffset;
             public uint StreamNameLength;
@@ -133,7 +133,7 @@ namespace Interop
 
         /// <summary>FILE_ID_BOTH_DIR_INFO (fixed part).</summary>
         [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
-        public struct DT
+        public struct FileIdBothDirInfo
         {
             public uint NextEntryOffset;
             public uint FileIndex;
@@ -155,7 +155,7 @@ namespace Interop
 
         /// <summary>FILE_REMOTE_PROTOCOL_INFO.</summary>
         [StructLayout(LayoutKind.Sequential)]
-        public struct DW
+        public struct FileRemoteProtocolInfo
         {
             public ushort StructureVersion;
             public ushort StructureSize;
@@ -171,12 +171,12 @@ namespace Interop
             public uint[] ProtocolSpecific;
 
             /// <summary>Instance with the version and size the call requires.</summary>
-            public static DW fww = new DW { StructureVersion = 2, StructureSize = 116, GenericReserved = new uint[8], ProtocolSpecific = new uint[16] };
+            public static FileRemoteProtocolInfo Default = new FileRemoteProtocolInfo { StructureVersion = 2, StructureSize = 116, GenericReserved = new uint[8], ProtocolSpecific = new uint[16] };
         }
 
         /// <summary>CREATEFILE2_EXTENDED_PARAMETERS.</summary>
         [StructLayout(LayoutKind.Sequential)]
-        public struct akh
+        public struct CreateFile2ExtendedParameters
         {
             public uint dwSize;
             public uint dwFileAttributes;
@@ -191,7 +191,7 @@ namespace Interop
         private static extern bool GetFileInformationByHandleEx(NativeHandle file, FileInfoByHandleClass infoClass, IntPtr info, uint bufferSize);
 
         /// <summary>GetFileInformationByHandleEx into <paramref name="buffer"/>.</summary>
-        public static bool a(NativeHandle handle, FileInfoByHandleClass infoClass, BufferHandle buffer, uint bufferSize) => GetFileInformationByHandleEx(handle, infoClass, (IntPtr)buffer, bufferSize);
+        public static bool GetFileInformationByHandle(NativeHandle handle, FileInfoByHandleClass infoClass, BufferHandle buffer, uint bufferSize) => GetFileInformationByHandleEx(handle, infoClass, (IntPtr)buffer, bufferSize);
 
         /// <summary>Reads information of class <paramref name="infoClass"/>; throws on failure.</summary>
         public static T GetFileInformation<T>(NativeHandle handle, FileInfoByHandleClass infoClass) where T : struct
@@ -202,7 +202,7 @@ namespace Interop
         }
 
         [DllImport("kernel32.dll", ExactSpelling = true, SetLastError = true)]
-        public static extern SafeFileHandle OpenFileById(NativeHandle volumeHint, ref FileIdDescriptor fileId, FileAccessRights desiredAccess, FileShare shareMode, Contexts.c securityAttributes, PlaceholderAttributes flagsAndAttributes);
+        public static extern SafeFileHandle OpenFileById(NativeHandle volumeHint, ref FileIdDescriptor fileId, FileAccessRights desiredAccess, FileShare shareMode, Contexts.SecurityAttributes securityAttributes, PlaceholderAttributes flagsAndAttributes);
 
         [DllImport("kernel32.dll", EntryPoint = "GetFileAttributesW", ExactSpelling = true, SetLastError = true, CharSet = CharSet.Unicode)]
         public static extern uint GetFileAttributes(string fileName);

@@ -8,7 +8,7 @@ namespace App.Sync
         /// <summary>
         /// https://docs.microsoft.com/en-us/windows/desktop/api/cfapi/nf-cfapi-cfconnectsyncroot
         /// </summary>
-        [global::Contexts.b("cfapi.h", MSDNShortId = "287DA978-9797-48DF-9C90-BA53BB82475C")]
+        [global::Contexts.NativeDeclarationAttribute("cfapi.h", MSDNShortId = "287DA978-9797-48DF-9C90-BA53BB82475C")]
         [System.Runtime.InteropServices.DllImport("cldapi.dll", EntryPoint = "CfConnectSyncRoot", ExactSpelling = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.Winapi)]
         internal static extern
           global::Handlers.ErrorInfo ConnectSyncRoot(
@@ -23,7 +23,7 @@ namespace App.Sync
         /// <summary>
         /// https://docs.microsoft.com/en-us/windows/desktop/api/cfapi/nf-cfapi-cfupdateplaceholder
         /// </summary>
-        [global::Contexts.b("cfapi.h", MSDNShortId = "13F2BF9A-505F-4CFB-B008-7DDE85A3C581")]
+        [global::Contexts.NativeDeclarationAttribute("cfapi.h", MSDNShortId = "13F2BF9A-505F-4CFB-B008-7DDE85A3C581")]
         [System.Runtime.InteropServices.DllImport("cldapi.dll", EntryPoint = "CfUpdatePlaceholder", ExactSpelling = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.Winapi)]
         internal static extern
           global::Handlers.ErrorInfo UpdatePlaceholder(
@@ -45,7 +45,7 @@ namespace App.Sync
         /// https://docs.microsoft.com/en-us/windows/desktop/api/cfapi/nf-cfapi-cfgetplaceholderstatefromfileinfo
         /// </summary>
         [System.Runtime.InteropServices.DllImport("cldapi.dll", EntryPoint = "CfGetPlaceholderStateFromFileInfo", ExactSpelling = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.Winapi)]
-        [global::Contexts.b("cfapi.h", MSDNShortId = "33DB8FAC-D2C9-4BBB-8505-1D9A680EA2BF")]
+        [global::Contexts.NativeDeclarationAttribute("cfapi.h", MSDNShortId = "33DB8FAC-D2C9-4BBB-8505-1D9A680EA2BF")]
         public static extern GalsaZa.FileSystem.Windows.PlaceholderState GetPlaceholderStateFromFileInfo(nint infoBuffer, global::Interop.NativeApi.FileInfoByHandleClass infoClass);
 
         /// <summary>
@@ -53,25 +53,25 @@ namespace App.Sync
         /// as separate arguments. SetLastError keeps the Win32 error readable after a failed open.
         /// </summary>
         [System.Runtime.InteropServices.DllImport("kernel32.dll", EntryPoint = "CreateFile2", ExactSpelling = true, SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.Winapi)]
-        [global::Contexts.b("fileapi.h", MSDNShortId = "cd7a81f3-60ee-443a-99f3-a4c8afd365e7")]
+        [global::Contexts.NativeDeclarationAttribute("fileapi.h", MSDNShortId = "cd7a81f3-60ee-443a-99f3-a4c8afd365e7")]
         private static extern Microsoft.Win32.SafeHandles.SafeFileHandle CreateFile2(
             [System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.LPWStr)] string fileName,
             global::Interop.NativeApi.FileAccessRights desiredAccess,
             System.IO.FileShare shareMode,
             System.IO.FileMode creationDisposition,
-            in global::Interop.NativeApi.akh pCreateExParams);
+            in global::Interop.NativeApi.CreateFile2ExtendedParameters pCreateExParams);
 
         /// <summary>
         /// CharSet.Auto binds to the wide-character entry point on Windows. SetLastError lets
         /// callers read the Win32 error after a failed open.
         /// </summary>
         [System.Runtime.InteropServices.DllImport("kernel32.dll", EntryPoint = "CreateFile", CharSet = System.Runtime.InteropServices.CharSet.Auto, SetLastError = true, CallingConvention = System.Runtime.InteropServices.CallingConvention.Winapi)]
-        [global::Contexts.b("FileAPI.h", MSDNShortId = "aa363858")]
+        [global::Contexts.NativeDeclarationAttribute("FileAPI.h", MSDNShortId = "aa363858")]
         private static extern Microsoft.Win32.SafeHandles.SafeFileHandle CreateFile(
             string fileName, global::Interop.NativeApi.FileAccessRights desiredAccess,
             System.IO.FileShare shareMode,
             [System.Runtime.InteropServices.Optional]
-            global::Contexts.c securityAttributes,
+            global::Contexts.SecurityAttributes securityAttributes,
             System.IO.FileMode creationDisposition, global::FileSystemAdapter.PlaceholderAttributes flagsAndAttributes,
             [System.Runtime.InteropServices.Optional]
             global::Interop.NativeHandle templateFile);
@@ -89,7 +89,7 @@ namespace App.Sync
           global::FileSystemAdapter.LongPathString path,
           global::Interop.NativeApi.FileAccessRights access,
           System.IO.FileShare share,
-          System.IO.FileMode mode, in global::Interop.NativeApi.akh pCreateExParams) => CreateFile2((string)path, access, share, mode, in pCreateExParams);
+          System.IO.FileMode mode, in global::Interop.NativeApi.CreateFile2ExtendedParameters pCreateExParams) => CreateFile2((string)path, access, share, mode, in pCreateExParams);
 
         /// <summary>
         /// Calls the CreateFile function.
@@ -108,7 +108,7 @@ namespace App.Sync
             global::Interop.NativeApi.FileAccessRights access,
             System.IO.FileShare share,
             [System.Runtime.InteropServices.Optional]
-        global::Contexts.c securityAttributes,
+        global::Contexts.SecurityAttributes securityAttributes,
             System.IO.FileMode mode, global::FileSystemAdapter.PlaceholderAttributes attributes,
             [System.Runtime.InteropServices.Optional]
         global::Interop.NativeHandle template) => CreateFile((string)path, access, share, securityAttributes, mode, attributes, template);
@@ -117,7 +117,7 @@ namespace App.Sync
         /// Maps TInfo to its information-class enum value through EnumMappingAttribute, then calls
         /// the query with a buffer that grows on demand.
         /// </summary>
-        private static bool TryQueryInfo<TInfo, TInfoClass, THandle>(global::FileSystemAdapter.CloudFilterApi.ak<THandle, TInfoClass> query, THandle handle, out TInfo info, out global::Handlers.ErrorInfo status)
+        private static bool TryQueryInfo<TInfo, TInfoClass, THandle>(global::FileSystemAdapter.CloudFilterApi.InfoQuery<THandle, TInfoClass> query, THandle handle, out TInfo info, out global::Handlers.ErrorInfo status)
             where TInfo : struct
             where TInfoClass : struct, System.Enum
         {
@@ -133,29 +133,29 @@ namespace App.Sync
             // more, which the retry loop handles.
             TInfo initial = default(TInfo);
             using (
-                global::FileSystemAdapter.N buffer = global::FileSystemAdapter.N.A<TInfo>(ref initial))
+                global::FileSystemAdapter.HeapBuffer buffer = global::FileSystemAdapter.HeapBuffer.FromStructure<TInfo>(ref initial))
             {
                 uint requiredSize;
                 status = query.Invoke(
-                    handle, infoClass, (nint)(global::FileSystemAdapter.BufferHandle)buffer, (uint)((global::FileSystemAdapter.BufferHandle)buffer).A(), out requiredSize);
+                    handle, infoClass, (nint)(global::FileSystemAdapter.BufferHandle)buffer, (uint)((global::FileSystemAdapter.BufferHandle)buffer).GetSize(), out requiredSize);
                 // 234 is the Win32 insufficient-buffer error, also used by name in TryReadInfo.
                 // The retry stops once the buffer reaches 32768 bytes, so a query that keeps
                 // failing ends with that error in status.
                 while (status == (global::Handlers.ErrorInfo)(global::Handlers.Win32ErrorFactory)234u &&
-                       ((global::FileSystemAdapter.BufferHandle)buffer).A() < (global::Contexts.d)32768)
+                       ((global::FileSystemAdapter.BufferHandle)buffer).GetSize() < (global::Contexts.SizeT)32768)
                 {
-                    ((global::FileSystemAdapter.BufferHandle)buffer).A((global::Contexts.d)(requiredSize * 4u));
+                    ((global::FileSystemAdapter.BufferHandle)buffer).SetSize((global::Contexts.SizeT)(requiredSize * 4u));
                     // Each retry resizes to four times the size the native call reported, leaving
                     // room for data that grows between calls. For example, a report of 600 bytes
                     // gives a 2400-byte buffer.
-                    status = query.Invoke(handle, infoClass, (nint)(global::FileSystemAdapter.BufferHandle)buffer, (uint)((global::FileSystemAdapter.BufferHandle)buffer).A(), out requiredSize);
+                    status = query.Invoke(handle, infoClass, (nint)(global::FileSystemAdapter.BufferHandle)buffer, (uint)((global::FileSystemAdapter.BufferHandle)buffer).GetSize(), out requiredSize);
                 }
 
                 if (status.IsSuccess())
                 {
                     // Only the fixed TInfo part is read from the start of the buffer. Trailing
                     // variable-length data stays in the buffer and is freed with it.
-                    info = ((global::c.o<global::I.P>)buffer).A<TInfo>(0);
+                    info = ((global::FileSystemAdapter.AllocatedBuffer<global::FileSystemAdapter.HeapAllocator>)buffer).Read<TInfo>(0);
                     return true;
                 }
             }
@@ -176,7 +176,7 @@ namespace App.Sync
         /// <returns><c>true</c> if the call succeeded, <c>false</c> otherwise.</returns>
         public static bool TryGetInfo<TInfo>(global::Interop.NativeHandle handle, out TInfo info, out global::Handlers.ErrorInfo status) where TInfo : struct =>
 #pragma warning disable CA1416
-            TryQueryInfo<TInfo, global::FileSystemAdapter.CloudFilterApi.S, global::Interop.NativeHandle>(new global::FileSystemAdapter.CloudFilterApi.ak<global::Interop.NativeHandle, global::FileSystemAdapter.CloudFilterApi.S>(global::FileSystemAdapter.CloudFilterApi.A), handle, out info, out status);
+            TryQueryInfo<TInfo, global::FileSystemAdapter.CloudFilterApi.PlaceholderInfoClass, global::Interop.NativeHandle>(new global::FileSystemAdapter.CloudFilterApi.InfoQuery<global::Interop.NativeHandle, global::FileSystemAdapter.CloudFilterApi.PlaceholderInfoClass>(global::FileSystemAdapter.CloudFilterApi.GetPlaceholderInfo), handle, out info, out status);
 #pragma warning restore CA1416
 
         /// <summary>
@@ -195,32 +195,32 @@ namespace App.Sync
             if (!global::FileSystemAdapter.EnumMappingAttribute.HasAttributeForEnumValue<global::Interop.NativeApi.FileInfoByHandleClass>(infoClass, typeof(TInfo)))
                 throw new System.InvalidOperationException(global::aea.LocalizedStrings.c());
 
-            global::FileSystemAdapter.N buffer;
+            global::FileSystemAdapter.HeapBuffer buffer;
             // These three types get room for 65 eight-byte entries after the fixed struct, so in
             // the common case one call is enough.
-            if (typeof(TInfo) == typeof(global::Interop.NativeApi.DS) ||
-                typeof(TInfo) == typeof(global::Interop.NativeApi.DR) ||
-                typeof(TInfo) == typeof(global::Interop.NativeApi.DT)
+            if (typeof(TInfo) == typeof(global::Interop.NativeApi.FileNameInfo) ||
+                typeof(TInfo) == typeof(global::Interop.NativeApi.FileStreamInfo) ||
+                typeof(TInfo) == typeof(global::Interop.NativeApi.FileIdBothDirInfo)
             )
             {
-                buffer = new global::FileSystemAdapter.N((global::Contexts.d)(System.Runtime.InteropServices.Marshal.SizeOf(typeof(TInfo)) + 8 * 65));
+                buffer = new global::FileSystemAdapter.HeapBuffer((global::Contexts.SizeT)(System.Runtime.InteropServices.Marshal.SizeOf(typeof(TInfo)) + 8 * 65));
             }
-            else if (typeof(TInfo) == typeof(global::Interop.NativeApi.DW))
+            else if (typeof(TInfo) == typeof(global::Interop.NativeApi.FileRemoteProtocolInfo))
             {
                 // DW starts from the fww instance rather than a default value.
-                buffer = global::FileSystemAdapter.N.A<global::Interop.NativeApi.DW>(ref global::Interop.NativeApi.DW.fww);
+                buffer = global::FileSystemAdapter.HeapBuffer.FromStructure<global::Interop.NativeApi.FileRemoteProtocolInfo>(ref global::Interop.NativeApi.FileRemoteProtocolInfo.Default);
             }
             else
             {
                 TInfo initial = default(TInfo);
-                buffer = global::FileSystemAdapter.N.A<TInfo>(ref initial);
+                buffer = global::FileSystemAdapter.HeapBuffer.FromStructure<TInfo>(ref initial);
             }
 
             using (buffer)
             {
                 // The loop repeats until the native read succeeds. Only insufficient-buffer errors
                 // retry, so it cannot spin on other errors.
-                while (!global::Interop.NativeApi.a(handle, infoClass, (global::FileSystemAdapter.BufferHandle)buffer, (uint)((global::FileSystemAdapter.BufferHandle)buffer).A()))
+                while (!global::Interop.NativeApi.GetFileInformationByHandle(handle, infoClass, (global::FileSystemAdapter.BufferHandle)buffer, (uint)((global::FileSystemAdapter.BufferHandle)buffer).GetSize()))
                 {
                     const uint insufficientBuffer = 234;
                     const uint noMoreFiles = 18;
@@ -228,7 +228,7 @@ namespace App.Sync
                     global::Handlers.Win32ErrorFactory lastError = global::Handlers.Win32ErrorFactory.GetLastError();
                     if (lastError == insufficientBuffer)
                     {
-                        ((global::FileSystemAdapter.BufferHandle)buffer).A((global::Contexts.d)((int)((global::FileSystemAdapter.BufferHandle)buffer).A() * 2));
+                        ((global::FileSystemAdapter.BufferHandle)buffer).SetSize((global::Contexts.SizeT)((int)((global::FileSystemAdapter.BufferHandle)buffer).GetSize() * 2));
                     }
                     else
                     {
@@ -246,7 +246,7 @@ namespace App.Sync
                 }
 
                 status = (global::Handlers.ErrorInfo)0;
-                info = ((global::c.o<global::I.P>)buffer).A<TInfo>(0);
+                info = ((global::FileSystemAdapter.AllocatedBuffer<global::FileSystemAdapter.HeapAllocator>)buffer).Read<TInfo>(0);
                 return true;
             }
         }
@@ -254,7 +254,7 @@ namespace App.Sync
         /// <summary>
         /// Placeholder File / Directory creation Common Structures.
         /// </summary>
-        [global::Contexts.b("cfapi.h", MSDNShortId = "F1633983-DAB2-4072-AA9E-DC7015E6B988")]
+        [global::Contexts.NativeDeclarationAttribute("cfapi.h", MSDNShortId = "F1633983-DAB2-4072-AA9E-DC7015E6B988")]
         internal struct CallbackRegistration
         {
             /// <summary>

@@ -2,7 +2,6 @@ using App.Placeholders;
 using Contexts;
 using FileSystemAdapter;
 using Handlers;
-using I;
 using aea;
 using GalsaZa.FileSystem;
 using GalsaZa.FileSystem.License;

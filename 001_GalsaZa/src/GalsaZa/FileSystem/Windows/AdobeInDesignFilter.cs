@@ -9,7 +9,7 @@ namespace GalsaZa.FileSystem.Windows
     public class AdobeInDesignFilter : FileSystemFilter
     {
         /// <summary>True when a lock file of the document at <paramref name="path"/> exists.</summary>
-        internal static bool a(string path)
+        internal static bool HasLockFile(string path)
         {
             string folder = string.IsNullOrEmpty(path) ? null : Path.GetDirectoryName(path);
             if (string.IsNullOrEmpty(folder) || !Directory.Exists(folder))

@@ -12,7 +12,7 @@ namespace GalsaZa.FileSystem.Windows
         public static List<string> Extensions = new List<string> { ".dwg" };
 
         /// <summary>True when the lock file of the drawing at <paramref name="path"/> exists.</summary>
-        internal static bool a(string path)
+        internal static bool HasLockFile(string path)
         {
             if (string.IsNullOrEmpty(path) || !Extensions.Contains(Path.GetExtension(path).ToLower()))
                 return false;

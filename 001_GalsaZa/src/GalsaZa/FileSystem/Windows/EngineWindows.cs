@@ -568,7 +568,7 @@ namespace GalsaZa.FileSystem.Windows
         internal virtual ClientNotificationsBase CreateClientNotifications(string userFileSystemPath, ILogger logger)
         {
             logger = logger ?? Logger;
-            return new global::I.ClientNotificationsImpl(userFileSystemPath, this, logger);
+            return new ClientNotificationsImpl(userFileSystemPath, this, logger);
         }
 
         /// <summary>

@@ -26,9 +26,9 @@ namespace GalsaZa.FileSystem.Windows
             // that hit the disk, are skipped. A null path goes to each check as it is.
             return MsOfficeFilter.HasOwnerFile(path) ||
                 LibreOfficeFilter.HasLockFile(path) ||
-                AutoCadFilter.a(path) ||
+                AutoCadFilter.HasLockFile(path) ||
                 PhotoshopFilter.IsExcludedPath(path) ||
-                AdobeInDesignFilter.a(path)
+                AdobeInDesignFilter.HasLockFile(path)
                 ;
         }
 

@@ -9,7 +9,6 @@ using System.Threading.Tasks;
 using App.Sync;
 using Contexts;
 using Handlers;
-using I;
 using GalsaZa.FileSystem.Windows.Synchronization;
 
 namespace GalsaZa.FileSystem.Windows;

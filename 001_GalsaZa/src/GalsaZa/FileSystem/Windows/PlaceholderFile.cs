@@ -8,7 +8,6 @@ using App.Sync;
 using Contexts;
 using FileSystemAdapter;
 using Handlers;
-using I;
 using aea;
 using GalsaZa.FileSystem;
 using Microsoft.Win32.SafeHandles;

@@ -143,12 +143,12 @@ namespace GalsaZa.FileSystem.Windows
                 if (handle.IsInvalid)
                     return false;
                 int fixedSize = Marshal.OffsetOf<CloudFilterApi.CF_PLACEHOLDER_STANDARD_INFO>(nameof(CloudFilterApi.CF_PLACEHOLDER_STANDARD_INFO.FileIdentityLength)).ToInt32() + sizeof(uint);
-                using (N buffer = new N((Contexts.d)(fixedSize + ItemRecord.BlockSize * 2)))
+                using (HeapBuffer buffer = new HeapBuffer((Contexts.SizeT)(fixedSize + ItemRecord.BlockSize * 2)))
                 {
-                    error = CloudFilterApi.A(handle, CloudFilterApi.S.Standard, (IntPtr)buffer, (uint)buffer.GetLength(), out uint returned);
+                    error = CloudFilterApi.GetPlaceholderInfo(handle, CloudFilterApi.PlaceholderInfoClass.Standard, (IntPtr)buffer, (uint)buffer.GetLength(), out uint returned);
                     if (error.IsFailure())
                         return false;
-                    CloudFilterApi.CF_PLACEHOLDER_STANDARD_INFO info = buffer.A<CloudFilterApi.CF_PLACEHOLDER_STANDARD_INFO>(0);
+                    CloudFilterApi.CF_PLACEHOLDER_STANDARD_INFO info = buffer.Read<CloudFilterApi.CF_PLACEHOLDER_STANDARD_INFO>(0);
                     identity = new byte[info.FileIdentityLength];
                     Marshal.Copy((IntPtr)buffer + fixedSize, identity, 0, identity.Length);
                     return true;

@@ -95,7 +95,7 @@ namespace GalsaZa.FileSystem.Windows
                 case RpcMethod.GetThumbnail:
                     string itemPath = request.Paths.Single();
                     PlaceholderItem.TryGetItemRecord(itemPath, engine.dataStore.GetOptions(), out App.Sync.ItemRecord itemRecord, out _);
-                    IFileSystemItem item = await new I.ClientNotificationsImpl(itemPath, itemRecord, engine, logger).GetItemAsync() ?? throw new FileNotFoundException(null, itemPath);
+                    IFileSystemItem item = await new ClientNotificationsImpl(itemPath, itemRecord, engine, logger).GetItemAsync() ?? throw new FileNotFoundException(null, itemPath);
                     return await item.GetThumbnailAsync(request.ThumbnailSize, new WindowsOperationContextBase(itemRecord.RemoteId, null));
                 default:
                     throw new NotSupportedException(request.Method.ToString());

@@ -118,7 +118,7 @@ namespace GalsaZa.FileSystem.Windows
             // Writing to a placeholder takes it out of sync; its content then goes out.
             if (PlaceholderItem.TryGetInSync(itemPath, out bool? inSync, out _) && inSync == false)
             {
-                await new I.ClientNotificationsImpl(itemPath, engine, logger).UpdateAsync(placeholder, new WindowsOperationContextBase(null, placeholder.Properties), token);
+                await new ClientNotificationsImpl(itemPath, engine, logger).UpdateAsync(placeholder, new WindowsOperationContextBase(null, placeholder.Properties), token);
             }
         }
 
@@ -136,8 +136,8 @@ namespace GalsaZa.FileSystem.Windows
                 return;
 
             IMetadata metadata = itemType == FileSystemItemType.File
-                ? I.ClientNotificationsImpl.GetMetadata(new FileInfo(itemPath), context)
-                : I.ClientNotificationsImpl.GetMetadata(new DirectoryInfo(itemPath), context);
+                ? ClientNotificationsImpl.GetMetadata(new FileInfo(itemPath), context)
+                : ClientNotificationsImpl.GetMetadata(new DirectoryInfo(itemPath), context);
             metadata.RemoteStorageParentItemId = parentId;
 
             OperationResult result = await engine.OnItemsChangingAsync(new ItemsChangeBeforeEventArgs(SyncDirection.Outgoing, OperationType.Create, parentPath, itemType, new IMetadata[] { metadata }, logger.ComponentName, parentId, engine, null, context, null, OperationSource.Filesystem));

@@ -5,9 +5,8 @@ using System.Threading.Tasks;
 using App.Sync;
 using Contexts;
 using GalsaZa.FileSystem;
-using GalsaZa.FileSystem.Windows;
 
-namespace I
+namespace GalsaZa.FileSystem.Windows
 {
     /// <summary>
     /// Passes a change made in the user file system to the application's item, with the engine's
