@@ -138,7 +138,7 @@ namespace FileSystemAdapter
     {
         public virtual IntPtr Allocate(int size) => Marshal.AllocHGlobal(Math.Max(size, 1));
 
-        public virtual IntPtr Reallocate(IntPtr block, int size) => Marshal.ReAllocHGlobal(block, (IntPtr)Math.Max(size, 1));
+        public virtual IntPtr Reallocate(IntPtr block, int size) => Marshal.ReAllocHGlobal(block, Math.Max(size, 1));
 
         public virtual void Free(IntPtr block) => Marshal.FreeHGlobal(block);
     }

@@ -119,7 +119,7 @@ namespace App.Sync
             NativeMethods.ConnectSyncRoot(
                 syncRootPath,
                 callbackRegistrations,
-                (IntPtr)0,
+                IntPtr.Zero,
                 CloudFilterApi.ConnectFlags.RequireProcessInfo | CloudFilterApi.ConnectFlags.RequireFullFilePath,
                 out connectionKey)
             .ThrowIfFailed(null);
@@ -226,7 +226,7 @@ namespace App.Sync
             ItemRecord itemRecord = null;
             // Starts from the status given here so the after-event has a result even when the
             // download never begins.
-            OperationResult result = new OperationResult((OperationStatus)1, 0, null, null, null);
+            OperationResult result = new OperationResult(OperationStatus.Error, 0, null, null, null);
             IFileMetadata metadata = null;
 
             try
@@ -285,7 +285,7 @@ namespace App.Sync
                             using (ItemWriteContext writeContext = engine.concurrencyLimiter.Enter(disposeToken))
                             {
                                 IFileMetadata fileMetadata = (IFileMetadata)ClientNotificationsImpl.GetMetadata(new FileInfo(fullPath), context);
-                                resultContext.progressArgs = new ItemsChangeProgressEventArgs((SyncDirection)1, (OperationType)3, fullPath, FileSystemItemType.File, new IFileMetadata[] { fileMetadata }, logger.ComponentName, itemRecord?.RemoteId, engine, null, context, resultContext, (OperationSource)1, null);
+                                resultContext.progressArgs = new ItemsChangeProgressEventArgs(SyncDirection.Incoming, OperationType.Download, fullPath, FileSystemItemType.File, new IFileMetadata[] { fileMetadata }, logger.ComponentName, itemRecord?.RemoteId, engine, null, context, resultContext, (OperationSource)1, null);
 
                                 using (Stream output = new ChunkedWriteStream(requestArgs.GetFetchData().RequiredFileOffset, length, context.FileSize, resultContext))
                                 {
@@ -303,7 +303,7 @@ namespace App.Sync
                                     // Before-change handlers may veto the download. On a veto the
                                     // method returns at once, and the finally block reports their
                                     // result.
-                                    result = await engine.OnItemsChangingAsync(new ItemsChangeBeforeEventArgs((SyncDirection)1, (OperationType)3, fullPath, FileSystemItemType.File, new IFileMetadata[] { fileMetadata }, logger.ComponentName, itemRecord?.RemoteId, engine, null, context, resultContext, (OperationSource)1));
+                                    result = await engine.OnItemsChangingAsync(new ItemsChangeBeforeEventArgs(SyncDirection.Incoming, OperationType.Download, fullPath, FileSystemItemType.File, new IFileMetadata[] { fileMetadata }, logger.ComponentName, itemRecord?.RemoteId, engine, null, context, resultContext, (OperationSource)1));
                                     if (!result.IsSuccess)
                                     {
                                         return;
@@ -323,7 +323,7 @@ namespace App.Sync
                                     }
                                     if (!resultContext.IsSuccess())
                                     {
-                                        result = HResultOperationResult.FromHResult((ErrorInfo)resultContext.GetStatus(), 0, null, (OperationStatus)3);
+                                        result = HResultOperationResult.FromHResult((ErrorInfo)resultContext.GetStatus(), 0, null, OperationStatus.Failed);
                                     }
                                     result.SetSucess(1, null);
                                 }
@@ -332,7 +332,7 @@ namespace App.Sync
                         else
                         {
                             resultContext?.ReportStatus(CloudFileStatus.STATUS_CLOUD_FILE_UNSUCCESSFUL);
-                            result = HResultOperationResult.FromHResult(error, 0, LocalizedStrings.ParentIdNotFound(), (OperationStatus)1);
+                            result = HResultOperationResult.FromHResult(error, 0, LocalizedStrings.ParentIdNotFound(), OperationStatus.Error);
                         }
                     }
                 }
@@ -348,7 +348,7 @@ namespace App.Sync
             {
                 // The after-event gets an empty array rather than null when no metadata was read.
                 IMetadata[] changedItems = metadata != null ? new IMetadata[] { metadata } : new IMetadata[0];
-                await engine.OnItemsChangedAsync(new ItemsChangeAfterEventArgs(result, (SyncDirection)1, (OperationType)3, fullPath, FileSystemItemType.File, changedItems, logger.ComponentName, itemRecord?.RemoteId, engine, null, context, resultContext, (OperationSource)1));
+                await engine.OnItemsChangedAsync(new ItemsChangeAfterEventArgs(result, SyncDirection.Incoming, OperationType.Download, fullPath, FileSystemItemType.File, changedItems, logger.ComponentName, itemRecord?.RemoteId, engine, null, context, resultContext, (OperationSource)1));
             }
         }
 
@@ -425,7 +425,7 @@ namespace App.Sync
             string fullPath = null;
             ConfirmationResultContext resultContext = null;
             ItemRecord itemRecord = null;
-            OperationResult result = new OperationResult((OperationStatus)1, 0, null, null, null);
+            OperationResult result = new OperationResult(OperationStatus.Error, 0, null, null, null);
             FileOperationContext context = null;
 
             try
@@ -458,7 +458,7 @@ namespace App.Sync
             {
                 // The after-event runs on every path, including early return during shutdown, in
                 // which case path, record and context may still be null.
-                await engine.OnItemsChangedAsync(new ItemsChangeAfterEventArgs(result, (SyncDirection)0, (OperationType)6, fullPath, itemRecord?.ItemType, new IMetadata[0], logger.ComponentName, itemRecord?.RemoteId, engine, null, context, resultContext, (OperationSource)1));
+                await engine.OnItemsChangedAsync(new ItemsChangeAfterEventArgs(result, SyncDirection.Outgoing, OperationType.Delete, fullPath, itemRecord?.ItemType, new IMetadata[0], logger.ComponentName, itemRecord?.RemoteId, engine, null, context, resultContext, (OperationSource)1));
             }
         }
 
@@ -584,7 +584,7 @@ namespace App.Sync
                             // If the file was closed while the lock was being taken, the lock is
                             // released at once so it is not left held with no open handle. The
                             // extra status is treated like success here.
-                            if ((result.IsSuccess || result.Status == (OperationStatus)8388609) && !engine.SyncService.OpenFiles.Contains(fullPath))
+                            if ((result.IsSuccess || result.Status == OperationStatus.AlreadyLocked) && !engine.SyncService.OpenFiles.Contains(fullPath))
                             {
                                 await notifications.UnlockAsync(FileSystemItemType.File, context, disposeToken);
                             }

@@ -212,8 +212,7 @@ namespace GalsaZa.FileSystem.Windows
         internal static bool HasLockFile(string path)
         {
             // Each call checks the disk, so the result can change between calls.
-            string o = GetLockFilePath(path);
-            return o != null;
+            return GetLockFilePath(path) != null;
         }
 
 
@@ -224,7 +223,7 @@ namespace GalsaZa.FileSystem.Windows
         /// <returns>Path to the lock file if it exists, null otherwise.</returns>
         private static string GetLockFilePath(string path)
         {
-            string o = null;
+            string lockFilePath = null;
             // Only the platform separator is searched. A path without one, or a file without an
             // extension, has no lock file.
             int pos = path.LastIndexOf(Path.DirectorySeparatorChar);
@@ -232,13 +231,13 @@ namespace GalsaZa.FileSystem.Windows
             {
                 // The prefix goes in before the file name and the suffix after the full name,
                 // extension included, in the same directory.
-                o = path.Insert(pos + 1, aea.LocalizedStrings.cB());
-                o += aea.LocalizedStrings.cb();
+                lockFilePath = path.Insert(pos + 1, aea.LocalizedStrings.cB());
+                lockFilePath += aea.LocalizedStrings.cb();
                 // Only a lock file that exists counts. The path is built but not returned when the
                 // file is missing.
-                if (File.Exists(o))
+                if (File.Exists(lockFilePath))
                 {
-                    return o;
+                    return lockFilePath;
                 }
             }
 

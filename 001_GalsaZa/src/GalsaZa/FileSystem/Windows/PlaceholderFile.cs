@@ -419,7 +419,7 @@ namespace GalsaZa.FileSystem.Windows
                 // A pinned file is first updated without its pin state.
                 if (forceSync && (fileAttributes & PlaceholderAttributes.Pinned) != 0)
                 {
-                    hr = CloudFilterApi.UpdatePlaceholder(handle, ref placeholderInfo, (IntPtr)(BufferHandle)identityBuffer, (uint)((BufferHandle)identityBuffer).GetLength(), null, 0, CloudFilterApi.OpenFileFlags.MarkInSync, ref usn, IntPtr.Zero);
+                    hr = CloudFilterApi.UpdatePlaceholder(handle, ref placeholderInfo, (IntPtr)identityBuffer, (uint)identityBuffer.GetLength(), null, 0, CloudFilterApi.OpenFileFlags.MarkInSync, ref usn, IntPtr.Zero);
                     if (hr.IsFailure())
                     {
                         return operationResult.SetException(hr.ToException(null));
@@ -441,7 +441,7 @@ namespace GalsaZa.FileSystem.Windows
                     // The pin and unpin bits are restored here, after the first update for a
                     // pinned file left them out, so the placeholder keeps its original pin state.
                     placeholderInfo.BasicInfo.FileAttributes |= pinned | unpinned;
-                    hr = CloudFilterApi.UpdatePlaceholder(handle, ref placeholderInfo, (IntPtr)(BufferHandle)identityBuffer, (uint)((BufferHandle)identityBuffer).GetLength(), null, 0, updateFlags, ref usn, IntPtr.Zero);
+                    hr = CloudFilterApi.UpdatePlaceholder(handle, ref placeholderInfo, (IntPtr)identityBuffer, (uint)identityBuffer.GetLength(), null, 0, updateFlags, ref usn, IntPtr.Zero);
                     if (hr.IsFailure())
                     {
                         return operationResult.SetException(hr.ToException(null));
@@ -632,7 +632,7 @@ namespace GalsaZa.FileSystem.Windows
             {
                 // The shadow path lives in the item's custom properties, so it persists between
                 // calls and between instances of this class.
-                if (((IDictionary<string, IDataItem>)Properties).TryGetValue(LocalizedStrings.ShadowFilePathKey(), out IDataItem item))
+                if (Properties.TryGetValue(LocalizedStrings.ShadowFilePathKey(), out IDataItem item))
                 {
                     if (item.TryGetValue<string>(out string value))
                     {

@@ -63,7 +63,7 @@ namespace GalsaZa.FileSystem.Windows
         /// <inheritdoc/>
         public void DeleteLockInfo()
         {
-            ((IDictionary<string, IDataItem>)Properties).Remove(LocalizedStrings.LockInfoKey());
+            Properties.Remove(LocalizedStrings.LockInfoKey());
         }
 
     }

@@ -241,7 +241,7 @@ namespace App.Sync
                 {
                     // Generic IEnumerator<T> always implements IDisposable, so this cast does not
                     // fail on a non-null enumerator.
-                    System.IDisposable disposable = (System.IDisposable)this.inner;
+                    System.IDisposable disposable = inner;
                     if (disposable != null)
                         disposable.Dispose();
                 }
@@ -251,7 +251,7 @@ namespace App.Sync
             public void Dispose()
             {
                 this.ReleaseResources(true);
-                System.GC.SuppressFinalize((object)this);
+                System.GC.SuppressFinalize(this);
             }
         }
     }

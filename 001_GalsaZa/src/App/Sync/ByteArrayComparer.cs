@@ -15,7 +15,7 @@ namespace App.Sync
                 return left == right;
             }
 
-            return System.Linq.Enumerable.SequenceEqual<byte>((System.Collections.Generic.IEnumerable<byte>)left, (System.Collections.Generic.IEnumerable<byte>)right);
+            return System.Linq.Enumerable.SequenceEqual<byte>(left, right);
         }
 
         public int GetHashCode(byte[] key)
@@ -24,7 +24,7 @@ namespace App.Sync
             if (key == null) throw new System.ArgumentNullException(global::aea.LocalizedStrings.B());
             // The hash is the sum of the bytes, so order does not matter: {1,2} and {2,1} both
             // hash to 3. Only SequenceEqual separates them.
-            return System.Linq.Enumerable.Sum<byte>((System.Collections.Generic.IEnumerable<byte>)key, (System.Func<byte, int>)(value => (int)value));
+            return System.Linq.Enumerable.Sum<byte>(key, value => value);
         }
     }
 }

@@ -137,25 +137,25 @@ namespace App.Sync
             {
                 uint requiredSize;
                 status = query.Invoke(
-                    handle, infoClass, (nint)(global::FileSystemAdapter.BufferHandle)buffer, (uint)((global::FileSystemAdapter.BufferHandle)buffer).GetSize(), out requiredSize);
+                    handle, infoClass, (nint)buffer, (uint)buffer.GetSize(), out requiredSize);
                 // 234 is the Win32 insufficient-buffer error, also used by name in TryReadInfo.
                 // The retry stops once the buffer reaches 32768 bytes, so a query that keeps
                 // failing ends with that error in status.
                 while (status == (global::Handlers.ErrorInfo)(global::Handlers.Win32ErrorFactory)234u &&
-                       ((global::FileSystemAdapter.BufferHandle)buffer).GetSize() < (global::Contexts.SizeT)32768)
+                       buffer.GetSize() < (global::Contexts.SizeT)32768)
                 {
-                    ((global::FileSystemAdapter.BufferHandle)buffer).SetSize((global::Contexts.SizeT)(requiredSize * 4u));
+                    buffer.SetSize((global::Contexts.SizeT)(requiredSize * 4u));
                     // Each retry resizes to four times the size the native call reported, leaving
                     // room for data that grows between calls. For example, a report of 600 bytes
                     // gives a 2400-byte buffer.
-                    status = query.Invoke(handle, infoClass, (nint)(global::FileSystemAdapter.BufferHandle)buffer, (uint)((global::FileSystemAdapter.BufferHandle)buffer).GetSize(), out requiredSize);
+                    status = query.Invoke(handle, infoClass, (nint)buffer, (uint)buffer.GetSize(), out requiredSize);
                 }
 
                 if (status.IsSuccess())
                 {
                     // Only the fixed TInfo part is read from the start of the buffer. Trailing
                     // variable-length data stays in the buffer and is freed with it.
-                    info = ((global::FileSystemAdapter.AllocatedBuffer<global::FileSystemAdapter.HeapAllocator>)buffer).Read<TInfo>(0);
+                    info = buffer.Read<TInfo>(0);
                     return true;
                 }
             }
@@ -220,7 +220,7 @@ namespace App.Sync
             {
                 // The loop repeats until the native read succeeds. Only insufficient-buffer errors
                 // retry, so it cannot spin on other errors.
-                while (!global::Interop.NativeApi.GetFileInformationByHandle(handle, infoClass, (global::FileSystemAdapter.BufferHandle)buffer, (uint)((global::FileSystemAdapter.BufferHandle)buffer).GetSize()))
+                while (!global::Interop.NativeApi.GetFileInformationByHandle(handle, infoClass, buffer, (uint)buffer.GetSize()))
                 {
                     const uint insufficientBuffer = 234;
                     const uint noMoreFiles = 18;
@@ -228,7 +228,7 @@ namespace App.Sync
                     global::Handlers.Win32ErrorFactory lastError = global::Handlers.Win32ErrorFactory.GetLastError();
                     if (lastError == insufficientBuffer)
                     {
-                        ((global::FileSystemAdapter.BufferHandle)buffer).SetSize((global::Contexts.SizeT)((int)((global::FileSystemAdapter.BufferHandle)buffer).GetSize() * 2));
+                        buffer.SetSize((global::Contexts.SizeT)((int)buffer.GetSize() * 2));
                     }
                     else
                     {
@@ -246,7 +246,7 @@ namespace App.Sync
                 }
 
                 status = (global::Handlers.ErrorInfo)0;
-                info = ((global::FileSystemAdapter.AllocatedBuffer<global::FileSystemAdapter.HeapAllocator>)buffer).Read<TInfo>(0);
+                info = buffer.Read<TInfo>(0);
                 return true;
             }
         }
