@@ -18,33 +18,33 @@ namespace Contexts
         /// Backing fields are hidden from the debugger so only the public properties show.
         /// </summary>
         [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-        readonly IProcessInfo ProcessInfo_;
+        readonly IProcessInfo processInfo;
         [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-        readonly byte PriorityHint_;
+        readonly byte priorityHint;
         [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-        readonly ulong FileId_;
+        readonly ulong fileId;
         [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-        readonly long FileSize_;
+        readonly long fileSize;
         [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-        readonly byte[] FileIdentityData_;
+        readonly byte[] fileIdentityData;
 
         protected readonly CF_CALLBACK_INFO CallbackInfo;
         protected readonly GalsaZa.FileSystem.Engine Engine;
 
         /// <inheritdoc />
-        public override IProcessInfo ProcessInfo { get => ProcessInfo_; }
+        public override IProcessInfo ProcessInfo { get => processInfo; }
 
         /// <inheritdoc />
-        public override byte PriorityHint { get => PriorityHint_; }
+        public override byte PriorityHint { get => priorityHint; }
 
         /// <inheritdoc />
-        public ulong FileId { get => FileId_; }
+        public ulong FileId { get => fileId; }
              
         /// <inheritdoc />
-        public long FileSize { get => FileSize_; }
+        public long FileSize { get => fileSize; }
 
         /// <inheritdoc />
-        public byte[] FileIdentityData { get => FileIdentityData_; }
+        public byte[] FileIdentityData { get => fileIdentityData; }
 
 
         /// <summary>Creates a context from the callback information.</summary>
@@ -60,12 +60,12 @@ namespace Contexts
             Engine = engine;
             // ProcessInfo and PriorityHint override the base getters, which would otherwise return
             // fields this class never sets.
-            ProcessInfo_ = new App.Sync.ProcessInfo(callbackInfo.ProcessInfo);
-            PriorityHint_ = callbackInfo.PriorityHint;
-            FileId_ = callbackInfo.FileId;
-            FileSize_ = callbackInfo.FileSize;
+            processInfo = new App.Sync.ProcessInfo(callbackInfo.ProcessInfo);
+            priorityHint = callbackInfo.PriorityHint;
+            fileId = callbackInfo.FileId;
+            fileSize = callbackInfo.FileSize;
             // Null when the caller passes no identity data; FileIdentityData then returns null.
-            FileIdentityData_ = fileIdentityData;
+            this.fileIdentityData = fileIdentityData;
         }
     }
 

@@ -82,7 +82,7 @@ namespace App.Sync
         /// Standard dispose pattern. overridable.
         /// </summary>
         /// <param name="disposing">Whether called from Dispose.</param>
-        protected virtual void Dispose2(bool disposing)
+        protected virtual void Dispose(bool disposing)
         {
             // Repeated Dispose calls do nothing after the first one.
             if (!disposed)
@@ -104,7 +104,7 @@ namespace App.Sync
         /// </summary>
         public void Dispose()
         {
-            Dispose2(true);
+            Dispose(true);
         }
 
         private bool disposed = false;
@@ -182,11 +182,11 @@ namespace App.Sync
         /// Standard dispose pattern. 
         /// </summary>
         /// <param name="disposing">Whether called from Dispose.</param>
-        protected override void Dispose2(bool disposing)
+        protected override void Dispose(bool disposing)
         {
             // The base class removes the entry from the registry first. Its own disposed flag is
             // separate from the one in this class.
-            base.Dispose2(disposing);
+            base.Dispose(disposing);
 
             if (!disposed)
             {
@@ -247,7 +247,7 @@ namespace App.Sync
         /// <summary>
         /// Releases the lock.
         /// </summary>
-        protected virtual void Dispose4(bool disposing)
+        protected virtual void Dispose(bool disposing)
         {
             if (!this.disposed)
             {
@@ -270,7 +270,7 @@ namespace App.Sync
         /// </summary>
         public void Dispose()
         {
-            Dispose4(true);
+            Dispose(true);
         }
     }
 

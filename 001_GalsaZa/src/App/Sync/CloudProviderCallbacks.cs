@@ -827,7 +827,7 @@ namespace App.Sync
         /// Disposes the cancellation entries once; later calls do nothing. Stop is not called from
         /// here, so Stop must run first to disconnect.
         /// </summary>
-        protected virtual void Dispose3(bool disposing)
+        protected virtual void Dispose(bool disposing)
         {
             if (!disposed)
             {
@@ -844,7 +844,7 @@ namespace App.Sync
 
         public void Dispose()
         {
-            Dispose3(true);
+            Dispose(true);
             GC.SuppressFinalize(this);
         }
     }

@@ -16,35 +16,35 @@ namespace GalsaZa.FileSystem.Windows
         /// Backing fields are hidden from the debugger so only the public properties show.
         /// </summary>
         [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-        ICustomData properties_;
+        ICustomData properties;
 
         /// <summary>
         /// Nothing in this class assigns these two fields. ProcessInfo stays null and PriorityHint
         /// stays 0 unless a derived class overrides the getters.
         /// </summary>
         [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-        readonly IProcessInfo processInfo_;
+        readonly IProcessInfo processInfo;
 
         [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-        readonly byte priorityHint_;
+        readonly byte priorityHint;
 
         [DebuggerBrowsable(DebuggerBrowsableState.Never)]
-        byte[] remoteStorageItemId_;
+        byte[] remoteStorageItemId;
 
         /// <inheritdoc/>
-        public virtual ICustomData Properties { get => properties_; private set => properties_ = value; }
+        public virtual ICustomData Properties { get => properties; private set => properties = value; }
 
         /// <inheritdoc/>
         public IFileSystemFilter Filter { get; set ; }
 
         /// <inheritdoc/>
-        public virtual IProcessInfo ProcessInfo { get => processInfo_; }
+        public virtual IProcessInfo ProcessInfo { get => processInfo; }
 
         /// <inheritdoc/>
-        public virtual byte PriorityHint { get => priorityHint_; }
+        public virtual byte PriorityHint { get => priorityHint; }
 
         /// <inheritdoc/>
-        public virtual byte[] RemoteStorageItemId { get => remoteStorageItemId_; internal set => remoteStorageItemId_ = value; }
+        public virtual byte[] RemoteStorageItemId { get => remoteStorageItemId; internal set => remoteStorageItemId = value; }
 
         /// <summary>
         /// Initializes a new instance of a context for a file operation.
