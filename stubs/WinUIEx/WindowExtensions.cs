@@ -1,5 +1,5 @@
 // Stand-in for the WinUIEx package, which the registry does not serve: only the window calls that
-// the tray (004) makes, each done through the Windows App SDK's AppWindow and OverlappedPresenter,
+// the tray makes, each done through the Windows App SDK's AppWindow and OverlappedPresenter,
 // or user32. Compiled into the tray's assembly.
 using System;
 using System.Runtime.InteropServices;

@@ -1,5 +1,5 @@
 // Stand-in for the WinUIEx package, which the registry does not serve: only the window calls that
-// the tray (004) makes, done through the Windows App SDK's OverlappedPresenter. Compiled into the
+// the tray makes, done through the Windows App SDK's OverlappedPresenter. Compiled into the
 // tray's assembly.
 using Microsoft.UI.Xaml;
 

@@ -569,7 +569,7 @@ namespace GalsaZa.FileSystem.Windows.WinUI
                 toY = screenHeight - actualHeight + 8; // Border shadow padding.
                 // At 150 ms and 120 fps this gives 18 steps, capped at frameRate. With no engine,
                 // steps stays -1, so the loop does not run.
-                steps = (int)(Math.Min(frameRate, animationDurationMs * frameRate / 1000));
+                steps = Math.Min(frameRate, animationDurationMs * frameRate / 1000);
             }
 
             // This is 8 ms per frame with integer division. The loop sleeps on the calling thread,
