@@ -29,7 +29,7 @@ namespace Contexts
         readonly byte[] fileIdentityData;
 
         protected readonly CF_CALLBACK_INFO CallbackInfo;
-        protected readonly GalsaZa.FileSystem.Engine Engine;
+        protected readonly Engine Engine;
 
         /// <inheritdoc />
         public override IProcessInfo ProcessInfo { get => processInfo; }
@@ -60,7 +60,7 @@ namespace Contexts
             Engine = engine;
             // ProcessInfo and PriorityHint override the base getters, which would otherwise return
             // fields this class never sets.
-            processInfo = new App.Sync.ProcessInfo(callbackInfo.ProcessInfo);
+            processInfo = new ProcessInfo(callbackInfo.ProcessInfo);
             priorityHint = callbackInfo.PriorityHint;
             fileId = callbackInfo.FileId;
             fileSize = callbackInfo.FileSize;

@@ -31,8 +31,8 @@ namespace FileSystemAdapter
                 // it, a parameterless constructor. Activator throws if the matching constructor is
                 // missing.
                 helper = null == arg
-                         ? System.Activator.CreateInstance(attribute.GetProviderType()) as INativeConverter
-                         : System.Activator.CreateInstance(attribute.GetProviderType(), arg) as INativeConverter;
+                         ? Activator.CreateInstance(attribute.GetProviderType()) as INativeConverter
+                         : Activator.CreateInstance(attribute.GetProviderType(), arg) as INativeConverter;
 
                 // False only when the created instance is not an INativeConverter, which the
                 // attribute constructor already rules out.
@@ -58,7 +58,7 @@ namespace FileSystemAdapter
         /// <param name="helper">Helper.</param>
         /// <typeparam name="T">Type to be marshaled.</typeparam>
         /// <returns>Marshalling helper.</returns>
-        internal static bool TryCreateProvider<T>(out INativeConverter helper) { return ProviderResolver.TryCreateProvider(typeof(T), out helper); }
+        internal static bool TryCreateProvider<T>(out INativeConverter helper) { return TryCreateProvider(typeof(T), out helper); }
     }
 
     /// <summary>
@@ -135,7 +135,7 @@ namespace FileSystemAdapter
                 throw new InvalidOperationException("No marshaling helper is available for the type.");
 
             // Conversion back always uses the default marshal context.
-            return helper.FromNative(ptr, global::Contexts.MarshalContext.GetDefault());
+            return helper.FromNative(ptr, Contexts.MarshalContext.GetDefault());
         }
     }
 
@@ -222,7 +222,7 @@ namespace FileSystemAdapter
             bool matches(EnumMappingAttribute a) => a.GetTargetType() == marshaler;
             // The Values scope filter is applied inside GetAttributesForEnum, so only the type is
             // compared here.
-            return GetAttributesForEnum<TEnum>(value, MappingScope.Values).Any(matches);
+            return GetAttributesForEnum(value, MappingScope.Values).Any(matches);
         }
 
         public static bool HasAttributeForType(Type type, Type helper)
@@ -239,7 +239,7 @@ namespace FileSystemAdapter
         /// <returns>Whether a member was found.</returns>
         public static bool TryGetEnumAttribute<T, TEnum>(out TEnum value) where TEnum : struct, Enum
         {
-            return TryFindEnumValue<TEnum>(typeof(T), out value);
+            return TryFindEnumValue(typeof(T), out value);
         }
 
         /// <summary>
@@ -255,7 +255,7 @@ namespace FileSystemAdapter
             // the given type; later matches are ignored.
             foreach (TEnum member in Enum.GetValues(typeof(TEnum)))
             {
-                if (EnumMappingAttribute.HasAttributeForEnumValue<TEnum>(member, marshaler))
+                if (HasAttributeForEnumValue(member, marshaler))
                 {
                     value = member;
                     return true;
@@ -277,7 +277,7 @@ namespace FileSystemAdapter
 
             TEnum local;
             value = local = nullable_value.Value;
-            return EnumMappingAttribute.HasAttributeForEnumValue<TEnum>(local, typeof(T));
+            return HasAttributeForEnumValue(local, typeof(T));
         }
         public static bool HasTypedAttributeForValue(object value, Type helper)
         {
@@ -288,7 +288,7 @@ namespace FileSystemAdapter
         public static bool HasTypedAttributeForEnum<TEnum>(TEnum value, Type helper) where TEnum : Enum
         {
             bool matches(EnumMappingAttribute a) => a.GetTargetType() == helper;
-            return GetAttributesForEnum<TEnum>(value, MappingScope.Types).Any(matches);
+            return GetAttributesForEnum(value, MappingScope.Types).Any(matches);
         }
 
         public static bool HasTypedAttributeForType(Type type, Type helper)
@@ -299,14 +299,14 @@ namespace FileSystemAdapter
 
         public static bool TryGetTypedEnumAttribute<T, TEnum>(out TEnum value) where TEnum : struct, Enum
         {
-            return TryFindTypedEnumValue<TEnum>(typeof(T), out value);
+            return TryFindTypedEnumValue(typeof(T), out value);
         }
 
         public static bool TryFindTypedEnumValue<TEnum>(Type type, out TEnum value) where TEnum : struct, Enum
         {
             foreach (TEnum member in Enum.GetValues(typeof(TEnum)))
             {
-                if (HasTypedAttributeForEnum<TEnum>(member, type))
+                if (HasTypedAttributeForEnum(member, type))
                 {
                     value = member;
                     return true;
@@ -317,8 +317,8 @@ namespace FileSystemAdapter
             return false;
         }
 
-        public static IEnumerable<Type> GetTypesForValue(object value) { return EnumMappingAttribute.GetAttributesForValue(value).Select(a => a.GetTargetType()); }
-        public static IEnumerable<Type> GetTypesForType(Type type) { return EnumMappingAttribute.GetAttributesForType(type).Select(a => a.GetTargetType()); }
+        public static IEnumerable<Type> GetTypesForValue(object value) { return GetAttributesForValue(value).Select(a => a.GetTargetType()); }
+        public static IEnumerable<Type> GetTypesForType(Type type) { return GetAttributesForType(type).Select(a => a.GetTargetType()); }
 
         /// <summary>
         /// Gets marshalling member overridable type attributes.
@@ -395,7 +395,7 @@ namespace FileSystemAdapter
         }
         public static bool TryCreateProvider(Type marshalingType, out INativeProvider helper)
         {
-            ProviderAttribute attribute = ProviderLocator.GetProviderAttribute(marshalingType);
+            ProviderAttribute attribute = GetProviderAttribute(marshalingType);
 
             if (null != attribute)
             {
@@ -403,8 +403,8 @@ namespace FileSystemAdapter
                 // Same rules as ProviderResolver: with a cookie the provider needs a one-string
                 // constructor, otherwise a parameterless one.
                 helper = null == arg
-                            ? System.Activator.CreateInstance(attribute.GetProviderType()) as INativeProvider
-                            : System.Activator.CreateInstance(attribute.GetProviderType(), arg) as INativeProvider;
+                            ? Activator.CreateInstance(attribute.GetProviderType()) as INativeProvider
+                            : Activator.CreateInstance(attribute.GetProviderType(), arg) as INativeProvider;
 
                 return null != helper;
             }
@@ -413,7 +413,7 @@ namespace FileSystemAdapter
             // attribute.
             if (typeof(INativeProvider).IsAssignableFrom(marshalingType))
             {
-                helper = System.Activator.CreateInstance(marshalingType) as INativeProvider;
+                helper = Activator.CreateInstance(marshalingType) as INativeProvider;
                 return null != helper;
             }
 
@@ -500,7 +500,7 @@ namespace FileSystemAdapter
             if (!ProviderLocator.TryCreateProvider<T>(out helper))
                 throw new InvalidOperationException("No marshaling helper is available for the type.");
 
-            return helper.FromNative(ptr, global::Contexts.MarshalContext.GetDefault());
+            return helper.FromNative(ptr, Contexts.MarshalContext.GetDefault());
         }
     }
 

@@ -14,7 +14,7 @@ namespace FileSystemAdapter
 
         BufferHandle ToNative(object managedObject);
 
-        object FromNative(IntPtr pNativeData, global::Contexts.MarshalContext context);
+        object FromNative(IntPtr pNativeData, Contexts.MarshalContext context);
     }
 
     /// <summary>

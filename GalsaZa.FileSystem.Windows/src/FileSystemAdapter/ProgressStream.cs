@@ -59,7 +59,7 @@ namespace FileSystemAdapter
         public override long Seek(long offset, SeekOrigin direction) => this.innerStream.Seek(offset, direction);
         public override void SetLength(long length) => this.innerStream.SetLength(length);
 
-        public override async System.Threading.Tasks.Task<int> ReadAsync(byte[] buffer, int offset, int count, System.Threading.CancellationToken cancellationToken)
+        public override async Task<int> ReadAsync(byte[] buffer, int offset, int count, System.Threading.CancellationToken cancellationToken)
         {
             int bytesRead = await this.innerStream.ReadAsync(buffer, offset, count, cancellationToken);
             // Progress is reported after every read, including a read of zero bytes at end of
@@ -80,7 +80,7 @@ namespace FileSystemAdapter
         /// <summary>
         /// The wrapper is read-only; writing and flushing always throw.
         /// </summary>
-        public override System.Threading.Tasks.Task WriteAsync(byte[] buffer, int offset, int count, System.Threading.CancellationToken cancellationToken) => throw new NotSupportedException();
+        public override Task WriteAsync(byte[] buffer, int offset, int count, System.Threading.CancellationToken cancellationToken) => throw new NotSupportedException();
         public override void Write(byte[] buffer, int offset, int count) => throw new NotSupportedException();
 
         /// <inheritdoc />
@@ -104,7 +104,7 @@ namespace FileSystemAdapter
 
             this.disposed = true;
         }
-        private async System.Threading.Tasks.Task ReportProgressAsync(int bytesRead)
+        private async Task ReportProgressAsync(int bytesRead)
         {
             // Position accumulates bytes read and is not reset by Seek, so seeking back and
             // rereading counts the same bytes again.

@@ -35,7 +35,7 @@ namespace FileSystemAdapter
                 // Serializes the runtime type of the value because it is passed as object. Any
                 // failure yields an empty stream instead of an exception, so two unserializable
                 // values compare equal in Equals.
-                byte[] bytes = global::System.Text.Json.JsonSerializer.SerializeToUtf8Bytes<object>(this.storedValue, (JsonSerializerOptions)null);
+                byte[] bytes = JsonSerializer.SerializeToUtf8Bytes(this.storedValue, (JsonSerializerOptions)null);
                 return new System.IO.MemoryStream(bytes);
             }
             catch
@@ -112,7 +112,7 @@ namespace FileSystemAdapter
             if (other == null)
                 return false;
 
-            if (object.ReferenceEquals(this, other))
+            if (ReferenceEquals(this, other))
                 return true;
 
             try
@@ -137,7 +137,7 @@ namespace FileSystemAdapter
                     stream1.Read(buffer1, 0, buffer1.Length);
                     stream2.Read(buffer2, 0, buffer2.Length);
 
-                    var comparer = new global::App.Sync.ByteArrayComparer();
+                    var comparer = new App.Sync.ByteArrayComparer();
                     return comparer.Equals(buffer1, buffer2);
                 }
             }

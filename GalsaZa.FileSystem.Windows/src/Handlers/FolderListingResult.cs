@@ -79,7 +79,7 @@ namespace Handlers
                 // The enumeration is lazy: Any here and UpdateExistingAsync below each walk the
                 // directory again, so they can see different contents if the folder changes in
                 // between.
-                IEnumerable<string> existingItems = Directory.EnumerateFileSystemEntries(m_folderFullPath, GalsaZa.FileSystem.Windows.Utils.AllFilter); 
+                IEnumerable<string> existingItems = Directory.EnumerateFileSystemEntries(m_folderFullPath, Utils.AllFilter); 
                 m_childrenReported = !existingItems.Any();
 
                 // Incoming sync.

@@ -39,7 +39,7 @@ namespace Handlers
         public override void ReportProgress(long total, long completed)
         {
             // Any failure from the progress report is thrown to the caller.
-            CloudFilterApi.CfReportProviderProgress(CallbackInfo.ConnectionKey, CallbackInfo.TransferKey, total, completed).ThrowIfFailed(null);
+            CfReportProviderProgress(CallbackInfo.ConnectionKey, CallbackInfo.TransferKey, total, completed).ThrowIfFailed(null);
         }
         internal void ExecuteOperation(ref CF_OPERATION_PARAMETERS parameters, CF_OPERATION_TYPE operationType)
         {
@@ -64,7 +64,7 @@ namespace Handlers
                     RequestKey = CallbackInfo.RequestKey,
                     CorrelationVector = ackPtr,
                 };
-                HandleResult(CloudFilterApi.CfExecute(ref ackParams, ref parameters));
+                HandleResult(CfExecute(ref ackParams, ref parameters));
             }
             finally
             {
@@ -85,7 +85,7 @@ namespace Handlers
             var transferParam = new CF_SYNC_STATUS() { Code = operationStatus, StructSize = (uint)Marshal.SizeOf<CF_SYNC_STATUS>() };
             // The sync status is also passed by pointer. This block is always allocated and is
             // always freed in finally.
-            var transferPtr = Marshal.AllocHGlobal(Marshal.SizeOf<CF_SYNC_STATUS>(transferParam));
+            var transferPtr = Marshal.AllocHGlobal(Marshal.SizeOf(transferParam));
             var ackPtr = ExtraData.HasValue ? Marshal.AllocHGlobal(Marshal.SizeOf(ExtraData)) : IntPtr.Zero;
 
             try
@@ -108,7 +108,7 @@ namespace Handlers
                     SyncStatus = transferPtr
                 };
 
-                HandleResult(CloudFilterApi.CfExecute(ref ackParams, ref parameters));
+                HandleResult(CfExecute(ref ackParams, ref parameters));
             }
             finally
             {

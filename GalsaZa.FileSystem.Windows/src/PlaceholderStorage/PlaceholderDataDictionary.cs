@@ -52,7 +52,7 @@ namespace PlaceholderStorage
                 if (Placeholder is PlaceholderFile placeholderFile)
                 {
                     ulong id = Placeholder.GetFileId();
-                    string path = System.IO.Path.GetFileName(Placeholder.Path);
+                    string path = Path.GetFileName(Placeholder.Path);
                     customDataPath = cacheFolderProvider.GetCustomDataPath(id, path);
                 }
                 else
@@ -82,7 +82,7 @@ namespace PlaceholderStorage
                     // which is what lets the lookup survive a move or rename.
                     if (Placeholder.GetFileId(out ulong? id, out ErrorInfo error))
                     {
-                        string currentPath = System.IO.Path.GetFileName(Placeholder.Path);
+                        string currentPath = Path.GetFileName(Placeholder.Path);
                         customDataPath = cacheFolderProvider.GetCustomDataPath(id.Value, currentPath);
                     }
                     else
@@ -232,7 +232,7 @@ namespace PlaceholderStorage
                 // key.
                 customData.CreateOrTruncate(FileMode.CreateNew);
             }
-            catch (System.IO.IOException ex)
+            catch (IOException ex)
             {
                 throw new ArgumentException("An item with the same key already exist. Key: " + key, nameof(key), ex);
             }

@@ -15,16 +15,16 @@ namespace App.Sync
                 return left == right;
             }
 
-            return System.Linq.Enumerable.SequenceEqual<byte>(left, right);
+            return System.Linq.Enumerable.SequenceEqual(left, right);
         }
 
         public int GetHashCode(byte[] key)
         {
             // GetHashCode rejects null even though Equals accepts it.
-            if (key == null) throw new System.ArgumentNullException(global::aea.LocalizedStrings.B());
+            if (key == null) throw new System.ArgumentNullException(aea.LocalizedStrings.B());
             // The hash is the sum of the bytes, so order does not matter: {1,2} and {2,1} both
             // hash to 3. Only SequenceEqual separates them.
-            return System.Linq.Enumerable.Sum<byte>(key, value => value);
+            return System.Linq.Enumerable.Sum(key, value => value);
         }
     }
 }

@@ -115,10 +115,10 @@ namespace App.Sync
     /// </summary>
     internal class CancellationRegistry : ConcurrentDictionary<long, CancellationEntry>
     {
-        private GalsaZa.FileSystem.ILogger logger;
+        private ILogger logger;
         private bool disposed;
 
-        internal CancellationRegistry(GalsaZa.FileSystem.ILogger logger)
+        internal CancellationRegistry(ILogger logger)
         {
             this.logger = logger;
         }
@@ -237,9 +237,9 @@ namespace App.Sync
             // then must not release that other holder's lock.
             Owned = owned;
             // Logger, lock dictionary and path are required; a null value throws here.
-            this.logger = logger ?? throw new System.ArgumentNullException(LocalizedStrings.LoggerArgument());
-            this.locks = locks ?? throw new System.ArgumentNullException(LocalizedStrings.LockDictionaryArgument());
-            this.path = path ?? throw new System.ArgumentNullException(LocalizedStrings.PathArgument());
+            this.logger = logger ?? throw new ArgumentNullException(LocalizedStrings.LoggerArgument());
+            this.locks = locks ?? throw new ArgumentNullException(LocalizedStrings.LockDictionaryArgument());
+            this.path = path ?? throw new ArgumentNullException(LocalizedStrings.PathArgument());
         }
 
         private bool disposed = false;
@@ -297,7 +297,7 @@ namespace App.Sync
         /// <param name="logger">Logger.</param>
         internal PathLockManager(ILogger logger)
         {
-            this.logger = logger ?? throw new System.ArgumentNullException(LocalizedStrings.LoggerArgument());
+            this.logger = logger ?? throw new ArgumentNullException(LocalizedStrings.LoggerArgument());
         }
 
         /// <summary>

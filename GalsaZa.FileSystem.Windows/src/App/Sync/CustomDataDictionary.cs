@@ -45,7 +45,7 @@ namespace App.Sync
         /// </summary>
         public object this[string key]
         {
-            get => throw new System.NotImplementedException(global::aea.LocalizedStrings.A());
+            get => throw new System.NotImplementedException(aea.LocalizedStrings.A());
             // The setter writes through an existing item and does not create one, unlike Add,
             // which calls CreateAndAdd first.
             set => this.Raw[key].SetValue(value);
@@ -163,7 +163,7 @@ namespace App.Sync
         {
             // The untyped TryGetValue throws, so callers that only know IDictionary cannot probe
             // for keys without an exception.
-            throw new System.NotImplementedException(global::aea.LocalizedStrings.a());
+            throw new System.NotImplementedException(aea.LocalizedStrings.a());
         }
 
         /// <summary>

@@ -79,9 +79,9 @@ namespace App.Sync
             this.key = key;
 
             // The key is appended to a path, so characters not allowed in file names are rejected.
-            if (key.IndexOfAny(System.IO.Path.GetInvalidFileNameChars()) >= 0)
+            if (key.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0)
             {
-                throw new ArgumentException("Custom data key contains invalid file name symbols: " + string.Join(", ", System.IO.Path.GetInvalidFileNameChars()), nameof(key));
+                throw new ArgumentException("Custom data key contains invalid file name symbols: " + string.Join(", ", Path.GetInvalidFileNameChars()), nameof(key));
             }
 
             if (string.IsNullOrWhiteSpace(customDataPath))

@@ -66,7 +66,7 @@ namespace App.Sync
         /// <returns>True if the file or folder exists, false otherwise.</returns>
         public static bool Exists(string path)
         {
-            return File.Exists(path) || System.IO.Directory.Exists(path);
+            return File.Exists(path) || Directory.Exists(path);
         }
 
         /// <summary>
@@ -80,7 +80,7 @@ namespace App.Sync
             {
                 return new FileInfo(path);
             }
-            else if (System.IO.Directory.Exists(path))
+            else if (Directory.Exists(path))
             {
                 return new DirectoryInfo(path);
             }

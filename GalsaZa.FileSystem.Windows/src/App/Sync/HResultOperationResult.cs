@@ -4,17 +4,17 @@ namespace App.Sync
 {
     internal class HResultOperationResult : GalsaZa.FileSystem.OperationResult
     {
-        internal global::Handlers.ErrorInfo hResult;
+        internal Handlers.ErrorInfo hResult;
         internal bool isCompleted = false;
 
-        internal HResultOperationResult(GalsaZa.FileSystem.OperationStatus status, long value = 0, string message = null, global::Handlers.ErrorInfo? errorInfo = null, GalsaZa.FileSystem.IFileSystemFilter filter = null) : 
+        internal HResultOperationResult(GalsaZa.FileSystem.OperationStatus status, long value = 0, string message = null, Handlers.ErrorInfo? errorInfo = null, GalsaZa.FileSystem.IFileSystemFilter filter = null) : 
             base(status, value, message, errorInfo?.ToException(null), filter)
         {
             // Without errorInfo, a zero status maps to Success and any other status to Failure.
-            hResult = errorInfo ?? (status == 0 ? global::Handlers.ErrorInfo.Success : global::Handlers.ErrorInfo.Failure);
+            hResult = errorInfo ?? (status == 0 ? Handlers.ErrorInfo.Success : Handlers.ErrorInfo.Failure);
         }
 
-        internal static HResultOperationResult FromHResult(global::Handlers.ErrorInfo errorInfo, long value = 0, string message = null, GalsaZa.FileSystem.OperationStatus defaultStatus = GalsaZa.FileSystem.OperationStatus.Error)
+        internal static HResultOperationResult FromHResult(Handlers.ErrorInfo errorInfo, long value = 0, string message = null, GalsaZa.FileSystem.OperationStatus defaultStatus = GalsaZa.FileSystem.OperationStatus.Error)
         {
             // Any success code yields a Success status, regardless of defaultStatus.
             if (errorInfo.IsSuccess()) return new HResultOperationResult(GalsaZa.FileSystem.OperationStatus.Success, value, message, errorInfo);

@@ -185,7 +185,7 @@ namespace App.Sync
             if (inputBuffer.Length < BlockSize)
             {
                 byte[] outputBuffer = new byte[BlockSize];
-                System.Array.Copy(inputBuffer, outputBuffer, inputBuffer.Length);
+                Array.Copy(inputBuffer, outputBuffer, inputBuffer.Length);
                 return outputBuffer;
             }
 

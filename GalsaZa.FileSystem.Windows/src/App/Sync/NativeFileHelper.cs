@@ -129,7 +129,7 @@ namespace App.Sync
         /// <returns><c>true</c> if the file ID was read.</returns>
         internal static bool TryGetFileIdWithInfo(SafeFileHandle fileSafeHandle, out ulong? fileId, out ErrorInfo status)
         {
-            if (NativeMethods.TryReadInfo<NativeApi.FileIdInfo>((NativeHandle)fileSafeHandle, NativeApi.FileInfoByHandleClass.FileIdInfo, out NativeApi.FileIdInfo fileIdInfo, out status))
+            if (NativeMethods.TryReadInfo((NativeHandle)fileSafeHandle, NativeApi.FileInfoByHandleClass.FileIdInfo, out NativeApi.FileIdInfo fileIdInfo, out status))
             {
                 FileIdentity fileIdentity = new FileIdentity(fileIdInfo.FileId.ToUInt64(), fileIdInfo.VolumeSerialNumber);
                 fileId = fileIdentity.Id;

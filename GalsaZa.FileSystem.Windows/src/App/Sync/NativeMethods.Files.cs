@@ -45,7 +45,7 @@ namespace App.Sync
         private static extern bool DeleteFileW(string fileName);
 
         /// <summary>Deletes a file; the long path form allows paths past MAX_PATH.</summary>
-        public static bool DeleteFile(global::FileSystemAdapter.LongPathString path) => DeleteFileW(path);
+        public static bool DeleteFile(FileSystemAdapter.LongPathString path) => DeleteFileW(path);
 
         [DllImport("kernel32.dll", EntryPoint = "FindFirstStreamW", ExactSpelling = true, SetLastError = true, CharSet = CharSet.Unicode)]
         public static extern FindHandle FindFirstStream(string fileName, FindInfoLevel infoLevel, out FindData findStreamData, uint flags);

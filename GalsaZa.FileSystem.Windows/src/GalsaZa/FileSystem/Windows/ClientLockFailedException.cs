@@ -7,7 +7,7 @@ namespace GalsaZa.FileSystem.Windows
 	/// <summary>
 	/// Thrown if the path is already locked by a different operation.
 	/// </summary>
-	public class ClientLockFailedException : System.IO.IOException
+	public class ClientLockFailedException : IOException
     {
         /// <summary>
         /// Path that is already locked by a different operation. 

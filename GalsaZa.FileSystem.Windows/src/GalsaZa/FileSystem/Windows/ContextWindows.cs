@@ -57,7 +57,7 @@ namespace App.Placeholders
 		bool isResultAlreadySent = false;
 		public bool isEnabled = true;
 
-		internal ConfirmationResultContext(CloudFilterApi.CF_CALLBACK_INFO callbackInfo, global::GalsaZa.FileSystem.Windows.EngineWindows engine, CancellationToken cancellationToken)
+		internal ConfirmationResultContext(CloudFilterApi.CF_CALLBACK_INFO callbackInfo, EngineWindows engine, CancellationToken cancellationToken)
 			: base(callbackInfo, engine, cancellationToken)
 		{
 		}
@@ -165,7 +165,7 @@ namespace App.Placeholders
 		/// </summary>
 		private bool isEmpty = false;
 
-		internal FolderListingContext(CloudFilterApi.CF_CALLBACK_INFO callbackInfo, global::GalsaZa.FileSystem.Windows.EngineWindows engine, String folderPath, IOperationContext operationContext, CancellationToken cancellationToken)
+		internal FolderListingContext(CloudFilterApi.CF_CALLBACK_INFO callbackInfo, EngineWindows engine, String folderPath, IOperationContext operationContext, CancellationToken cancellationToken)
 			: base(callbackInfo, engine, cancellationToken)
 		{
 			this.folderPath = folderPath;

@@ -38,7 +38,7 @@ namespace GalsaZa.FileSystem.Windows
             {
                 // TryGetValue decides the result here, so a stored entry of another type still
                 // yields false.
-                return dataItem.TryGetValue<string>(out eTag);
+                return dataItem.TryGetValue(out eTag);
             }
             else
             {
@@ -85,7 +85,7 @@ namespace GalsaZa.FileSystem.Windows
             // tracked independently.
             if (properties.TryGetPrivateValue(CustomPropertyNames.MetadataETag, out IDataItem? dataItem))
             {
-                return dataItem.TryGetValue<string>(out eTag);
+                return dataItem.TryGetValue(out eTag);
             }
             else
             {

@@ -150,7 +150,7 @@ namespace GalsaZa.FileSystem.Windows
                     // Settings are validated before any component is built, since every component
                     // below takes the engine Path; a failed validation leaves the flag unset, so a
                     // later start tries again.
-                    base.ValidateSettings();
+                    ValidateSettings();
                     initialized = true;
                     string channelName = RpcChannel.GetChannelName(Path);
                     shellExtensionsServer = new ShellExtensionsServer(channelName, this, Logger);

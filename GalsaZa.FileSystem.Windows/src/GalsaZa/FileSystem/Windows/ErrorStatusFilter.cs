@@ -33,8 +33,8 @@ namespace GalsaZa.FileSystem.Windows
         /// <param name="operationType">Operation that is performed by some program on a file system item.</param>
         /// <param name="path">Full path to file system item.</param>
         /// <param name="itemType">Type of file system item for which this filter is being called.</param>
-        /// <param name="newPath">New path of the file or folder for use only in <see cref="GalsaZa.FileSystem.OperationType.Move"/>
-        /// and <see cref="GalsaZa.FileSystem.OperationType.Rename"/> events.</param>
+        /// <param name="newPath">New path of the file or folder for use only in <see cref="OperationType.Move"/>
+        /// and <see cref="OperationType.Rename"/> events.</param>
         /// <param name="operationContext">Operation metadata (optional).</param>
         /// <returns>Returns <c>true</c> to skip the filter and proceed to executing next filter if any. Returns <c>false</c> to skip next filters,
         /// hydrate file and execute OS operation.</returns>

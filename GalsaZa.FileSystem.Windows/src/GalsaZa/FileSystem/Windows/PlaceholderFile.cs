@@ -54,7 +54,7 @@ namespace GalsaZa.FileSystem.Windows
         {
             // The sync check succeeds only when both the in-sync state and the parent id can be
             // read; if either fails, the whole check fails and the error of that step is returned.
-            if (PlaceholderItem.TryGetInSync(Path, out bool? inSync, out ErrorInfo errorInfo))
+            if (TryGetInSync(Path, out bool? inSync, out ErrorInfo errorInfo))
             {
                 // A placeholder marked in sync is reported as unchanged, and the local store is
                 // not consulted.
@@ -109,7 +109,7 @@ namespace GalsaZa.FileSystem.Windows
             }
             catch (Win32Exception e)
             {
-                PlaceholderItem.ProcessWin32Exception(e);
+                ProcessWin32Exception(e);
             }
         }
 
@@ -128,7 +128,7 @@ namespace GalsaZa.FileSystem.Windows
             }
             catch (Win32Exception e)
             {
-                PlaceholderItem.ProcessWin32Exception(e);
+                ProcessWin32Exception(e);
             }
         }
 
@@ -266,7 +266,7 @@ namespace GalsaZa.FileSystem.Windows
                 Exception e = hResult.ToException(null);
                 if (e is Win32Exception we)
                 {
-                    PlaceholderItem.ProcessWin32Exception(we);
+                    ProcessWin32Exception(we);
                 }
                 else
                 {
@@ -394,7 +394,7 @@ namespace GalsaZa.FileSystem.Windows
             PlaceholderAttributes unpinned = fileAttributes & PlaceholderAttributes.Unpinned;
             PlaceholderAttributes standard = fileAttributes & PlaceholderAttributes.Standard;
 
-            CloudFilterApi.PlaceholderInfo placeholderInfo = PlaceholderItem.CreatePlaceholderInfo(metadata);
+            CloudFilterApi.PlaceholderInfo placeholderInfo = CreatePlaceholderInfo(metadata);
             // Only the standard attribute bits are taken from the local file at this point; the
             // pin bits are added later, depending on the path taken.
             placeholderInfo.BasicInfo.FileAttributes |= standard;
@@ -634,7 +634,7 @@ namespace GalsaZa.FileSystem.Windows
                 // calls and between instances of this class.
                 if (Properties.TryGetValue(LocalizedStrings.ShadowFilePathKey(), out IDataItem item))
                 {
-                    if (item.TryGetValue<string>(out string value))
+                    if (item.TryGetValue(out string value))
                     {
                         return value;
                     }
@@ -710,7 +710,7 @@ namespace GalsaZa.FileSystem.Windows
                 {
                     // If the in-sync state cannot be read, this falls through and the method
                     // returns false with a null result.
-                    if (PlaceholderItem.TryGetInSync(Path, out bool? inSync, out _))
+                    if (TryGetInSync(Path, out bool? inSync, out _))
                     {
                         dehydrationRequired = inSync.Value;
                         return true;

@@ -140,7 +140,7 @@ namespace GalsaZa.FileSystem.Windows
                 PlaceholderAttributes keepPinState = attributes & PlaceholderAttributes.PinStateMask;
                 PlaceholderAttributes keepReadOnly = attributes & PlaceholderAttributes.ReadOnly;
 
-                CloudFilterApi.PlaceholderInfo cloudEntry = PlaceholderItem.CreatePlaceholderInfo(metadata);
+                CloudFilterApi.PlaceholderInfo cloudEntry = CreatePlaceholderInfo(metadata);
                 // The read-only bit, recall attributes and pin state are taken from the existing
                 // folder and kept, so the conversion does not unpin the folder or change its
                 // recall behaviour.

@@ -28,8 +28,8 @@ namespace GalsaZa.FileSystem.Windows.Explorer
     /// https://msdn.microsoft.com/en-us/library/aa768283(v=vs.85).aspx
     /// https://msdn.microsoft.com/en-us/library/windows/desktop/aa752084(v=vs.85).aspx
     /// </summary>
-    [GuidAttribute("34A715A0-6587-11D0-924A-0020AFC7AC4D")]
-    [InterfaceTypeAttribute(ComInterfaceType.InterfaceIsIDispatch)]
+    [Guid("34A715A0-6587-11D0-924A-0020AFC7AC4D")]
+    [InterfaceType(ComInterfaceType.InterfaceIsIDispatch)]
     [ComVisible(true)]
     public interface IDWEBBROWSEREVENTS2
     {
