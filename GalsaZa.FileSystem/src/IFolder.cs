@@ -43,7 +43,7 @@ namespace GalsaZa.FileSystem
         /// <param name="operationContext">Contains information about the process that is performing the operation.</param>
         /// <param name="resultContext">Provides access to optional methods to inform the platform the outcome of the operation.</param>
         /// <param name="cancellationToken">The cancellation token.</param>
-        Task GetChildrenAsync(string pattern, IOperationContext operationContext, IFolderListingResultContext resultContext, 
-            System.Threading.CancellationToken cancellationToken);
+        Task GetChildrenAsync(string pattern, IOperationContext operationContext, IFolderListingResultContext resultContext,
+            CancellationToken cancellationToken);
     }
 }
