@@ -3,7 +3,7 @@ using Microsoft.UI.Xaml.Controls;
 
 namespace GalsaZa.FileSystem.Windows.WinUI;
 
-public class CursorButton: Microsoft.UI.Xaml.Controls.Button
+public class CursorButton: Button
 {
     public CursorButton() : base()
     {

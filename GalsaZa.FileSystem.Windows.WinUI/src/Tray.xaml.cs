@@ -751,10 +751,10 @@ namespace GalsaZa.FileSystem.Windows.WinUI
                 foreach (var engineItem in itemsToRender)
                 {
                     var actualPath = engineItem.NewPath ?? engineItem.Path;
-                    string actualFileName = System.IO.Path.GetFileName(actualPath);
+                    string actualFileName = Path.GetFileName(actualPath);
                     // The folder link is shown only once the operation is complete, and never for
                     // Populate. While a transfer is running, FolderName stays null.
-                    string actualFolderName = isCompleted && eventData.e.OperationType != OperationType.Populate ? System.IO.Path.GetDirectoryName(actualPath) : null;
+                    string actualFolderName = isCompleted && eventData.e.OperationType != OperationType.Populate ? Path.GetDirectoryName(actualPath) : null;
 
                     // An event on the drive root itself would yield an empty or odd file name, so
                     // it is replaced with the localized "Root" label.
@@ -943,15 +943,15 @@ namespace GalsaZa.FileSystem.Windows.WinUI
         {
             // handledEventsToo is true because the button marks pointer events as handled itself.
             // Without it, these handlers would never fire.
-            ShowMenu.AddHandler(Microsoft.UI.Xaml.UIElement.PointerPressedEvent, new PointerEventHandler(ShowMenuPointerPressed), true);
-            ShowMenu.AddHandler(Microsoft.UI.Xaml.UIElement.PointerReleasedEvent, new PointerEventHandler(ShowMenuPointerReleased), true);
+            ShowMenu.AddHandler(UIElement.PointerPressedEvent, new PointerEventHandler(ShowMenuPointerPressed), true);
+            ShowMenu.AddHandler(UIElement.PointerReleasedEvent, new PointerEventHandler(ShowMenuPointerReleased), true);
         }
 
         private void TrayClosed(object sender, WindowEventArgs args)
          {
             engineEventsTaskCancellationTokenSource?.Cancel();
-            ShowMenu.RemoveHandler(Microsoft.UI.Xaml.UIElement.PointerPressedEvent, new PointerEventHandler(ShowMenuPointerPressed));
-            ShowMenu.RemoveHandler(Microsoft.UI.Xaml.UIElement.PointerReleasedEvent, new PointerEventHandler(ShowMenuPointerReleased));
+            ShowMenu.RemoveHandler(UIElement.PointerPressedEvent, new PointerEventHandler(ShowMenuPointerPressed));
+            ShowMenu.RemoveHandler(UIElement.PointerReleasedEvent, new PointerEventHandler(ShowMenuPointerReleased));
 
             // Waits for the worker to exit before the window goes away, so no queued event touches
             // disposed UI.
@@ -1143,10 +1143,10 @@ namespace GalsaZa.FileSystem.Windows.WinUI
                     try
                     {
                         StorageFile storageFile =
-                            await global::Windows.Storage.StorageFile.GetFileFromPathAsync(actualPath);
+                            await StorageFile.GetFileFromPathAsync(actualPath);
 
                         thumbnailImage = await storageFile.GetThumbnailAsync(
-                            global::Windows.Storage.FileProperties.ThumbnailMode.SingleItem, 48);
+                            ThumbnailMode.SingleItem, 48);
                     }
                     catch (FileNotFoundException)
                     {
@@ -1159,11 +1159,11 @@ namespace GalsaZa.FileSystem.Windows.WinUI
                 {
                     try
                     {
-                        global::Windows.Storage.StorageFolder storageFolder =
-                            await global::Windows.Storage.StorageFolder.GetFolderFromPathAsync(actualPath);
+                        StorageFolder storageFolder =
+                            await StorageFolder.GetFolderFromPathAsync(actualPath);
 
                         thumbnailImage = await storageFolder.GetThumbnailAsync(
-                            global::Windows.Storage.FileProperties.ThumbnailMode.SingleItem, 48);
+                            ThumbnailMode.SingleItem, 48);
                     }
                     catch (FileNotFoundException)
                     {
@@ -1399,8 +1399,8 @@ namespace GalsaZa.FileSystem.Windows.WinUI
                 // ends the loop, and nothing is opened.
                 while (!folderExists && !string.IsNullOrEmpty(path))
                 {
-                    path = System.IO.Path.GetDirectoryName(path);
-                    folderExists = System.IO.Directory.Exists(path);
+                    path = Path.GetDirectoryName(path);
+                    folderExists = Directory.Exists(path);
                 }
                 return !string.IsNullOrEmpty(path) && Engine.ClientNotifications(path).ExecVerb(Verb.Open);
             }

@@ -44,7 +44,7 @@ internal class Compare : Window
         try
         {
             OperationResult result = await engine.Placeholders.GetFile(path).TryShadowDownloadAsync();
-            string extension = System.IO.Path.GetExtension(path).ToLowerInvariant();
+            string extension = Path.GetExtension(path).ToLowerInvariant();
             if (!result.IsSuccess)
             {
                 status.Text = result.Exception?.Message ?? result.Message ?? result.Status.ToString();
@@ -52,7 +52,7 @@ internal class Compare : Window
             else if (compareSettings.TryGetValue(extension, out string program) || compareSettings.TryGetValue("*", out program))
             {
                 Process.Start(new ProcessStartInfo(program) { ArgumentList = { path, result.ShadowFilePath } });
-                status.Text = string.Format(resourceLoader.GetString("CompareStarted"), System.IO.Path.GetFileName(program));
+                status.Text = string.Format(resourceLoader.GetString("CompareStarted"), Path.GetFileName(program));
             }
             else
             {
