@@ -2,7 +2,6 @@ using System.Diagnostics;
 using GalsaZa.FileSystem;
 using GalsaZa.FileSystem.Windows;
 using App.Sync;
-using FileSystemAdapter;
 using static FileSystemAdapter.CloudFilterApi;
 
 namespace Contexts

@@ -1,6 +1,4 @@
 using System;
-using GalsaZa.FileSystem.Windows;
-using App.Sync;
 using GalsaZa.FileSystem;
 
 namespace Contexts

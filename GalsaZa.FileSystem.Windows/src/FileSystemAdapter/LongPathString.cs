@@ -1,5 +1,3 @@
-using System;
-
 namespace FileSystemAdapter
 {
     internal class LongPathString

@@ -1,5 +1,4 @@
 using GalsaZa.FileSystem;
-using System;
 using System.Text.Json;
 using System.Threading.Tasks;
 

@@ -1,4 +1,3 @@
-using App.Sync;
 using Contexts;
 using GalsaZa.FileSystem;
 using GalsaZa.FileSystem.Windows;

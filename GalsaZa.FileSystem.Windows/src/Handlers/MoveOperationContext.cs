@@ -1,6 +1,5 @@
 using App.Sync;
 using Contexts;
-using FileSystemAdapter;
 using GalsaZa.FileSystem;
 using GalsaZa.FileSystem.Windows;
 using static FileSystemAdapter.CloudFilterApi;

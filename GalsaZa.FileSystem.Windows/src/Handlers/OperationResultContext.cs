@@ -2,9 +2,7 @@ using System;
 using System.Runtime.InteropServices;
 using System.Threading;
 using GalsaZa.FileSystem.Windows;
-using App.Sync;
 using Contexts;
-using FileSystemAdapter;
 using static FileSystemAdapter.CloudFilterApi;
 
 namespace Handlers

@@ -1,16 +1,13 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using System.Collections.Concurrent;
 using System.Threading.Tasks;
-using System.Runtime.CompilerServices;
 
 using GalsaZa.FileSystem;
 using GalsaZa.FileSystem.Windows;
 using System.Diagnostics;
 using System.IO;
 using App.Sync;
-using FileSystemAdapter;
 using Handlers;
 
 namespace PlaceholderStorage

@@ -285,7 +285,7 @@ namespace App.Sync
                             using (ItemWriteContext writeContext = engine.concurrencyLimiter.Enter(disposeToken))
                             {
                                 IFileMetadata fileMetadata = (IFileMetadata)ClientNotificationsImpl.GetMetadata(new FileInfo(fullPath), context);
-                                resultContext.progressArgs = new ItemsChangeProgressEventArgs(SyncDirection.Incoming, OperationType.Download, fullPath, FileSystemItemType.File, new IFileMetadata[] { fileMetadata }, logger.ComponentName, itemRecord?.RemoteId, engine, null, context, resultContext, (OperationSource)1, null);
+                                resultContext.progressArgs = new ItemsChangeProgressEventArgs(SyncDirection.Incoming, OperationType.Download, fullPath, FileSystemItemType.File, new IFileMetadata[] { fileMetadata }, logger.ComponentName, itemRecord?.RemoteId, engine, null, context, resultContext, OperationSource.Client, null);
 
                                 using (Stream output = new ChunkedWriteStream(requestArgs.GetFetchData().RequiredFileOffset, length, context.FileSize, resultContext))
                                 {
@@ -303,7 +303,7 @@ namespace App.Sync
                                     // Before-change handlers may veto the download. On a veto the
                                     // method returns at once, and the finally block reports their
                                     // result.
-                                    result = await engine.OnItemsChangingAsync(new ItemsChangeBeforeEventArgs(SyncDirection.Incoming, OperationType.Download, fullPath, FileSystemItemType.File, new IFileMetadata[] { fileMetadata }, logger.ComponentName, itemRecord?.RemoteId, engine, null, context, resultContext, (OperationSource)1));
+                                    result = await engine.OnItemsChangingAsync(new ItemsChangeBeforeEventArgs(SyncDirection.Incoming, OperationType.Download, fullPath, FileSystemItemType.File, new IFileMetadata[] { fileMetadata }, logger.ComponentName, itemRecord?.RemoteId, engine, null, context, resultContext, OperationSource.Client));
                                     if (!result.IsSuccess)
                                     {
                                         return;
@@ -348,7 +348,7 @@ namespace App.Sync
             {
                 // The after-event gets an empty array rather than null when no metadata was read.
                 IMetadata[] changedItems = metadata != null ? new IMetadata[] { metadata } : new IMetadata[0];
-                await engine.OnItemsChangedAsync(new ItemsChangeAfterEventArgs(result, SyncDirection.Incoming, OperationType.Download, fullPath, FileSystemItemType.File, changedItems, logger.ComponentName, itemRecord?.RemoteId, engine, null, context, resultContext, (OperationSource)1));
+                await engine.OnItemsChangedAsync(new ItemsChangeAfterEventArgs(result, SyncDirection.Incoming, OperationType.Download, fullPath, FileSystemItemType.File, changedItems, logger.ComponentName, itemRecord?.RemoteId, engine, null, context, resultContext, OperationSource.Client));
             }
         }
 
@@ -458,7 +458,7 @@ namespace App.Sync
             {
                 // The after-event runs on every path, including early return during shutdown, in
                 // which case path, record and context may still be null.
-                await engine.OnItemsChangedAsync(new ItemsChangeAfterEventArgs(result, SyncDirection.Outgoing, OperationType.Delete, fullPath, itemRecord?.ItemType, new IMetadata[0], logger.ComponentName, itemRecord?.RemoteId, engine, null, context, resultContext, (OperationSource)1));
+                await engine.OnItemsChangedAsync(new ItemsChangeAfterEventArgs(result, SyncDirection.Outgoing, OperationType.Delete, fullPath, itemRecord?.ItemType, new IMetadata[0], logger.ComponentName, itemRecord?.RemoteId, engine, null, context, resultContext, OperationSource.Client));
             }
         }
 

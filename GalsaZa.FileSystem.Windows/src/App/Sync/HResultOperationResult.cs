@@ -1,5 +1,3 @@
-using GalsaZa.FileSystem.Windows.Rpc.Proto;
-
 namespace App.Sync
 {
     internal class HResultOperationResult : GalsaZa.FileSystem.OperationResult
@@ -10,8 +8,8 @@ namespace App.Sync
         internal HResultOperationResult(GalsaZa.FileSystem.OperationStatus status, long value = 0, string message = null, Handlers.ErrorInfo? errorInfo = null, GalsaZa.FileSystem.IFileSystemFilter filter = null) : 
             base(status, value, message, errorInfo?.ToException(null), filter)
         {
-            // Without errorInfo, a zero status maps to Success and any other status to Failure.
-            hResult = errorInfo ?? (status == 0 ? Handlers.ErrorInfo.Success : Handlers.ErrorInfo.Failure);
+            // Without errorInfo, a Success status maps to Success and any other status to Failure.
+            hResult = errorInfo ?? (status == GalsaZa.FileSystem.OperationStatus.Success ? Handlers.ErrorInfo.Success : Handlers.ErrorInfo.Failure);
         }
 
         internal static HResultOperationResult FromHResult(Handlers.ErrorInfo errorInfo, long value = 0, string message = null, GalsaZa.FileSystem.OperationStatus defaultStatus = GalsaZa.FileSystem.OperationStatus.Error)

@@ -1,5 +1,3 @@
-using GalsaZa.FileSystem.Windows.Rpc.Proto;
-
 namespace App.Sync
 {
     internal class MoveOperationRequest : GalsaZa.FileSystem.MoveOperation

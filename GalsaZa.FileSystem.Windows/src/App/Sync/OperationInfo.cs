@@ -1,5 +1,3 @@
-using System;
-
 using GalsaZa.FileSystem;
 
 namespace App.Sync

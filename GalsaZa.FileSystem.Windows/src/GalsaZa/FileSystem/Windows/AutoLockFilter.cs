@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
-using GalsaZa.FileSystem;
 
 namespace GalsaZa.FileSystem.Windows
 {

@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Concurrent;
 using System.IO;
 
 namespace GalsaZa.FileSystem.Windows

@@ -4,7 +4,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using App.Sync;
 using Contexts;
-using GalsaZa.FileSystem;
 
 namespace GalsaZa.FileSystem.Windows
 {

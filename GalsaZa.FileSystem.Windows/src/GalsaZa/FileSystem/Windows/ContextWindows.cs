@@ -9,7 +9,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using App.Sync;
 using aea;
-using Contexts;
 using FileSystemAdapter;
 using Handlers;
 using GalsaZa.FileSystem;

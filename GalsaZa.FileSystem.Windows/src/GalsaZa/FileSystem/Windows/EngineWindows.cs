@@ -1,7 +1,6 @@
 using App.Sync;
 using GalsaZa.FileSystem.Synchronization;
 using GalsaZa.FileSystem.Windows.Explorer;
-using PlaceholderStorage;
 using System;
 using System.Collections.Generic;
 using System.Linq;

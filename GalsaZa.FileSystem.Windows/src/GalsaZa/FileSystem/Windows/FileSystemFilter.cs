@@ -1,5 +1,4 @@
 using System.Threading.Tasks;
-using GalsaZa.FileSystem;
 
 namespace GalsaZa.FileSystem.Windows
 {

@@ -1,5 +1,3 @@
-using System;
-
 namespace GalsaZa.FileSystem.Windows
 {
     /// <summary>

@@ -1,7 +1,3 @@
-using System;
-
-using GalsaZa.FileSystem;
-
 namespace GalsaZa.FileSystem.Windows
 {
     /// <summary>

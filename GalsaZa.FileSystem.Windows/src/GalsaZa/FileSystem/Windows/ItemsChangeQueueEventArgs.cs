@@ -1,5 +1,3 @@
-using GalsaZa.FileSystem;
-
 namespace GalsaZa.FileSystem.Windows
 {
     /// <summary>

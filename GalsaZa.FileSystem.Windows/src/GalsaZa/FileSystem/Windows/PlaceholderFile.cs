@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.ComponentModel;
 using System.IO;
 using System.Threading;
@@ -9,9 +8,7 @@ using Contexts;
 using FileSystemAdapter;
 using Handlers;
 using aea;
-using GalsaZa.FileSystem;
 using Microsoft.Win32.SafeHandles;
-using PlaceholderStorage;
 using FileAccessRights = Interop.NativeApi.FileAccessRights;
 
 namespace GalsaZa.FileSystem.Windows

@@ -8,7 +8,6 @@ using Microsoft.Win32.SafeHandles;
 using App.Sync;
 using FileSystemAdapter;
 using Handlers;
-using PlaceholderStorage;
 using aea;
 using FileAccessRights = Interop.NativeApi.FileAccessRights;
 

@@ -1,8 +1,5 @@
-using System.Collections.Generic;
 using System.Diagnostics;
 using aea;
-using GalsaZa.FileSystem;
-using GalsaZa.FileSystem.Windows;
 
 namespace GalsaZa.FileSystem.Windows
 {
