@@ -270,14 +270,13 @@ namespace FileSystemAdapter
         /// A supplied value is returned as is even when it has no matching attribute; the result
         /// only says whether it does. Without a value, the enum is searched.
         /// </summary>
-        public static bool TryResolveEnumValue<T, TEnum>(TEnum? nullable_value, out TEnum value) where TEnum : struct, Enum
+        public static bool TryResolveEnumValue<T, TEnum>(TEnum? optionalValue, out TEnum value) where TEnum : struct, Enum
         {
-            if (!nullable_value.HasValue)
+            if (!optionalValue.HasValue)
                 return TryGetEnumAttribute<T, TEnum>(out value);
 
-            TEnum local;
-            value = local = nullable_value.Value;
-            return HasAttributeForEnumValue(local, typeof(T));
+            value = optionalValue.Value;
+            return HasAttributeForEnumValue(value, typeof(T));
         }
         public static bool HasTypedAttributeForValue(object value, Type helper)
         {

@@ -36,8 +36,8 @@ namespace App.Placeholders
                     CompletionStatus = NativeStatus.SUCCESS,
                     Flags = CloudFilterApi.CF_OPERATION_ACK_RENAME_FLAGS.NONE
                 };
-                CloudFilterApi.CF_OPERATION_PARAMETERS opPararams = CloudFilterApi.CF_OPERATION_PARAMETERS.Create(param);
-                base.ExecuteOperation(ref opPararams, CloudFilterApi.CF_OPERATION_TYPE.ACK_RENAME);
+                CloudFilterApi.CF_OPERATION_PARAMETERS opParams = CloudFilterApi.CF_OPERATION_PARAMETERS.Create(param);
+                base.ExecuteOperation(ref opParams, CloudFilterApi.CF_OPERATION_TYPE.ACK_RENAME);
             }
         }
 
@@ -54,8 +54,8 @@ namespace App.Placeholders
                     CompletionStatus = (NativeStatus)status.Code,
                     Flags = CloudFilterApi.CF_OPERATION_ACK_RENAME_FLAGS.NONE
                 };
-                CloudFilterApi.CF_OPERATION_PARAMETERS opPararams = CloudFilterApi.CF_OPERATION_PARAMETERS.Create(param);
-                base.ExecuteOperationWithStatus(opPararams, CloudFilterApi.CF_OPERATION_TYPE.ACK_RENAME, (uint)param.CompletionStatus);
+                CloudFilterApi.CF_OPERATION_PARAMETERS opParams = CloudFilterApi.CF_OPERATION_PARAMETERS.Create(param);
+                base.ExecuteOperationWithStatus(opParams, CloudFilterApi.CF_OPERATION_TYPE.ACK_RENAME, (uint)param.CompletionStatus);
             }
         }
 

@@ -44,8 +44,8 @@ namespace App.Placeholders
                 Length = length,
                 Flags = CloudFilterApi.CF_OPERATION_ACK_DATA_FLAGS.NONE
             };
-            CloudFilterApi.CF_OPERATION_PARAMETERS opPararams = CloudFilterApi.CF_OPERATION_PARAMETERS.Create(param);
-            base.ExecuteOperation(ref opPararams, CloudFilterApi.CF_OPERATION_TYPE.ACK_DATA);
+            CloudFilterApi.CF_OPERATION_PARAMETERS opParams = CloudFilterApi.CF_OPERATION_PARAMETERS.Create(param);
+            base.ExecuteOperation(ref opParams, CloudFilterApi.CF_OPERATION_TYPE.ACK_DATA);
         }
     }
 }

@@ -22,7 +22,7 @@ namespace App.Sync
         {
             using SemaphoreSlim semaphore = new SemaphoreSlim(maxDegreeOfParallelism);
             List<Task> tasks = new List<Task>();
-            foreach (var el in enumerable)
+            foreach (var element in enumerable)
             {
                 try
                 {
@@ -44,13 +44,13 @@ namespace App.Sync
                 {
                     try
                     {
-                        await body(el);
+                        await body(element);
                     }
                     catch (Exception ex) // Ignore exception to avoid unhandled exception.
                     {
                         // Each failure goes to the handler so one failing item does not fault the
                         // whole loop.
-                        handleException(el, ex);
+                        handleException(element, ex);
                     }
                     finally
                     {

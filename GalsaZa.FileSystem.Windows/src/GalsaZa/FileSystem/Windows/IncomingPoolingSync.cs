@@ -67,8 +67,8 @@ public class IncomingPoolingSync
         // this operation.
         using var linkedCts = CancellationTokenSource.CreateLinkedTokenSource(engine.CancellationTokenSource.Token, cancellationToken);
 
-        var cancellationToken2 = linkedCts.Token;
-        if (cancellationToken2.IsCancellationRequested)
+        var linkedToken = linkedCts.Token;
+        if (linkedToken.IsCancellationRequested)
             return result.SetFailed(OperationStatus.Cancelled);
 
         // Cancellation returns a result, but a stopping or stopped engine throws, so callers must
@@ -97,14 +97,14 @@ public class IncomingPoolingSync
 
         // The item's own state is synchronized first; its children are listed afterwards only for
         // directories and when the depth is greater than One.
-        var currentResult = await GetIncoming(userFileSystemPath, logger, cancellationToken2);
+        var currentResult = await GetIncoming(userFileSystemPath, logger, linkedToken);
         result = currentResult;
 
         if (processingDepth != ProcessingDepth.One && (attributes & FileAttributes.Directory) != 0)
         {
             // Infinity descends through all subfolders; any other depth except One lists only the
             // immediate children.
-            currentResult = await GetIncoming(userFileSystemPath, processingDepth == ProcessingDepth.Infinity, logger, cancellationToken2);
+            currentResult = await GetIncoming(userFileSystemPath, processingDepth == ProcessingDepth.Infinity, logger, linkedToken);
             result.Merge(currentResult);
         }
 
@@ -166,13 +166,13 @@ public class IncomingPoolingSync
         AddInvalidatedFolder(userFileSystemFolderPath);
 
         using var linkedCts = CancellationTokenSource.CreateLinkedTokenSource(engine.CancellationTokenSource.Token, cancellationToken);
-        var cancellationToken2 = linkedCts.Token;
+        var linkedToken = linkedCts.Token;
 
-        if (cancellationToken2.IsCancellationRequested)
+        if (linkedToken.IsCancellationRequested)
             return result.SetFailed(OperationStatus.Cancelled);
             
 
-        var currentResult = await GetIncoming(userFileSystemFolderPath, false, logger, cancellationToken2);
+        var currentResult = await GetIncoming(userFileSystemFolderPath, false, logger, linkedToken);
         result = currentResult;
 
         return result;

@@ -261,9 +261,9 @@ namespace GalsaZa.FileSystem.Windows
                 // Win32 failures are routed through the shared placeholder handler, and any other
                 // failure is rethrown as is.
                 Exception e = hResult.ToException(null);
-                if (e is Win32Exception we)
+                if (e is Win32Exception win32Exception)
                 {
-                    ProcessWin32Exception(we);
+                    ProcessWin32Exception(win32Exception);
                 }
                 else
                 {
@@ -289,13 +289,13 @@ namespace GalsaZa.FileSystem.Windows
         {
             // A single range is dehydrated, for example offset 0 and length 4096 drops only the
             // first 4096 bytes. No metadata or identity is passed, so those stay unchanged.
-            var arrays = new CloudFilterApi.FileRange
+            var dehydrateRange = new CloudFilterApi.FileRange
             {
                 StartingOffset = offset,
                 Length = length
             };
 
-            long length2 = 0;
+            long updateUsn = 0;
             hResult = NativeMethods.UpdatePlaceholder(
                 safeHandle,
                 IntPtr.Zero,
@@ -303,11 +303,11 @@ namespace GalsaZa.FileSystem.Windows
                 0,
                 new CloudFilterApi.FileRange[1]
                 {
-                    arrays
+                    dehydrateRange
                 },
                 0,
                 CloudFilterApi.OpenFileFlags.Dehydrate,
-                ref length2,
+                ref updateUsn,
                 IntPtr.Zero);
             return hResult.IsSuccess();
         }
@@ -449,11 +449,11 @@ namespace GalsaZa.FileSystem.Windows
 
             if (notifyChanged)
             {
-                WindowsOperationContextBase context2 = new WindowsOperationContextBase(metadata.RemoteStorageItemId, this.Properties);
+                WindowsOperationContextBase eventContext = new WindowsOperationContextBase(metadata.RemoteStorageItemId, this.Properties);
                 await Engine.OnItemsChangedAsync(new ItemsChangeAfterEventArgs(operationResult, SyncDirection.Incoming, OperationType.Update, System.IO.Path.GetDirectoryName(this.Path), this.GetFileSystemItemType(), new IMetadata[]
                 {
                     metadata
-                }, logger.ComponentName, metadata.RemoteStorageItemId, Engine, null, context2, null, source));
+                }, logger.ComponentName, metadata.RemoteStorageItemId, Engine, null, eventContext, null, source));
             }
 
             if (forceSync)
